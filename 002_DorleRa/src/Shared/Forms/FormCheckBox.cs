@@ -1,0 +1,19 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace DorleRa.Shared.Forms;
+
+/// <summary>
+/// The static constructor enforces the licence check before any instance exists.
+/// </summary>
+public sealed class FormCheckBox : CheckBox
+{
+    static FormCheckBox() => FormControlPresentation.InitializeLicense();
+
+    protected override void OnInitialized(EventArgs e)
+    {
+        base.OnInitialized(e);
+        FormControlPresentation.Apply(this, typeof(CheckBox));
+    }
+}

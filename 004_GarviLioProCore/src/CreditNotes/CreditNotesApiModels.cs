@@ -1,0 +1,3 @@
+using System.Text.Json.Serialization;
+
+namespace GarviLio.Pro.Core.CreditNotes;
