@@ -51,3 +51,12 @@ public sealed record DashboardSummary(
 
 public sealed record DashboardMetric(string TitleKey, decimal Value, string ValueKind, string Permission, string IconKey, decimal? PreviousValue = null);
 public sealed record DashboardChart(string TitleKey, string ChartKind, string Permission, string IconKey, IReadOnlyCollection<DashboardChartPoint> Points);
+public sealed record DashboardChartPoint(string Label, string LabelKey, decimal Value);
+
+/// <summary>
+/// Also materialised by the API through Dapper from its row query, so parameter order and types
+/// follow the selected columns.
+/// </summary>
+public sealed record DashboardRecentDocument(long DocumentId, string DocumentTypeCode, string DocumentTypeKey, string DocumentNumber, DateTime DocumentDate, string CounterpartyName, decimal TotalAmount, string Status, string StatusKey);
+public sealed record DashboardInventoryAlert(long ProductId, string Sku, string ProductName, decimal QuantityOnHand, decimal Threshold, string AlertKey, string Severity);
+public sealed record DashboardCashSession(long SessionId, string SessionNumber, string Status, string StatusKey, string TreasuryAccountName, DateTimeOffset OpenedAt, decimal OpeningAmount, decimal TotalIn, decimal TotalOut, decimal TheoreticalAmount, string? AssignedUsername);

@@ -129,6 +129,19 @@ public static class ClientLicenseDecisionFactory
 }
 
 /// <summary>
+/// Outcome of a licence check as built by ClientLicenseDecisionFactory.
+/// </summary>
+public sealed record ClientLicenseDecision(
+    bool Authorized,
+    string LicenseType,
+    string Status,
+    int TrialDaysRemaining,
+    string UserMessageKey,
+    bool AllowTrialStart,
+    bool AllowActivation,
+    bool IsStale);
+
+/// <summary>
 /// Machine context DTO.
 /// </summary>
 public sealed record LicenseMachineContext(

@@ -56,3 +56,43 @@ public sealed class OpsTelemetryApiClient
         response.EnsureSuccessStatusCode();
     }
 }
+
+// Client copies of the API's Installation* records (ops/installations routes).
+public sealed record OpsHeartbeatRequest(
+    string AppVersion,
+    string BuildNumber,
+    string? Channel,
+    string? LicenseType,
+    string? ActivationStatus,
+    string? LicenseCodeHash,
+    int? TrialDaysRemaining,
+    bool TamperSuspected,
+    string? LocalApiStatus,
+    string? ApiMode,
+    string? LastErrorCode,
+    bool UpdateEnabled,
+    DateTimeOffset? LastUpdateCheckAt,
+    bool IsUpdateAvailable,
+    string? LatestAvailableVersion,
+    string? PayloadJson);
+
+public sealed record OpsEventRequest(
+    string EventType,
+    string Message,
+    string? PayloadJson = null);
+
+public sealed record OpsUpdateStatusRequest(
+    string CurrentVersion,
+    string CurrentChannel,
+    string? LatestAvailableVersion,
+    bool IsOutdated,
+    DateTimeOffset? LastUpdateCheckAt,
+    string? LastUpdateResult);
+
+public sealed record OpsRegistrationResponse(
+    long InstallationId,
+    string MachineShortId,
+    string Status,
+    DateTimeOffset LastSeenAt,
+    string? LicenseType,
+    string? ActivationStatus);

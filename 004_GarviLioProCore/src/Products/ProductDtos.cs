@@ -25,6 +25,8 @@ public sealed record ProductPagedQuery(
     int Page = 1,
     int PageSize = 20);
 
+// The fuller copy of ProductListItem is in ProductListItem.cs.
+#if false
 public sealed record ProductListItem(
     long Id,
     string Sku,
@@ -50,6 +52,7 @@ public sealed record ProductListItem(
     string? LegacyId,
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt);
+#endif
 
 /// <summary>
 /// Detail adds TrackingMode and the full barcode list to the fields of ProductListItem.

@@ -8,5 +8,7 @@ namespace GarviLio.Pro.Core.Runtime;
 /// </summary>
 public sealed class ApiReadException : HttpRequestException, IApiFailure
 {
+    public ApiReadException(string code, System.Net.HttpStatusCode status) : base(code, null, status) => Code = code;
+
     public string Code { get; }
 }

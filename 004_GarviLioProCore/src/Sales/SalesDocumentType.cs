@@ -4,5 +4,6 @@ namespace GarviLio.Pro.Core.Sales;
 
 /// <summary>
 /// Proforma is also identified by the ProformaPolicy.DocumentType string code.
+/// Sale names the taxed sale document, the invoice (the client taxes lines only for Invoice).
 /// </summary>
-public enum SalesDocumentType { Delivery, Invoice, Proforma }
+public enum SalesDocumentType { Delivery, Invoice, Proforma, CreditNote, Sale = Invoice }

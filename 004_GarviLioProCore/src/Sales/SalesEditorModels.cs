@@ -282,3 +282,10 @@ public sealed record SalesOrderCreateRequest(
     decimal GlobalDiscountValue = 0m,
     long? ProformaSourceDocumentId = null,
     string? ProformaSourceIdentity = null);
+
+/// <summary>
+/// Client copies of the API's sales line request and post result.
+/// </summary>
+public sealed record SalesOrderLineCreateRequest(long ProductId, decimal Quantity, decimal UnitPrice, decimal DiscountPercent, decimal TaxRate, long? LotId, string? Notes, IReadOnlyCollection<SalesLineSerialCreateRequest>? SerialUnits = null, string DiscountMode = "percent", decimal DiscountValue = 0m, decimal? CartonsCount = null, decimal? UnitsPerCarton = null, int? ProformaSourceLineNumber = null);
+public sealed record SalesLineSerialCreateRequest(long SerialUnitId, decimal ActualSalePrice, string? Notes);
+public sealed record SalesPostResult(long DocumentId, long SalesOrderId, string OfficialNumber, string Status);
