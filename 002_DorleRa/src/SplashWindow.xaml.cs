@@ -1,4 +1,3 @@
-using GarviLio.Pro.Core.Branding;
 using GarviLio.Pro.Core.Runtime;
 using DorleRa.Shared.UserFeedback;
 using System.ComponentModel;

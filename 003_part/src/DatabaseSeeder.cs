@@ -128,9 +128,9 @@ RETURNING id", new { Code = c.Code, Name = c.Name, Phone = c.Phone, Email = c.Em
             foreach (var p in products)
             {
                 var pId = await connection.ExecuteScalarAsync<long>(
-                    @"INSERT INTO products (sku, name, description, category, brand, tracking_mode, purchase_price, sale_price, tax_rate, minimum_stock, reorder_point, track_inventory, lifecycle_state, unit_code, can_be_sold, can_be_purchased, is_active)
-VALUES (@Sku, @Name, @Description, @Category, @Brand, @TrackingMode, @PurchasePrice, @SalePrice, @TaxRate, @MinStock, @ReorderPoint, @TrackInventory, 'active', 'pcs', TRUE, TRUE, TRUE)
-RETURNING id", new { Sku = p.Sku, Name = p.Name, Description = p.Description, Category = p.Category, Brand = p.Brand, TrackingMode = p.Tracking, PurchasePrice = p.PurchasePrice, SalePrice = p.SalePrice, TaxRate = p.TaxRate, MinStock = p.MinStock, ReorderPoint = p.ReorderPoint, TrackInventory = p.TrackInventory }, transaction: transaction);
+                    @"INSERT INTO products (sku, name, description, category, brand, tracking_mode, purchase_price, sale_price, tax_rate, minimum_stock, reorder_point, track_inventory, track_by_lot, lifecycle_state, unit_code, can_be_sold, can_be_purchased, is_active)
+VALUES (@Sku, @Name, @Description, @Category, @Brand, @TrackingMode, @PurchasePrice, @SalePrice, @TaxRate, @MinStock, @ReorderPoint, @TrackInventory, @TrackByLot, 'active', 'pcs', TRUE, TRUE, TRUE)
+RETURNING id", new { Sku = p.Sku, Name = p.Name, Description = p.Description, Category = p.Category, Brand = p.Brand, TrackingMode = p.Tracking, PurchasePrice = p.PurchasePrice, SalePrice = p.SalePrice, TaxRate = p.TaxRate, MinStock = p.MinStock, ReorderPoint = p.ReorderPoint, TrackInventory = p.TrackInventory, TrackByLot = p.Tracking == "lot" }, transaction: transaction);
                 productIds[p.Sku] = pId;
             }
 
@@ -160,17 +160,17 @@ VALUES (@ProductId, @Barcode, @Label, @IsPrimary)",
             
             var legalProfileJson = JsonSerializer.Serialize(new
             {
-                DisplayName = "GarviLio PRO Algerie",
-                PrintName = "GarviLio",
+                LegalName = "GarviLio PRO Algerie",
+                TradeName = "GarviLio",
                 LegalForm = "SARL",
                 ActivityNature = "Commerce de gros et de détail",
-                CapitalAmount = "1 000 000,00 DA",
-                RegistreCommerce = "16/00-9876543B25",
+                CapitalSocial = "1 000 000,00 DA",
+                Rc = "16/00-9876543B25",
                 Nif = "001616987654321",
                 Nis = "198016169876543",
                 Ai = "16987654321",
                 Address = "Zone d'Activité, Lot 14, Chéraga",
-                Wilaya = "Alger",
+                City = "Alger",
                 Country = "Algérie",
                 Phone = "021 00 00 00",
                 Email = "contact@garvilio.example"
@@ -191,8 +191,8 @@ VALUES ('opening_float', '2026-06-01 08:00:00+01', @SafeId, @RegCashId, 10000.00
             // 7. Bon de Réception Fournisseur (BRA) - 2026-06-02
             Console.WriteLine("Création du bon de réception achat...");
             var docId1 = await connection.ExecuteScalarAsync<long>(
-                @"INSERT INTO documents (document_type_code, series_id, official_number, status, document_date, posting_date, counterparty_kind, counterparty_snapshot, legal_snapshot, created_by_user_id, validated_by_user_id, posted_by_user_id, validated_at, posted_at)
-VALUES ('purchase_receipt', @SeriesId, 'BRA/2026/000001', 'posted', '2026-06-02 09:30:00+01', '2026-06-02 09:30:00+01', 'supplier', CAST(@CounterpartySnapshot AS jsonb), CAST(@LegalSnapshot AS jsonb), @UserId, @UserId, @UserId, now(), now())
+                @"INSERT INTO documents (document_type_code, series_id, official_number, status, document_date, posting_date, counterparty_kind, counterparty_snapshot, legal_snapshot, created_by_user_id, validated_by_user_id, posted_by_user_id, validated_at, posted_at, rounding_precision, calculation_version)
+VALUES ('purchase_receipt', @SeriesId, 'BRA/2026/000001', 'posted', '2026-06-02 09:30:00+01', '2026-06-02 09:30:00+01', 'supplier', CAST(@CounterpartySnapshot AS jsonb), CAST(@LegalSnapshot AS jsonb), @UserId, @UserId, @UserId, now(), now(), 0.01, 1)
 RETURNING id", new
             {
                 SeriesId = seriesMap["purchase_receipt"],
@@ -289,8 +289,8 @@ VALUES (@SupplierId, '2026-06-02 09:30:00+01', 'purchase_receipt', @DocId, 'BRA/
             // 8. Facture Fournisseur Accessoires (FAA) - 2026-06-02
             Console.WriteLine("Création de la facture d'achat...");
             var docId2 = await connection.ExecuteScalarAsync<long>(
-                @"INSERT INTO documents (document_type_code, series_id, official_number, status, document_date, posting_date, counterparty_kind, counterparty_snapshot, legal_snapshot, created_by_user_id, validated_by_user_id, posted_by_user_id, validated_at, posted_at)
-VALUES ('purchase_invoice', @SeriesId, 'FAA/2026/000001', 'posted', '2026-06-02 14:00:00+01', '2026-06-02 14:00:00+01', 'supplier', CAST(@CounterpartySnapshot AS jsonb), CAST(@LegalSnapshot AS jsonb), @UserId, @UserId, @UserId, now(), now())
+                @"INSERT INTO documents (document_type_code, series_id, official_number, status, document_date, posting_date, counterparty_kind, counterparty_snapshot, legal_snapshot, created_by_user_id, validated_by_user_id, posted_by_user_id, validated_at, posted_at, rounding_precision, calculation_version)
+VALUES ('purchase_invoice', @SeriesId, 'FAA/2026/000001', 'posted', '2026-06-02 14:00:00+01', '2026-06-02 14:00:00+01', 'supplier', CAST(@CounterpartySnapshot AS jsonb), CAST(@LegalSnapshot AS jsonb), @UserId, @UserId, @UserId, now(), now(), 0.01, 1)
 RETURNING id", new
             {
                 SeriesId = seriesMap["purchase_invoice"],
@@ -351,15 +351,10 @@ RETURNING id", new { SupplierId = supplierIds["SUP-002"], DocId = docId2, UserId
 VALUES (@SupplierId, @DocId, '2026-06-02 14:15:00+01', 'bank', 368900.00, 'Règlement de la facture FAA/2026/000001', @UserId)
 RETURNING id", new { SupplierId = supplierIds["SUP-002"], DocId = docId2, UserId = adminId }, transaction: transaction);
 
-            var smmId = await connection.ExecuteScalarAsync<long>(
-                @"INSERT INTO supplier_money_movements (supplier_id, movement_kind, source_document_id, movement_date, payment_method, amount, notes, idempotency_key, created_by_user_id)
-VALUES (@SupplierId, 'supplier_payment', @DocId, '2026-06-02 14:15:00+01', 'bank', 368900.00, 'Paiement BNA pour facture', 'supplier_payment:faa_001', @UserId)
-RETURNING id", new { SupplierId = supplierIds["SUP-002"], DocId = docId2, UserId = adminId }, transaction: transaction);
-
             var slePaiementId = await connection.ExecuteScalarAsync<long>(
                 @"INSERT INTO supplier_ledger_entries (supplier_id, entry_date, entry_type, document_id, payment_id, money_movement_id, reference_number, debit_amount, credit_amount, notes, created_by_user_id)
-VALUES (@SupplierId, '2026-06-02 14:15:00+01', 'payment', @DocId, @PaymentId, @MovementId, 'PF-' || @MovementId, 0, 368900.00, 'Paiement par virement BNA', @UserId)
-RETURNING id", new { SupplierId = supplierIds["SUP-002"], DocId = docId2, PaymentId = spId, MovementId = smmId, UserId = adminId }, transaction: transaction);
+VALUES (@SupplierId, '2026-06-02 14:15:00+01', 'payment', @DocId, @PaymentId, NULL, 'PF-' || @PaymentId, 0, 368900.00, 'Paiement par virement BNA', @UserId)
+RETURNING id", new { SupplierId = supplierIds["SUP-002"], DocId = docId2, PaymentId = spId, UserId = adminId }, transaction: transaction);
 
             await connection.ExecuteAsync(
                 @"INSERT INTO supplier_payment_allocations (payment_id, document_id, allocated_amount) VALUES (@PaymentId, @DocId, 368900.00)",
@@ -367,14 +362,14 @@ RETURNING id", new { SupplierId = supplierIds["SUP-002"], DocId = docId2, Paymen
 
             await connection.ExecuteAsync(
                 @"INSERT INTO supplier_settlements (supplier_id, debit_ledger_entry_id, credit_ledger_entry_id, amount, settlement_kind, source_document_id, money_movement_id, idempotency_key, created_by_user_id)
-VALUES (@SupplierId, @DebitEntryId, @CreditEntryId, 368900.00, 'payment_to_document', @DocId, @MovementId, 'supplier:payment:' || @MovementId || ':document:' || @DocId, @UserId)",
-                new { SupplierId = supplierIds["SUP-002"], DebitEntryId = sleFactureId, CreditEntryId = slePaiementId, DocId = docId2, MovementId = smmId, UserId = adminId }, transaction: transaction);
+VALUES (@SupplierId, @DebitEntryId, @CreditEntryId, 368900.00, 'payment_to_document', @DocId, NULL, 'supplier:payment:' || @PaymentId || ':document:' || @DocId, @UserId)",
+                new { SupplierId = supplierIds["SUP-002"], DebitEntryId = sleFactureId, CreditEntryId = slePaiementId, DocId = docId2, PaymentId = spId, UserId = adminId }, transaction: transaction);
 
             // Treasury Movement (Bank)
             await connection.ExecuteAsync(
                 @"INSERT INTO treasury_movements (movement_kind, movement_date, source_account_id, destination_account_id, amount, supplier_money_movement_id, idempotency_key, notes, created_by_user_id, approved_by_user_id)
-VALUES ('supplier_payment', '2026-06-02 14:15:00+01', @BankId, NULL, 368900.00, @SmmId, 'supplier_payment:' || @SmmId, 'Réglement fournisseur SPA ACCESS PHONE', @UserId, @UserId)",
-                new { BankId = bankId, SmmId = smmId, UserId = adminId }, transaction: transaction);
+VALUES ('supplier_payment', '2026-06-02 14:15:00+01', @BankId, NULL, 368900.00, NULL, 'supplier_payment:' || @PaymentId, 'Réglement fournisseur SPA ACCESS PHONE', @UserId, @UserId)",
+                new { BankId = bankId, PaymentId = spId, UserId = adminId }, transaction: transaction);
 
             // 9. Session de caisse 2026-06-03 (mercredi)
             Console.WriteLine("Création de la session de caisse 2...");
@@ -391,8 +386,8 @@ VALUES ('opening_float', '2026-06-03 08:00:00+01', @SafeId, @RegCashId, 10000.00
             // 10. Sales Delivery (Walk-in sale) - 2026-06-03
             Console.WriteLine("Création de la vente au comptoir 1...");
             var saledocId1 = await connection.ExecuteScalarAsync<long>(
-                @"INSERT INTO documents (document_type_code, series_id, official_number, status, document_date, posting_date, counterparty_kind, counterparty_snapshot, legal_snapshot, created_by_user_id, validated_by_user_id, posted_by_user_id, validated_at, posted_at)
-VALUES ('sales_delivery', @SeriesId, 'BLV/2026/000001', 'posted', '2026-06-03 10:15:00+01', '2026-06-03 10:15:00+01', 'walk_in_customer', CAST(@CounterpartySnapshot AS jsonb), CAST(@LegalSnapshot AS jsonb), @UserId, @UserId, @UserId, now(), now())
+                @"INSERT INTO documents (document_type_code, series_id, official_number, status, document_date, posting_date, counterparty_kind, counterparty_snapshot, legal_snapshot, created_by_user_id, validated_by_user_id, posted_by_user_id, validated_at, posted_at, rounding_precision, calculation_version)
+VALUES ('sales_delivery', @SeriesId, 'BLV/2026/000001', 'posted', '2026-06-03 10:15:00+01', '2026-06-03 10:15:00+01', 'walk_in_customer', CAST(@CounterpartySnapshot AS jsonb), CAST(@LegalSnapshot AS jsonb), @UserId, @UserId, @UserId, now(), now(), 0.01, 1)
 RETURNING id", new
             {
                 SeriesId = seriesMap["sales_delivery"],
@@ -447,8 +442,8 @@ VALUES (@SessionId, @DocId, 'cash_sale_receipt', '2026-06-03 10:15:00+01', 14000
             // 11. Vente comptoir iPhone 15 Pro Max - 2026-06-03
             Console.WriteLine("Création de la vente au comptoir 2 (iPhone)...");
             var saledocId2 = await connection.ExecuteScalarAsync<long>(
-                @"INSERT INTO documents (document_type_code, series_id, official_number, status, document_date, posting_date, counterparty_kind, counterparty_snapshot, legal_snapshot, created_by_user_id, validated_by_user_id, posted_by_user_id, validated_at, posted_at)
-VALUES ('sales_delivery', @SeriesId, 'BLV/2026/000002', 'posted', '2026-06-03 15:30:00+01', '2026-06-03 15:30:00+01', 'walk_in_customer', CAST(@CounterpartySnapshot AS jsonb), CAST(@LegalSnapshot AS jsonb), @UserId, @UserId, @UserId, now(), now())
+                @"INSERT INTO documents (document_type_code, series_id, official_number, status, document_date, posting_date, counterparty_kind, counterparty_snapshot, legal_snapshot, created_by_user_id, validated_by_user_id, posted_by_user_id, validated_at, posted_at, rounding_precision, calculation_version)
+VALUES ('sales_delivery', @SeriesId, 'BLV/2026/000002', 'posted', '2026-06-03 15:30:00+01', '2026-06-03 15:30:00+01', 'walk_in_customer', CAST(@CounterpartySnapshot AS jsonb), CAST(@LegalSnapshot AS jsonb), @UserId, @UserId, @UserId, now(), now(), 0.01, 1)
 RETURNING id", new
             {
                 SeriesId = seriesMap["sales_delivery"],
@@ -517,12 +512,12 @@ VALUES ('opening_float', '2026-06-04 08:00:00+01', @SafeId, @RegCashId, 10000.00
             // 13. Facture de vente client avec acompte - 2026-06-04
             Console.WriteLine("Création de la facture de vente client...");
             var saledocId3 = await connection.ExecuteScalarAsync<long>(
-                @"INSERT INTO documents (document_type_code, series_id, official_number, status, document_date, posting_date, counterparty_kind, counterparty_snapshot, legal_snapshot, created_by_user_id, validated_by_user_id, posted_by_user_id, validated_at, posted_at)
-VALUES ('sales_invoice', @SeriesId, 'FVV/2026/000001', 'posted', '2026-06-04 11:00:00+01', '2026-06-04 11:00:00+01', 'customer', CAST(@CounterpartySnapshot AS jsonb), CAST(@LegalSnapshot AS jsonb), @UserId, @UserId, @UserId, now(), now())
+                @"INSERT INTO documents (document_type_code, series_id, official_number, status, document_date, posting_date, counterparty_kind, counterparty_snapshot, legal_snapshot, created_by_user_id, validated_by_user_id, posted_by_user_id, validated_at, posted_at, rounding_precision, calculation_version)
+VALUES ('sales_invoice', @SeriesId, 'FVV/2026/000001', 'posted', '2026-06-04 11:00:00+01', '2026-06-04 11:00:00+01', 'customer', CAST(@CounterpartySnapshot AS jsonb), CAST(@LegalSnapshot AS jsonb), @UserId, @UserId, @UserId, now(), now(), 0.01, 1)
 RETURNING id", new
             {
                 SeriesId = seriesMap["sales_invoice"],
-                CounterpartySnapshot = JsonSerializer.Serialize(new { Kind = "customer", CustomerId = customerIds["CUST-001"], Code = "CUST-001", Name = "SARL ALGER PHONE SHOP", Address = "12, Rue Didouche Mourad, Alger", Legal_form = "SARL", Activity_nature = "Commerce de détail de téléphonie", Rc = "16/00-0456789B25", Nif = "001616045678912", Nis = "198016160456789", Ai = "16456789123" }),
+                CounterpartySnapshot = JsonSerializer.Serialize(new { Kind = "customer", CustomerId = customerIds["CUST-001"], Code = "CUST-001", Name = "SARL ALGER PHONE SHOP", Address = "12, Rue Didouche Mourad, Alger", LegalForm = "SARL", ActivityNature = "Commerce de détail de téléphonie", Rc = "16/00-0456789B25", Nif = "001616045678912", Nis = "198016160456789", Ai = "16456789123" }),
                 LegalSnapshot = legalProfileJson,
                 UserId = adminId
             }, transaction: transaction);
@@ -613,8 +608,8 @@ VALUES (@SessionId, @DocId, 'customer_receipt', '2026-06-04 11:00:00+01', 150000
             // 14. Avoir client pour retour - 2026-06-05
             Console.WriteLine("Création de l'avoir de retour client...");
             var cndocId = await connection.ExecuteScalarAsync<long>(
-                @"INSERT INTO documents (document_type_code, series_id, official_number, status, document_date, posting_date, counterparty_kind, counterparty_snapshot, legal_snapshot, created_by_user_id, validated_by_user_id, posted_by_user_id, validated_at, posted_at)
-VALUES ('sales_credit_note', @SeriesId, 'AVC/2026/000001', 'posted', '2026-06-05 14:30:00+01', '2026-06-05 14:30:00+01', 'customer', CAST(@CounterpartySnapshot AS jsonb), CAST(@LegalSnapshot AS jsonb), @UserId, @UserId, @UserId, now(), now())
+                @"INSERT INTO documents (document_type_code, series_id, official_number, status, document_date, posting_date, counterparty_kind, counterparty_snapshot, legal_snapshot, created_by_user_id, validated_by_user_id, posted_by_user_id, validated_at, posted_at, rounding_precision, calculation_version)
+VALUES ('sales_credit_note', @SeriesId, 'AVC/2026/000001', 'posted', '2026-06-05 14:30:00+01', '2026-06-05 14:30:00+01', 'customer', CAST(@CounterpartySnapshot AS jsonb), CAST(@LegalSnapshot AS jsonb), @UserId, @UserId, @UserId, now(), now(), 0.01, 1)
 RETURNING id", new
             {
                 SeriesId = seriesMap["sales_credit_note"],

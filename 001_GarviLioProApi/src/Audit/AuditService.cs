@@ -65,7 +65,9 @@ WHERE (@FromDate IS NULL OR al.created_at >= @FromDate)
     /// Use the caller's connection and transaction so the audit row commits or rolls back with the
     /// change it records.
     /// </summary>
-    public Task WriteAsync(NpgsqlConnection connection, NpgsqlTransaction? transaction, AuditWrite entry)
+    public Task WriteAsync(NpgsqlConnection connection, NpgsqlTransaction? transaction, AuditWrite entry) => InsertAsync(connection, transaction, entry);
+
+    internal static Task InsertAsync(NpgsqlConnection connection, NpgsqlTransaction? transaction, AuditWrite entry)
     {
         const string sql = """
 INSERT INTO audit_logs (
@@ -164,7 +166,7 @@ ORDER BY CreatedAt DESC, Id DESC LIMIT @Limit
         await using var connection = db.Open();
         // Same filters as ListAsync; paging and sorting come from query and ListDefinition instead
         // of Limit.
-        return await connection.ReadAsync(ListSql, new
+        return await GridPageSql.ReadAsync(connection, ListSql, new
         {
             FromDate = from?.ToUniversalTime(),
             ToDate = to?.ToUniversalTime(),

@@ -1,6 +1,5 @@
 using Dapper;
 using GarviLio.Pro.Api.Data;
-using GarviLio.Pro.Api.Filtering;
 using GarviLio.Pro.Api.Shared;
 using GarviLio.Pro.Core.Lists;
 using Npgsql;

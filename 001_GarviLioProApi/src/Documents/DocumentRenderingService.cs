@@ -679,10 +679,10 @@ FROM sales_proforma_lines WHERE document_id = @id ORDER BY line_number LIMIT 200
             return;
         var customerScope = header.DocumentTypeCode.StartsWith("sales_", StringComparison.Ordinal);
         var party = customerScope ? "customer" : "supplier";
-        // The debit and credit roles swap between customers and suppliers. The document entry sits
-        // on the debit side for customers and on the credit side for suppliers.
-        var debit = customerScope ? "debit" : "credit";
-        var credit = customerScope ? "credit" : "debit";
+        // The document entry sits on the debit side for customers and suppliers alike (as written by
+        // the accounting services and read by DocumentSettlementSql).
+        var debit = "debit";
+        var credit = "credit";
         var settlementKind = customerScope ? "customer_receipt" : "supplier_payment";
         // The latest date is taken across settlements linked to the document, direct payment
         // entries, and positive cash-sale receipts. MAX over no rows gives null.

@@ -1,6 +1,5 @@
 using System.Security.Claims;
 using GarviLio.Pro.Api.Data;
-using GarviLio.Pro.Core.Contracts;
 using Microsoft.Extensions.Options;
 
 namespace GarviLio.Pro.Api.Ops;

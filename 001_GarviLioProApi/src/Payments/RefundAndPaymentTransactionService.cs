@@ -1,8 +1,5 @@
 using System.Data.Common;
 using Dapper;
-using GarviLio.Pro.Api.Control;
-using GarviLio.Pro.Api.Database;
-using GarviLio.Pro.Api.Entitlements;
 namespace GarviLio.Pro.Api.Payments;
 
 /// <summary>

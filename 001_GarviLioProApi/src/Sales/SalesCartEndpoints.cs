@@ -2,7 +2,7 @@ using System.Linq;
 using System.Security.Claims;
 using Dapper;
 using GarviLio.Pro.Api.Auth;
-using GarviLio.Pro.Core.Abstractions;
+using GarviLio.Pro.Api.Responses;
 using GarviLio.Pro.Core.Sales;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.HttpResults;

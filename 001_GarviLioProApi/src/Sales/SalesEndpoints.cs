@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Threading;
 using GarviLio.Pro.Api.Data;
 using GarviLio.Pro.Core.Lists;
-using GarviLio.Pro.Core.Money;
 using GarviLio.Pro.Core.Sales;
 
 namespace GarviLio.Pro.Api.Sales;

@@ -1,6 +1,5 @@
 using Dapper;
 using GarviLio.Pro.Api.Data;
-using GarviLio.Pro.Core.Admin;
 using GarviLio.Pro.Core.Cash;
 using GarviLio.Pro.Core.Lists;
 using Npgsql;

@@ -53,7 +53,7 @@ public partial class AuditView : UserControl
                         AuditDisplayFormatter.Apply(row);
                         return row;
                     }),
-                onError: error => FeedbackHost.Show(StatusBanner, AppMessageKind.Error,
+                failed: error => FeedbackHost.Show(StatusBanner, AppMessageKind.Error,
                     ApiErrorMapper.FromException(error, "Grid.LoadFailed"))))
             {
                 FeedbackHost.Clear(StatusBanner);

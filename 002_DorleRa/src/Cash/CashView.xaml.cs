@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using DorleRa.Shared;
 using DorleRa.Shared.Grids;
-using DorleRa.Shared.Lists;
 using DorleRa.Shared.UserFeedback;
 using GarviLio.Pro.Core;
 using GarviLio.Pro.Core.Auth;

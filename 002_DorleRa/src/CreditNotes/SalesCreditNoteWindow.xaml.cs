@@ -1,6 +1,6 @@
 using GarviLio.Pro.Core.CreditNotes;
 using DorleRa.Shared.Forms;
-using DorleRa.Shared.Grids; using DorleRa.Shared.GridSupport; using DorleRa.Shared.Layout; using DorleRa.Shared.UnsavedChanges;
+using DorleRa.Shared.Grids; using DorleRa.Shared.Layout; using DorleRa.Shared.UnsavedChanges;
 using DorleRa.Shared.UserFeedback;
 using System.Collections.ObjectModel;
 

@@ -46,7 +46,7 @@ public sealed class CountLineRowView : INotifyPropertyChanged
     public string ProductName { get; private set; } = "";
     public string ProductSku { get; private set; } = "";
 
-    [GridReadField]
+    [GridReadField(null, null)]
     public string CountedInput { get; set; } = "";
 
     public CountLineRowView(CountLineItem item)

@@ -21,7 +21,7 @@ public partial class InventoryCountView : UserControl, IHasUnsavedChanges
                 .Select(x => new CountLineRowView(x)),
             (count, more) => LinesPageText.Text = Shared.Grids.GridReadBinding.CountText(count, more),
             ShowCountReadFailure,
-            canRead: CanChangeCountCriteria);
+            canChangeCriteria: CanChangeCountCriteria);
         var serials = await BindSerialReadsAsync(id);
         // These are fallbacks for lists whose native read binding did not load. One session
         // request, at the current cursors, seeds whichever grid still needs rows.
@@ -46,7 +46,7 @@ public partial class InventoryCountView : UserControl, IHasUnsavedChanges
                 .Select(x => new CountSerialRowView(x)),
             (count, more) => SerialsPageText.Text = Shared.Grids.GridReadBinding.CountText(count, more),
             ShowCountReadFailure,
-            canRead: CanChangeCountCriteria);
+            canChangeCriteria: CanChangeCountCriteria);
         SerialsPrevious.Visibility = SerialsNext.Visibility = serials ? Visibility.Collapsed : Visibility.Visible;
         return serials;
     }
@@ -285,7 +285,7 @@ public partial class InventoryCountView : UserControl, IHasUnsavedChanges
                 (count, more) => StatusText.Text = Shared.Grids.GridReadBinding.CountText(count, more),
                 ex => FeedbackHost.Show(Feedback, AppMessageKind.Error,
                     ApiErrorMapper.FromException(ex, "Inventory.LoadFailed")),
-                canRead: CanChangeCountCriteria))
+                canChangeCriteria: CanChangeCountCriteria))
                 return;
             // This runs only when the native read binding did not load. It falls back to a single
             // request capped at 100 sessions, and the count shown is how many rows came back.

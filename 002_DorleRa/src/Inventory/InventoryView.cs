@@ -2,7 +2,6 @@ using GarviLio.Pro.Core;
 using GarviLio.Pro.Core.Auth;
 using GarviLio.Pro.Core.Inventory;
 using GarviLio.Pro.Core.Lists;
-using GarviLio.Pro.Core.Pos;
 using GarviLio.Pro.Core.Shared;
 using DorleRa.Shared.Grids;
 using DorleRa.Shared.UserFeedback;

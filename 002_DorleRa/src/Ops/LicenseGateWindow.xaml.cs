@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
 using DorleRa.Shared.UnsavedChanges;
-using DorleRa.Shared.NewPages;
 using DorleRa.Shared.UserFeedback;
 using GarviLio.Pro.Core;
 using GarviLio.Pro.Core.Ops;

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using DorleRa.Shared.NewPages;
 using DorleRa.Shared.UserFeedback;
 using DorleRa.Shared.UnsavedChanges;
 using GarviLio.Pro.Core;

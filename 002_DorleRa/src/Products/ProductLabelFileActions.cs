@@ -968,7 +968,7 @@ public static class ProductLabelFileActions
         /// </summary>
         [GridReadField("PlannedSalePrice")]
         public string PriceDisplay => FormatAmount(Price);
-        [GridReadField]
+        [GridReadField(null, null)]
         public bool IsSelected
         {
             get => _isSelected;

@@ -13,7 +13,6 @@ using DorleRa.Shared;
 using DorleRa.Shared.Grids;
 using DorleRa.Shared.UserFeedback;
 using DorleRa.Workspace;
-using DorleRa.Commercial;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -214,8 +214,8 @@ public partial class PurchaseSerialUnitsWindow : Window, IHasUnsavedChanges
         FeedbackHost.Clear(Feedback);
         // Pending cell and row edits must be committed first, otherwise the value in the cell
         // being edited would be missing from the checks below.
-        if (!GridEditing.Commit(SerialGrid, DataGridEditingUnit.Cell, exitEditing: true) ||
-            !GridEditing.Commit(SerialGrid, DataGridEditingUnit.Row, exitEditing: true))
+        if (!GridEditing.Commit(SerialGrid, DataGridEditingUnit.Cell, exitEditingMode: true) ||
+            !GridEditing.Commit(SerialGrid, DataGridEditingUnit.Row, exitEditingMode: true))
         {
             FeedbackHost.Show(Feedback, AppMessageKind.Error, Text("Purchases.InvalidLine"));
             return;
@@ -286,8 +286,8 @@ public partial class PurchaseSerialUnitsWindow : Window, IHasUnsavedChanges
         var dirty = HasUnsavedChanges;
         if (!_isReadOnly && !_accepted)
         {
-            var cellCommitted = GridEditing.Commit(SerialGrid, DataGridEditingUnit.Cell, exitEditing: true);
-            var rowCommitted = GridEditing.Commit(SerialGrid, DataGridEditingUnit.Row, exitEditing: true);
+            var cellCommitted = GridEditing.Commit(SerialGrid, DataGridEditingUnit.Cell, exitEditingMode: true);
+            var rowCommitted = GridEditing.Commit(SerialGrid, DataGridEditingUnit.Row, exitEditingMode: true);
             dirty = !cellCommitted || !rowCommitted || HasUnsavedChanges;
         }
         UnsavedChangesGuard.ConfirmWindowClose(this, e, dirty);

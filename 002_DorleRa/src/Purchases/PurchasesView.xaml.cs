@@ -84,7 +84,7 @@ public partial class PurchasesView : UserControl, Shared.UnsavedChanges.IHasUnsa
         InitializeComponent();
         // Edit-ending goes through EndLineEdit, which never cancels; it only schedules a
         // recalculation.
-        GridEditing.Register(LinesGrid, onEditEnding: EndLineEdit);
+        GridEditing.Register(LinesGrid, null, EndLineEdit);
         var settings = AppSettings.Load();
         _purchasesApi = new PurchasesApiClient(settings.Api.BaseUrl, session.AccessToken);
         _productsApi = new ProductsApiClient(settings.Api.BaseUrl, session.AccessToken);

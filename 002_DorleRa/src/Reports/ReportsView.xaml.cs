@@ -99,7 +99,7 @@ namespace DorleRa.Reports
                     grid,
                     (query, ct) => _api.ReadPageAsync<T>(
                         resource, range.FromInclusive, range.ToExclusive, query, ct),
-                    onError: ShowGridFailure);
+                    failed: ShowGridFailure);
             }
             catch (OperationCanceledException)
             {
@@ -295,8 +295,8 @@ namespace DorleRa.Reports
                 if (!await GridReadBinding.LoadAsync<ReportDetailRow>(DetailedGrid,
                         (query, ct) => _api.ReadDetailedPageAsync(
                             from, to, categories, counterparty, min, max, query, ct),
-                        onError: ShowGridFailure,
-                        onTotals: UpdateDetailFooter))
+                        failed: ShowGridFailure,
+                        totalsChanged: UpdateDetailFooter))
                 {
                     // No native source available: fall back to a single server page.
                     var page = await _api.ReadDetailedPageAsync(

@@ -57,7 +57,7 @@ public partial class ProformaHistoryWindow : Window
             if (await GridReadBinding.LoadAsync(
                     DocumentsGrid,
                     _sales.ListProformasPageAsync,
-                    onError: ex => FeedbackHost.Show(
+                    failed: ex => FeedbackHost.Show(
                         Feedback,
                         AppMessageKind.Error,
                         ApiErrorMapper.FromException(

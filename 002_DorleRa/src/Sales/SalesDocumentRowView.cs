@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using DorleRa.Shared;
 using DorleRa.Shared.Grids;
-using GarviLio.Pro.Core.Document;
 using GarviLio.Pro.Core.Lists;
 using GarviLio.Pro.Core.Sales;
 using GarviLio.Pro.Core.Shared;

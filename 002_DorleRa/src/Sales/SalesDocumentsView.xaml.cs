@@ -148,8 +148,8 @@ public partial class SalesDocumentsView : UserControl, IPresetSearchView
                             token);
                         return page.Select(x => new SalesDocumentRowView(x));
                     },
-                    onCount: (loaded, more) => StatusText.Text = GridReadBinding.CountText(loaded, more),
-                    onError: error => FeedbackHost.Show(
+                    changed: (loaded, more) => StatusText.Text = GridReadBinding.CountText(loaded, more),
+                    failed: error => FeedbackHost.Show(
                         Feedback,
                         AppMessageKind.Error,
                         ApiErrorMapper.FromException(error, "Grid.LoadFailed"))))

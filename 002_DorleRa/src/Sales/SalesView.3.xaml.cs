@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using GarviLio.Pro.Core.Api;
 using GarviLio.Pro.Core.Auth;
 using GarviLio.Pro.Core.Calculations;
 using GarviLio.Pro.Core.Customers;
@@ -11,7 +10,6 @@ using GarviLio.Pro.Core.Products;
 using GarviLio.Pro.Core.Proformas;
 using GarviLio.Pro.Core.Sales;
 using GarviLio.Pro.Core.Shared;
-using GarviLio.Pro.Core.Tenancy;
 using DorleRa.Customers;
 using DorleRa.Documents;
 using DorleRa.Shared;
@@ -613,8 +611,8 @@ public partial class SalesView : UserControl, IHasUnsavedChanges
 
         // Pending cell and row edits are committed first so validation and the request see the
         // values the user typed; if either commit fails, nothing is posted.
-        if (!GridEditing.Commit(LinesGrid, DataGridEditingUnit.Cell, raiseEvent: true) ||
-            !GridEditing.Commit(LinesGrid, DataGridEditingUnit.Row, raiseEvent: true))
+        if (!GridEditing.Commit(LinesGrid, DataGridEditingUnit.Cell, exitEditingMode: true) ||
+            !GridEditing.Commit(LinesGrid, DataGridEditingUnit.Row, exitEditingMode: true))
         {
             return;
         }

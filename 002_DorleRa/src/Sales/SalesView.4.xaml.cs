@@ -1,13 +1,9 @@
-using GarviLio.Pro.Core.Common;
 using GarviLio.Pro.Core.Customers;
 using GarviLio.Pro.Core.Inventory;
 using GarviLio.Pro.Core.Products;
 using GarviLio.Pro.Core.Proformas;
 using GarviLio.Pro.Core.Sales;
-using DorleRa.Layout;
 using DorleRa.Shared;
-using DorleRa.Shared.DocumentLocking;
-using DorleRa.Shared.SearchMenu;
 using DorleRa.Shared.UnsavedChanges;
 using System;
 using System.Globalization;

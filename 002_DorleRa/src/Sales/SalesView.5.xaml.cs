@@ -19,7 +19,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
-using Syncfusion.SfGrid.WPF;
 
 namespace DorleRa.Sales;
 

@@ -29,7 +29,7 @@ public sealed class SelectableSerialUnit : INotifyPropertyChanged
     public string ConditionCode { get; init; } = "";
 
     /// <summary>محدد الاختيار في البطاقة.</summary>
-    [GridReadField]
+    [GridReadField(null, null)]
     public bool IsSelected
     {
         get => _isSelected;
@@ -37,7 +37,7 @@ public sealed class SelectableSerialUnit : INotifyPropertyChanged
     }
 
     /// <summary>سعر البيع الفعلي القابل للتحرير.</summary>
-    [GridReadField]
+    [GridReadField(null, null)]
     public decimal ActualSalePrice
     {
         get => _actualSalePrice;

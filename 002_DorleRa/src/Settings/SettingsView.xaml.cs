@@ -55,7 +55,7 @@ public partial class SettingsView : UserControl, IHasUnsavedChanges
             NetworkNodesGrid,
             async (query, ct) => (await _networkApi.ReadNodesPageAsync(query, ct))
                 .Select(x => new NetworkNodeViewModel(x)),
-            onError: ex => FeedbackHost.Show(StatusBanner, AppMessageKind.Error,
+            failed: ex => FeedbackHost.Show(StatusBanner, AppMessageKind.Error,
                 ApiErrorMapper.FromException(ex, "Settings.LoadFailed")));
         // Runs only when the grid read reported failure; the error banner has already been shown
         // by the onError callback.

@@ -168,7 +168,7 @@ public partial class SuppliersView : UserControl, IPresetSearchView
             if (!await GridReadBinding.LoadAsync<SupplierLedgerItem>(
                         LedgerGrid,
                         async (q, token) => (await _api.GetSituationPageAsync(supplierId, q, token)).Select(ToLedgerItem),
-                        onError: error => FeedbackHost.Show(Feedback, AppMessageKind.Error, DorleRa.Shared.UserFeedback.ApiErrorMapper.FromException(error, "Grid.LoadFailed"))))
+                        failed: error => FeedbackHost.Show(Feedback, AppMessageKind.Error, DorleRa.Shared.UserFeedback.ApiErrorMapper.FromException(error, "Grid.LoadFailed"))))
             {
                 var situation = await _api.GetSituationAsync(supplierId, true);
                 LedgerGrid.ItemsSource = situation.Items.Select(ToLedgerItem).ToArray();

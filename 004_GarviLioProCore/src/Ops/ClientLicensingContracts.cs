@@ -139,7 +139,7 @@ public sealed record ClientLicenseDecision(
     string UserMessageKey,
     bool AllowTrialStart,
     bool AllowActivation,
-    bool IsStale);
+    bool IsStale = false);
 
 /// <summary>
 /// Machine context DTO.

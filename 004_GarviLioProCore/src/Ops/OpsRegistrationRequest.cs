@@ -28,6 +28,6 @@ public sealed record OpsRegistrationRequest(
     bool IsUpdateAvailable,
     string? LatestAvailableVersion,
     string? InstallationSource,
-    string? ClientName,
-    string? SiteTag,
-    string? CommercialTag);
+    string? ClientName = null,
+    string? SiteTag = null,
+    string? CommercialTag = null);

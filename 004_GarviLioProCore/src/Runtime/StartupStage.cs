@@ -1,6 +1,6 @@
 namespace GarviLio.Pro.Core.Runtime;
 
 /// <summary>
-/// Members are numbered 0 for Endpoint through 4 for Finalizing, in declaration order.
+/// Members are numbered 0 for Settings through 4 for Login, in declaration order.
 /// </summary>
-public enum StartupStage { Endpoint, License, Service, Compatibility, Finalizing }
+public enum StartupStage { Settings, License, Api, Network, Login }

@@ -27,7 +27,7 @@ public static class GridEditing
 
     internal static void BindReadOnly(DependencyObject host, DataGrid native) => BindingOperations.SetBinding(host, IsReadOnlyProperty, new Binding("IsReadOnly") { Source = native });
 
-    internal static void Register(DataGrid native, Func<object, DataGridColumn, bool> begin, Func<GridEditContext, bool> end)
+    internal static void Register(DataGrid native, Func<object, DataGridColumn, bool>? begin, Func<GridEditContext, bool> end)
     {
         // ConditionalWeakTable.Add throws on a duplicate key, so any earlier lifecycle is removed
         // first; re-registering replaces rather than stacks hooks.
@@ -49,7 +49,8 @@ public static class GridEditing
     internal static bool CanEnd(DataGrid native, GridEditContext context) =>
         !Lifecycles.TryGetValue(native, out var lifecycle) || lifecycle.End?.Invoke(context) != false;
 
-    internal static bool Commit(DataGrid native, DataGridEditingUnit unit, bool exitEditingMode) =>
+    // The defaults are those of DataGrid.CommitEdit().
+    internal static bool Commit(DataGrid native, DataGridEditingUnit unit = DataGridEditingUnit.Row, bool exitEditingMode = true) =>
         ReadOnlyGridFactory.Existing(native) is IEditableGridAdapter adapter
             ? adapter.Commit(unit, exitEditingMode)
             : native.CommitEdit(unit, exitEditingMode);
@@ -72,6 +73,6 @@ public static class GridEditing
     }
 
     private sealed record Lifecycle(
-        Func<object, DataGridColumn, bool> Begin,
+        Func<object, DataGridColumn, bool>? Begin,
         Func<GridEditContext, bool> End);
 }

@@ -42,7 +42,7 @@ internal static class ReadOnlyGridFactory
             GridLifetime.Track(grid);
             IReadOnlyGridAdapter? adapter = null;
             var nativeEditor = nativeOnly || GridRouting.GetMode(grid) == GridRoutingMode.NativeEditor;
-            if (!nativeEditor && GridRouting.GetMode(grid) is GridRoutingMode.LifecycleEditor or GridRoutingMode.OperationalEditor &&
+            if (!nativeEditor && GridRouting.GetMode(grid) is GridRoutingMode.LifecycleEditor or GridRoutingMode.BoundEditor &&
                 PreferredProvider == GridProvider.Syncfusion)
                 TryCreateSyncfusionEditor(grid, rowType, ref adapter);
             // A read-only Syncfusion view is used only in ReadOnly mode on a grid that is itself

@@ -18,7 +18,7 @@ internal static class SyncfusionEditorNavigation
         // the very grid editor this controller just opened.
         var controller = new EditorSelectionController(grid);
         grid.SelectionController = controller;
-        grid.Parent!.PreviewKeyDown += (_, e) =>
+        ((UIElement)grid.Parent!).PreviewKeyDown += (_, e) =>
         {
             // Only unmodified or Shift-modified Tab, Enter and Escape are handled, and only while
             // the native grid is editable.

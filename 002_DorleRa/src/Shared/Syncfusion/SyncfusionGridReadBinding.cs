@@ -77,7 +77,7 @@ internal sealed class SyncfusionGridReadBinding<T> : GridReadBinding.IBinding, I
         _canChangeCriteria = canChangeCriteria;
         // The list's load callback is posted to the dispatcher so the read starts outside the
         // list's own load call.
-        _items = new IncrementalList<T>((_, i) => _grid.Dispatcher.BeginInvoke(() => _ = ReadFromScrollAsync(i)));
+        _items = new IncrementalList<T>((_, i) => _grid.Dispatcher.BeginInvoke(() => ReadFromScrollAsync(i)));
         _items.MaxItemCount = int.MaxValue;
         _native.ItemsSource = _items;
         grid.LiveDataUpdateMode = LiveDataUpdateMode.AllowDataShaping;

@@ -1,5 +1,4 @@
 using DorleRa.Shared.Forms;
-using DorleRa.Shared.Icons;
 using DorleRa.Workspace;
 
 namespace DorleRa.Shared.Updates;

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DorleRa.Shared.Icons;
 
 namespace DorleRa.Shared.UserFeedback;
 
