@@ -20,6 +20,10 @@ public sealed class ApiHostFixture : IAsyncLifetime
     public bool RunStartupSteps { get; init; } = true;
     private WebApplication? _app;
 
+    // The tests stand in for the desktop: Core's clients send the entry assembly's version, which
+    // under the test runner would be the runner's own.
+    static ApiHostFixture() => System.Reflection.Assembly.SetEntryAssembly(typeof(ApiHostFixture).Assembly);
+
     public async Task InitializeAsync()
     {
         await AdminAsync("CREATE DATABASE " + Database);

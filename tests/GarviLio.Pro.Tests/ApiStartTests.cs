@@ -102,11 +102,9 @@ public class ApiStartTests(ApiHostFixture api)
     {
         var session = (await new AuthApiClient(api.BaseUrl).LoginAsync("admin", "admin123", default))!;
         await new AuthApiClient(api.BaseUrl).LoginAsync("admin", "wrong-password", default);
-        // GET with gridQuery: a POST from the test host would meet the client-version check first.
-        using var http = new HttpClient { BaseAddress = new Uri(api.BaseUrl) };
-        http.DefaultRequestHeaders.Authorization = new("Bearer", session.AccessToken);
-        async Task<AuditLogItem[]> Rows(params GridFilter[] filters) => (await http.GetFromJsonAsync<ReadPage<AuditLogItem>>(
-            "/audit/logs/page?gridQuery=" + Uri.EscapeDataString(JsonSerializer.Serialize(new GridReadQuery { Filters = filters, Limit = 200 }, JsonSerializerOptions.Web))))!.Items.ToArray();
+        var audit = new AuditApiClient(api.BaseUrl, session.AccessToken);
+        async Task<AuditLogItem[]> Rows(params GridFilter[] filters)
+            => (await audit.ListPageAsync(null, null, null, null, null, new GridReadQuery { Filters = filters, Limit = 200 })).Items.ToArray();
 
         var login = await Rows(new GridFilter("Action", "contains", "LOGIN"));
         Assert.Contains(login, x => x.Action == "auth.login_failed");
@@ -126,7 +124,7 @@ public class ApiStartTests(ApiHostFixture api)
         Assert.Contains(await Rows(Today("equals")), x => x.Action == "system.seed_admin");
         Assert.Empty(await Rows(Today("greaterThan")));
         Assert.Empty(await Rows(Today("lessThan")));
-        Assert.Equal(HttpStatusCode.BadRequest, (await Assert.ThrowsAsync<HttpRequestException>(() => Rows(new GridFilter("Action", "between", "a")))).StatusCode);
+        Assert.Equal("grid_query_invalid", (await Assert.ThrowsAsync<ApiReadException>(() => Rows(new GridFilter("Action", "between", "a")))).Code);
     }
 
     private static async Task<bool> IsUpAsync(string url)
