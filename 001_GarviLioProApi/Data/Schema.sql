@@ -76,6 +76,7 @@ CREATE TABLE suppliers (
   legal_form text, activity_nature text, rc text, nif text, nis text, ai text, is_active boolean NOT NULL DEFAULT TRUE,
   created_at timestamptz NOT NULL DEFAULT now(), updated_at timestamptz NOT NULL DEFAULT now());
 CREATE SEQUENCE customer_code_seq;
+CREATE SEQUENCE supplier_code_seq;
 CREATE SEQUENCE product_sku_seq;
 CREATE SEQUENCE product_barcode_seq;
 CREATE SEQUENCE document_draft_seq;

@@ -18,6 +18,7 @@ namespace GarviLio.Pro.Api
     using GarviLio.Pro.Api.Audit;
     using GarviLio.Pro.Api.Auth;
     using GarviLio.Pro.Api.Backup;
+    using GarviLio.Pro.Api.Customers;
     using GarviLio.Pro.Api.Data;
     using GarviLio.Pro.Api.Documents;
     using GarviLio.Pro.Api.Inventory;
@@ -28,6 +29,7 @@ namespace GarviLio.Pro.Api
     using GarviLio.Pro.Api.Runtime;
     using GarviLio.Pro.Api.Settings;
     using GarviLio.Pro.Api.Shared;
+    using GarviLio.Pro.Api.Suppliers;
     using GarviLio.Pro.Api.Users;
     using Microsoft.AspNetCore.Authentication.JwtBearer;
     using Microsoft.IdentityModel.Tokens;
@@ -80,6 +82,11 @@ namespace GarviLio.Pro.Api
             services.AddScoped<SerialUnitQueries>();
             services.AddScoped<PaymentQueryService>();
             services.AddScoped<PurchaseDocumentsService>();
+            // Customers and suppliers; their ledger rows read PostgreSQL dates into DateTime.
+            Dapper.SqlMapper.AddTypeHandler(new DateOnlyDateTimeHandler());
+            services.AddScoped<CustomersService>();
+            services.AddScoped<SuppliersService>();
+            services.AddScoped<SupplierSituationService>();
 
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
             {
@@ -118,6 +125,8 @@ namespace GarviLio.Pro.Api
             app.MapUsersEndpoints();
             app.MapSettingsEndpoints();
             app.MapInventoryCountEndpoints();
+            app.MapCustomersEndpoints();
+            app.MapSuppliersEndpoints();
         }
 
         public static async Task RunStartupStepsAsync(WebApplication app)

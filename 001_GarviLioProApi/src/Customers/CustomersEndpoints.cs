@@ -80,6 +80,10 @@ public sealed class CustomerSituationResponse
     public IReadOnlyCollection<CustomerSituationItem> Items { get; set; } = Array.Empty<CustomerSituationItem>();
 }
 
+public sealed class CustomerListItem : PartyListItem;
+
+public sealed class CustomerDetailItem : PartyDetailItem;
+
 public sealed class CustomerOverviewResponse
 {
     public CustomerDetailItem Customer { get; set; } = new();
@@ -102,7 +106,7 @@ public static class CustomersEndpoints
         group.MapMethods("/page", new[] { "GET", "POST" }, (
             string? search,
             bool? includeInactive,
-            [AsParameters] GridReadRequest gridQuery,
+            GridReadRequest? gridQuery,
             CustomersService service,
             ClaimsPrincipal principal,
             CancellationToken cancellationToken) =>
@@ -178,7 +182,7 @@ public static class CustomersEndpoints
 
         group.MapMethods("/{id:long}/situation/page", new[] { "GET", "POST" }, (
             long id,
-            [AsParameters] GridReadRequest gridQuery,
+            GridReadRequest? gridQuery,
             CustomersService service,
             ClaimsPrincipal principal,
             CancellationToken cancellationToken) =>

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using GarviLio.Pro.Api.Customers;
 
 namespace GarviLio.Pro.Api.Suppliers;
 
@@ -26,6 +27,26 @@ public sealed class SupplierSituationItem
     public decimal RunningBalance { get; set; }
     public string? Notes { get; set; }
 }
+
+public sealed class SupplierSituationResponse
+{
+    public long SupplierId { get; set; }
+    public string SupplierCode { get; set; } = "";
+    public string SupplierName { get; set; } = "";
+    public decimal CurrentBalance { get; set; }
+    public decimal TotalDebit { get; set; }
+    public decimal TotalCredit { get; set; }
+    public decimal NetDocumentAmount { get; set; }
+    public decimal NetPaymentAmount { get; set; }
+    public decimal CreditNoteAmount { get; set; }
+    public decimal OtherBalanceAmount { get; set; }
+    public int EntryCount { get; set; }
+    public IReadOnlyCollection<SupplierSituationItem> Items { get; set; } = Array.Empty<SupplierSituationItem>();
+}
+
+public sealed class SupplierListItem : PartyListItem;
+
+public sealed class SupplierDetailItem : PartyDetailItem;
 
 public sealed class SupplierOverviewResponse
 {

@@ -3,6 +3,7 @@ using Dapper;
 using GarviLio.Pro.Api.Data;
 using GarviLio.Pro.Api.Payments;
 using GarviLio.Pro.Core.Lists;
+using GarviLio.Pro.Core.Suppliers;
 using Npgsql;
 
 namespace GarviLio.Pro.Api.Suppliers;

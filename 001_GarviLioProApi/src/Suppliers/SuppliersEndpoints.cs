@@ -28,7 +28,7 @@ public static class SuppliersEndpoints
         // Accepts both GET and POST so grid state can come from the query string or a body. When
         // the grid request does not parse, an empty grid query is used, so the service always
         // receives a non-null query.
-        group.MapMethods("/page", new[] { HttpMethods.Get, HttpMethods.Post }, (string? search, bool? includeInactive, [AsParameters] GridReadRequest gridQuery, SuppliersService service, ClaimsPrincipal principal, CancellationToken cancellationToken) =>
+        group.MapMethods("/page", new[] { HttpMethods.Get, HttpMethods.Post }, (string? search, bool? includeInactive, GridReadRequest? gridQuery, SuppliersService service, ClaimsPrincipal principal, CancellationToken cancellationToken) =>
             !Has(principal, "suppliers.view")
                 ? Task.FromResult(Results.Forbid())
                 : GridReadResult.ExecuteAsync(() => service.SearchPageAsync(search, includeInactive ?? false, GridPageSql.Parse(gridQuery) ?? new GarviLio.Pro.Core.Lists.GridReadQuery(), cancellationToken)));
@@ -96,7 +96,7 @@ public static class SuppliersEndpoints
 
         // The permission check runs before the grid query is parsed. A caller without
         // suppliers.view gets 403 without any service work.
-        group.MapMethods("/{id:long}/situation/page", new[] { HttpMethods.Get, HttpMethods.Post }, (long id, [AsParameters] GridReadRequest gridQuery, SupplierSituationService service, ClaimsPrincipal principal, CancellationToken cancellationToken) =>
+        group.MapMethods("/{id:long}/situation/page", new[] { HttpMethods.Get, HttpMethods.Post }, (long id, GridReadRequest? gridQuery, SupplierSituationService service, ClaimsPrincipal principal, CancellationToken cancellationToken) =>
             !Has(principal, "suppliers.view")
                 ? Task.FromResult(Results.Forbid())
                 : GridReadResult.ExecuteAsync(() => service.GetSituationPageAsync(id, GridPageSql.Parse(gridQuery) ?? new GarviLio.Pro.Core.Lists.GridReadQuery(), cancellationToken)));
