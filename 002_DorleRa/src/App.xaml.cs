@@ -270,7 +270,7 @@ namespace DorleRa
                                 // cancellation is rethrown here, so a timed-out evaluation is
                                 // judged by its decision.
                                 cancellation.ThrowIfCancellationRequested();
-                                if (!decision.IsAllowed)
+                                if (!decision.Authorized)
                                 {
                                     splash.Hide();
                                     var picker = new LicenseGateWindow(settings);

@@ -59,11 +59,11 @@ public partial class LoginWindow
     private async System.Threading.Tasks.Task RefreshStatusAsync()
     {
         using var network = new NetworkAvailabilityService(_settings.Api.BaseUrl);
-        var apiAvailable = await network.IsApiAvailableAsync();
+        var apiAvailable = await network.IsApiAvailableAsync(CancellationToken.None);
         ApiStatusText.Text = Text(apiAvailable ? "Login.ServiceReady" : "Login.ServiceUnavailable");
         ApiDot.Fill = Brush(apiAvailable ? "Brush.Success" : "Brush.Danger");
         using var status = new ShellStatusService(_settings);
-        var snapshot = await status.GetSnapshotAsync();
+        var snapshot = await status.GetSnapshotAsync(CancellationToken.None);
         VersionText.Text = snapshot.VersionText;
         LicenseStatusText.Text = snapshot.LicenseText;
         LicenseDot.Fill = Brush(snapshot.IsLicenseAllowed ? "Brush.Success" : "Brush.Danger");
@@ -98,7 +98,7 @@ public partial class LoginWindow
         LoginButton.IsEnabled = false; LoginButton.Content = Text("Login.Connecting");
         try
         {
-            var session = await _authApi.LoginAsync(UsernameTextBox.Text, PasswordInput.Password);
+            var session = await _authApi.LoginAsync(UsernameTextBox.Text, PasswordInput.Password, CancellationToken.None);
             // A null session means the credentials were rejected; the finally block still restores
             // the form and clears the password.
             if (session is null) { ErrorText.Visibility = System.Windows.Visibility.Visible; return; }
@@ -132,7 +132,7 @@ public partial class LoginWindow
     }
     private void ManageLicenseButton_Click(object sender, RoutedEventArgs e)
     {
-        var dialog = new LicenseGateWindow(AppSettings.Load(), allowClose: true)
+        var dialog = new LicenseGateWindow(AppSettings.Load(), forceShow: true)
         {
             Owner = this
         };

@@ -74,9 +74,9 @@ public partial class SplashWindow
         StatusText.Text = Text(progress.Stage switch
         {
             StartupStage.License => "Startup.Status.License",
-            StartupStage.LocalData => "Startup.Status.Api",
-            StartupStage.DatabaseServer => "Startup.Status.Network",
-            StartupStage.Ready => "Startup.Status.Finalizing",
+            StartupStage.Api => "Startup.Status.Api",
+            StartupStage.Network => "Startup.Status.Network",
+            StartupStage.Login => "Startup.Status.Finalizing",
             _ => "Startup.Status.Checking"
         });
         _timer.Start();

@@ -101,7 +101,7 @@ public partial class AboutView : UserControl
             // The token is checked against this machine's fingerprint and must be active; without
             // valid claims, remoteAccess and trialExpiry are left out.
             var claims = new ClientLicenseTokenValidator(_settings.Licensing)
-                .Validate(state.Token, fingerprint.GetFingerprint(), requireActive: true);
+                .Validate(state.Token, fingerprint.GetFingerprint(), requirePrimaryWindow: true);
             if (claims == null) return;
             attrs["remoteAccess"] = claims.RemoteAccess ? "yes" : "no";
             if (claims.TrialExpiresAt is { } expiry)

@@ -34,7 +34,7 @@ public sealed class ClientLicenseGateService
                 // Sentinel alive even though the stored state vanished.
                 // Refuse a fresh auto-trial — treat as expired.
                 return new ClientLicenseDecision(false, "expired", "expired", 0, "License.TrialExpired",
-                    CanStartTrial: false, CanActivateLicense: true);
+                    AllowTrialStart: false, AllowActivation: true);
             }
 
             return ClientLicenseDecisionFactory.NeedIdentity();
@@ -46,7 +46,7 @@ public sealed class ClientLicenseGateService
                                DateTimeOffset.UtcNow < state.LastSavedUtc.AddHours(-1);
 
         ClientLicenseDecision? localDecision = DecisionFromToken(state.Token, machine.MachineFingerprint);
-        if (localDecision?.IsAllowed == true && !clockRolledBack && IsWithinOfflineWindow(state.Token, machine.MachineFingerprint))
+        if (localDecision?.Authorized == true && !clockRolledBack && IsWithinOfflineWindow(state.Token, machine.MachineFingerprint))
         {
             return localDecision;
         }
@@ -54,12 +54,12 @@ public sealed class ClientLicenseGateService
         if (!string.IsNullOrWhiteSpace(state.LicenseKey))
         {
             ClientLicenseDecision? fullDecision = await TryRefreshLicenseAsync(state.LicenseKey, machine, cancellationToken);
-            if (fullDecision is not null && fullDecision.IsAllowed)
+            if (fullDecision is not null && fullDecision.Authorized)
             {
                 return fullDecision;
             }
 
-            if (localDecision?.IsAllowed == true && !clockRolledBack)
+            if (localDecision?.Authorized == true && !clockRolledBack)
             {
                 return localDecision;
             }
@@ -84,12 +84,12 @@ public sealed class ClientLicenseGateService
         if (!string.IsNullOrWhiteSpace(state.TrialSubject))
         {
             ClientLicenseDecision? refreshed = await TryRefreshTrialAsync(state.TrialSubject, machine, cancellationToken);
-            if (refreshed is not null && refreshed.IsAllowed)
+            if (refreshed is not null && refreshed.Authorized)
             {
                 return refreshed;
             }
 
-            if (localDecision?.IsAllowed == true && !clockRolledBack)
+            if (localDecision?.Authorized == true && !clockRolledBack)
             {
                 return localDecision;
             }
@@ -106,12 +106,12 @@ public sealed class ClientLicenseGateService
     public async Task<ClientLicenseDecision> EvaluateOrStartTrialAsync(CancellationToken cancellationToken)
     {
         ClientLicenseDecision decision = await EvaluateAsync(cancellationToken);
-        if (decision.IsAllowed)
+        if (decision.Authorized)
         {
             return decision;
         }
 
-        if (!string.Equals(decision.ActivationStatus, "not_started", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(decision.Status, "not_started", StringComparison.OrdinalIgnoreCase))
         {
             return decision;
         }
@@ -128,12 +128,12 @@ public sealed class ClientLicenseGateService
         if (HasTrialHistory())
         {
             return new ClientLicenseDecision(false, "expired", "expired", 0, "License.TrialExpired",
-                CanStartTrial: false, CanActivateLicense: true);
+                AllowTrialStart: false, AllowActivation: true);
         }
 
         if (string.IsNullOrWhiteSpace(subject))
         {
-            return new ClientLicenseDecision(false, "none", "missing_identity", 0, "License.IdentityRequired", CanStartTrial: true, CanActivateLicense: true);
+            return new ClientLicenseDecision(false, "none", "missing_identity", 0, "License.IdentityRequired", AllowTrialStart: true, AllowActivation: true);
         }
 
         LicenseMachineContext machine = BuildMachineContext(tamperSuspected: false);
@@ -172,7 +172,7 @@ public sealed class ClientLicenseGateService
         {
             // Cannot use a trial slot as "unknown" here — frame as no-key guidance.
             bool canTrial = !HasTrialHistory();
-            return new ClientLicenseDecision(false, "none", "missing_license_key", 0, "License.KeyRequired", CanStartTrial: canTrial, CanActivateLicense: true);
+            return new ClientLicenseDecision(false, "none", "missing_license_key", 0, "License.KeyRequired", AllowTrialStart: canTrial, AllowActivation: true);
         }
 
         LicenseMachineContext machine = BuildMachineContext(tamperSuspected: false);
@@ -180,7 +180,7 @@ public sealed class ClientLicenseGateService
         if (decision is not null) return decision;
         return networkFailed
             ? ClientLicenseDecisionFactory.NetworkRequired()
-            : new ClientLicenseDecision(false, "invalid", "invalid", 0, "License.KeyInvalid", CanStartTrial: true, CanActivateLicense: true);
+            : new ClientLicenseDecision(false, "invalid", "invalid", 0, "License.KeyInvalid", AllowTrialStart: true, AllowActivation: true);
     }
 
     public LocalLicenseProjection GetTelemetryProjection()
@@ -190,25 +190,25 @@ public sealed class ClientLicenseGateService
         if (claims is null)
         {
             return new LocalLicenseProjection(
-                SubscriptionLabel: "unknown",
-                LicenseStatusLabel: "unknown",
-                TrialDaysLeft: 0,
-                LicenseKeyId: null,
-                IsTrial: false,
-                IsFull: false,
-                IsExpired: false);
+                LicenseType: "unknown",
+                ActivationStatus: "unknown",
+                TrialDaysRemaining: 0,
+                LicenseCodeHash: null,
+                TamperSuspected: false,
+                TrialStartedThisRun: false,
+                ExpiredThisRun: false);
         }
 
         int trialDays = RemainingTrialDays(claims);
         string normalized = ClientLicenseDecisionFactory.NormalizeLicenseType(claims);
         return new LocalLicenseProjection(
-            SubscriptionLabel: normalized,
-            LicenseStatusLabel: claims.ActivationStatus,
-            TrialDaysLeft: trialDays,
-            LicenseKeyId: claims.LicenseKeyId,
-            IsTrial: false,
-            IsFull: false,
-            IsExpired: string.Equals(normalized, "expired", StringComparison.OrdinalIgnoreCase));
+            LicenseType: normalized,
+            ActivationStatus: claims.ActivationStatus,
+            TrialDaysRemaining: trialDays,
+            LicenseCodeHash: claims.LicenseKeyId,
+            TamperSuspected: false,
+            TrialStartedThisRun: false,
+            ExpiredThisRun: string.Equals(normalized, "expired", StringComparison.OrdinalIgnoreCase));
     }
 
     private async Task<ClientLicenseDecision?> TryRefreshTrialAsync(string subject, LicenseMachineContext machine, CancellationToken cancellationToken)
@@ -264,7 +264,7 @@ public sealed class ClientLicenseGateService
             StartupDiagnostics.Log($"license_refresh: server status={response.Status}; hasToken={!string.IsNullOrWhiteSpace(response.Token)}");
             if (!string.Equals(response.Status, "activated", StringComparison.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(response.Token))
             {
-                return (new ClientLicenseDecision(false, "invalid", response.Status, 0, ClientLicenseDecisionFactory.StatusMessage(response.Status), CanStartTrial: true, CanActivateLicense: true), networkFailed: false);
+                return (new ClientLicenseDecision(false, "invalid", response.Status, 0, ClientLicenseDecisionFactory.StatusMessage(response.Status), AllowTrialStart: true, AllowActivation: true), networkFailed: false);
             }
 
             ClientLicenseState state = _store.Load() ?? new ClientLicenseState();
@@ -281,7 +281,7 @@ public sealed class ClientLicenseGateService
 
             // Access is granted only through a signed token that validates locally.
             StartupDiagnostics.Log("license_refresh: server reported activated but local token validation failed; fp=" + machine.MachineFingerprint.Substring(0,10) + "; access refused");
-            return (new ClientLicenseDecision(false, "invalid", "invalid", 0, "License.KeyInvalid", CanStartTrial: true, CanActivateLicense: true), 
+            return (new ClientLicenseDecision(false, "invalid", "invalid", 0, "License.KeyInvalid", AllowTrialStart: true, AllowActivation: true), 
                 networkFailed: false);
 
         }
@@ -332,15 +332,15 @@ public sealed class ClientLicenseGateService
                 response.Status,
                 0,
                 ClientLicenseDecisionFactory.StatusMessage(response.Status),
-                CanStartTrial: false,
-                CanActivateLicense: true);
+                AllowTrialStart: false,
+                AllowActivation: true);
         }
 
         return new ClientLicenseDecision(true, "trial", "trial",
             ClientLicenseDecisionFactory.RemainingTrialDays(response.TrialExpiresAt),
             "License.TrialActive",
-            CanStartTrial: true,
-            CanActivateLicense: true);
+            AllowTrialStart: true,
+            AllowActivation: true);
     }
 
     private string? LegacyFingerprintFor(LicenseMachineContext machine)
@@ -381,7 +381,7 @@ public sealed class ClientLicenseGateService
         }
 
         ClientLicenseDecision decision = ClientLicenseDecisionFactory.FromClaims(claims);
-        return decision is not null && decision.IsAllowed ? decision : null;
+        return decision is not null && decision.Authorized ? decision : null;
     }
 
     private bool IsWithinOfflineWindow(string? token, string machineFingerprint)

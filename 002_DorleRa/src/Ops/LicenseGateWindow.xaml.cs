@@ -137,7 +137,7 @@ public partial class LicenseGateWindow : Window, IHasUnsavedChanges
         _decision = decision;
         // An allowed decision closes the gate, except on the initial check when forceShow is set,
         // so the window can still be opened deliberately on a valid licence.
-        if (decision.IsAllowed && (!isInitialCheck || !_forceShow))
+        if (decision.Authorized && (!isInitialCheck || !_forceShow))
         {
             // Set before Close so OnClosing neither prompts about typed text nor triggers
             // shutdown.
@@ -149,17 +149,17 @@ public partial class LicenseGateWindow : Window, IHasUnsavedChanges
             return;
         }
 
-        TrialPanel.Visibility = decision.CanStartTrial ? Visibility.Visible : Visibility.Collapsed;
-        ActivateButton.IsEnabled = decision.CanActivate && !decision.IsBusy;
-        StartTrialButton.IsEnabled = decision.CanStartTrial && !decision.IsBusy;
-        RetryButton.Visibility = decision.IsBusy ? Visibility.Collapsed : Visibility.Visible;
+        TrialPanel.Visibility = decision.AllowTrialStart ? Visibility.Visible : Visibility.Collapsed;
+        ActivateButton.IsEnabled = decision.AllowActivation && !decision.IsStale;
+        StartTrialButton.IsEnabled = decision.AllowTrialStart && !decision.IsStale;
+        RetryButton.Visibility = decision.IsStale ? Visibility.Collapsed : Visibility.Visible;
         // Expired or blocked states are shown as errors; every other non-allowed state is
         // informational.
         var isBlocked = string.Equals(decision.LicenseType, "expired", StringComparison.OrdinalIgnoreCase) ||
-                        string.Equals(decision.ActivationStatus, "blocked", StringComparison.OrdinalIgnoreCase);
+                        string.Equals(decision.Status, "blocked", StringComparison.OrdinalIgnoreCase);
         FeedbackHost.Show(Feedback,
             isBlocked ? AppMessageKind.Error : AppMessageKind.Info,
-            Text(decision.MessageKey));
+            Text(decision.UserMessageKey));
         UpdateControls();
     }
 
@@ -173,9 +173,9 @@ public partial class LicenseGateWindow : Window, IHasUnsavedChanges
     private void UpdateControls()
     {
         // Controls stay disabled while either this window or the decision itself reports busy.
-        var busy = _isBusy || (_decision?.IsBusy ?? false);
-        StartTrialButton.IsEnabled = !busy && (_decision?.CanStartTrial ?? false);
-        ActivateButton.IsEnabled = !busy && (_decision?.CanActivate ?? false);
+        var busy = _isBusy || (_decision?.IsStale ?? false);
+        StartTrialButton.IsEnabled = !busy && (_decision?.AllowTrialStart ?? false);
+        ActivateButton.IsEnabled = !busy && (_decision?.AllowActivation ?? false);
         RetryButton.IsEnabled = !busy;
         IdentityTextBox.IsEnabled = LicenseKeyTextBox.IsEnabled = !busy;
     }
@@ -190,8 +190,8 @@ public partial class LicenseGateWindow : Window, IHasUnsavedChanges
             "unavailable",
             0,
             "License.CheckFailed",
-            _decision?.CanStartTrial ?? false,
-            _decision?.CanActivate ?? false,
+            _decision?.AllowTrialStart ?? false,
+            _decision?.AllowActivation ?? false,
             false),
             isInitialCheck: false);
         // Overrides the banner from ApplyDecision so a failure always shows as an error.

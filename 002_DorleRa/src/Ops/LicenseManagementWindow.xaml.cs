@@ -82,7 +82,7 @@ public partial class LicenseManagementWindow : Window, IHasUnsavedChanges
         {
             var decision = await _license.ActivateAsync(LicenseKeyTextBox.Text, CancellationToken.None);
             ApplyDecision(decision);
-            if (decision.IsAllowed)
+            if (decision.Authorized)
             {
                 // The key is cleared only on success, so a failed key stays available to correct
                 // and does not block closing silently.
@@ -116,20 +116,20 @@ public partial class LicenseManagementWindow : Window, IHasUnsavedChanges
     {
         // Stored separately because SetBusy re-derives the Activate button from it on every busy
         // change.
-        _canActivate = decision.CanActivate && !decision.IsBusy;
-        var message = Text(decision.MessageKey);
+        _canActivate = decision.AllowActivation && !decision.IsStale;
+        var message = Text(decision.UserMessageKey);
         // Allowed trials show remaining days through a format string; allowed full licences show a
         // fixed activated text; anything else uses the decision's own message key.
-        if (decision.IsAllowed && decision.LicenseType.Equals("trial", StringComparison.OrdinalIgnoreCase))
+        if (decision.Authorized && decision.LicenseType.Equals("trial", StringComparison.OrdinalIgnoreCase))
         {
             message = string.Format(Text("ShellStatus.TrialFormat"), decision.TrialDaysRemaining);
         }
-        else if (decision.IsAllowed && decision.LicenseType.Equals("full", StringComparison.OrdinalIgnoreCase))
+        else if (decision.Authorized && decision.LicenseType.Equals("full", StringComparison.OrdinalIgnoreCase))
         {
             message = Text("ShellStatus.LicenseActivated");
         }
 
-        ApplyMessage(message, isError: !decision.IsAllowed);
+        ApplyMessage(message, isError: !decision.Authorized);
         // Reapplies the current busy state so the Activate button reflects the new _canActivate.
         SetBusy(_isBusy);
     }

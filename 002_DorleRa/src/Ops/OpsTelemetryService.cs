@@ -226,10 +226,10 @@ public sealed class OpsTelemetryService : IDisposable
             MachineShortId: shortId,
             MachineName: Environment.MachineName,
             WindowsUser: Environment.UserName,
-            WindowsVersion: Environment.OSVersion.VersionString,
-            CurrentVersion: update.CurrentVersion,
+            OsVersion: Environment.OSVersion.VersionString,
+            AppVersion: update.CurrentVersion,
             BuildNumber: GetBuildNumber(),
-            CurrentChannel: update.CurrentChannel,
+            Channel: update.CurrentChannel,
             AppEdition: _settings.Ops.AppEdition,
             LicenseType: license.LicenseType,
             ActivationStatus: license.ActivationStatus,
@@ -240,9 +240,9 @@ public sealed class OpsTelemetryService : IDisposable
             ApiMode: ResolveApiMode(),
             UpdateEnabled: update.UpdateEnabled,
             LastUpdateCheckAt: update.LastUpdateCheckAt,
-            IsOutdated: update.IsOutdated,
+            IsUpdateAvailable: update.IsOutdated,
             LatestAvailableVersion: update.LatestAvailableVersion,
-            Notes: "installer");
+            InstallationSource: "installer");
     }
 
     private async Task<OpsHeartbeatRequest> BuildHeartbeatRequestAsync()
@@ -252,9 +252,9 @@ public sealed class OpsTelemetryService : IDisposable
         var apiStatus = await GetLocalApiStatusAsync();
 
         return new OpsHeartbeatRequest(
-            CurrentVersion: update.CurrentVersion,
+            AppVersion: update.CurrentVersion,
             BuildNumber: GetBuildNumber(),
-            CurrentChannel: update.CurrentChannel,
+            Channel: update.CurrentChannel,
             LicenseType: license.LicenseType,
             ActivationStatus: license.ActivationStatus,
             LicenseCodeHash: license.LicenseCodeHash,
@@ -262,12 +262,12 @@ public sealed class OpsTelemetryService : IDisposable
             TamperSuspected: license.TamperSuspected,
             LocalApiStatus: apiStatus,
             ApiMode: ResolveApiMode(),
-            LocalUrl: null,
+            LastErrorCode: null,
             UpdateEnabled: update.UpdateEnabled,
             LastUpdateCheckAt: update.LastUpdateCheckAt,
-            IsOutdated: update.IsOutdated,
+            IsUpdateAvailable: update.IsOutdated,
             LatestAvailableVersion: update.LatestAvailableVersion,
-            ExtraMetadataJson: JsonSerializer.Serialize(new {
+            PayloadJson: JsonSerializer.Serialize(new {
                 machine = Environment.MachineName,
                 user = Environment.UserName,
                 appMode = _settings.AppMode

@@ -11,6 +11,7 @@ using GarviLio.Pro.Core;
 using GarviLio.Pro.Core.Auth;
 using GarviLio.Pro.Core.Documents;
 using GarviLio.Pro.Core.Runtime;
+using GarviLio.Pro.Core.Services;
 using GarviLio.Pro.Core.Settings;
 using DorleRa.Documents;
 using DorleRa.Runtime;
@@ -135,7 +136,7 @@ public partial class SettingsView
         if (mode is "standalone" or "client")
         {
             try { ApplyNetworkServiceStatus(await _serviceController.StopAsync()); }
-            catch (ApiWindowsServiceException) { await RefreshNetworkServiceStatusAsync(); }
+            catch (ApiServiceException) { await RefreshNetworkServiceStatusAsync(); }
         }
     }
 
@@ -245,7 +246,7 @@ public partial class SettingsView
     private async void NetworkServiceStopButton_Click(object sender, RoutedEventArgs e)
         => await RunNetworkServiceActionAsync(() => _serviceController.StopAsync());
 
-    private async Task RunNetworkServiceActionAsync(Func<Task<ApiWindowsServiceStatus>> action)
+    private async Task RunNetworkServiceActionAsync(Func<Task<ApiServiceStatus>> action)
     {
         try
         {
@@ -284,7 +285,7 @@ public partial class SettingsView
                     ?? "network_diagnostics_load_failed")));
         }
     }
-    private void ApplyNetworkServiceStatus(ApiWindowsServiceStatus status)
+    private void ApplyNetworkServiceStatus(ApiServiceStatus status)
     {
         NetworkServiceStatusText.Text = status.Status switch
         {
@@ -347,7 +348,7 @@ public partial class SettingsView
 
     private static string NetworkServiceErrorText(Exception exception)
     {
-        if (exception is ApiWindowsServiceException serviceException)
+        if (exception is ApiServiceException serviceException)
             return serviceException.Code switch
             {
                 "service_admin_cancelled" => Text("Settings.NetworkServiceAdminCancelled"),

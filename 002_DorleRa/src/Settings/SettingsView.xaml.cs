@@ -11,6 +11,7 @@ using GarviLio.Pro.Core;
 using GarviLio.Pro.Core.Auth;
 using GarviLio.Pro.Core.Documents;
 using GarviLio.Pro.Core.Runtime;
+using GarviLio.Pro.Core.Services;
 using GarviLio.Pro.Core.Settings;
 using GarviLio.Pro.Core.Shared;
 using DorleRa.Documents;
@@ -29,7 +30,7 @@ public partial class SettingsView : UserControl, IHasUnsavedChanges
     /// Service controller bound to the "DorleRaApi" service name; install, start, stop and
     /// status all act on that one service.
     /// </summary>
-    private readonly ApiWindowsServiceController _serviceController = new("DorleRaApi");
+    private readonly ApiServiceController _serviceController = new("DorleRaApi");
     private readonly MachineConfigurationWriter _machineConfiguration = new();
     private readonly VerifiedApiEndpointStore _verifiedEndpointStore = new();
     private readonly DorleRa.Ops.MachineFingerprintService _fingerprint = new();

@@ -48,7 +48,7 @@ public sealed class ShellStatusService : IDisposable
             isOnline,
             isOnline ? Text("ShellStatus.Online") : Text("ShellStatus.Offline"),
             FormatLicense(decision),
-            decision.IsAllowed);
+            decision.Authorized);
     }
 
     private async Task<bool> CheckLicenseServerAsync(CancellationToken cancellationToken)
