@@ -18,16 +18,22 @@ namespace GarviLio.Pro.Api
     using GarviLio.Pro.Api.Audit;
     using GarviLio.Pro.Api.Auth;
     using GarviLio.Pro.Api.Backup;
+    using GarviLio.Pro.Api.Cash;
+    using GarviLio.Pro.Api.CreditNotes;
     using GarviLio.Pro.Api.Data;
     using GarviLio.Pro.Api.Documents;
     using GarviLio.Pro.Api.Inventory;
     using GarviLio.Pro.Api.Network;
     using GarviLio.Pro.Api.Ops;
     using GarviLio.Pro.Api.Payments;
+    using GarviLio.Pro.Api.Proformas;
     using GarviLio.Pro.Api.Purchases;
     using GarviLio.Pro.Api.Runtime;
+    using GarviLio.Pro.Api.Sales;
     using GarviLio.Pro.Api.Settings;
     using GarviLio.Pro.Api.Shared;
+    using GarviLio.Pro.Api.Suppliers;
+    using GarviLio.Pro.Api.Treasury;
     using GarviLio.Pro.Api.Users;
     using Microsoft.AspNetCore.Authentication.JwtBearer;
     using Microsoft.IdentityModel.Tokens;
@@ -80,6 +86,28 @@ namespace GarviLio.Pro.Api
             services.AddScoped<SerialUnitQueries>();
             services.AddScoped<PaymentQueryService>();
             services.AddScoped<PurchaseDocumentsService>();
+            // Commerce: purchases, sales, proformas, credit notes, documents, payments, cash, treasury.
+            services.AddMemoryCache();
+            services.AddScoped<PaymentSettlementService>();
+            services.AddScoped<PaymentCommandService>();
+            services.AddScoped<CashJournalService>();
+            services.AddScoped<CashSessionService>();
+            services.AddScoped<TreasuryMovementService>();
+            services.AddScoped<TreasuryAccountService>();
+            services.AddScoped<TreasuryReportService>();
+            services.AddScoped<CustomerAccountingService>();
+            services.AddScoped<SupplierAccountingService>();
+            services.AddScoped<DocumentLifecycleService>();
+            services.AddScoped<DocumentRenderingService>();
+            services.AddScoped<PurchasesService>();
+            services.AddScoped<PurchaseCorrectionService>();
+            services.AddScoped<PurchaseCreditNotesService>();
+            services.AddScoped<CreditNotesService>();
+            services.AddScoped<SalesService>();
+            services.AddScoped<SalesDocumentsService>();
+            services.AddScoped<SalesCorrectionService>();
+            services.AddScoped<SalesCartService>();
+            services.AddScoped<ProformaService>();
 
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
             {
@@ -118,6 +146,15 @@ namespace GarviLio.Pro.Api
             app.MapUsersEndpoints();
             app.MapSettingsEndpoints();
             app.MapInventoryCountEndpoints();
+            // Commerce
+            app.MapPurchasesEndpoints();
+            app.MapSalesEndpoints();
+            app.MapSalesCartEndpoints();
+            app.MapProformaEndpoints();
+            app.MapCreditNotesEndpoints();
+            app.MapDocumentsEndpoints();
+            app.MapCashEndpoints();
+            app.MapTreasuryEndpoints();
         }
 
         public static async Task RunStartupStepsAsync(WebApplication app)

@@ -109,7 +109,7 @@ public static class CashEndpoints
         {
             try
             {
-                return Results.Ok(await cash.CloseAsync(id, request, UserId(principal)));
+                return Results.Ok(await cash.CloseAsync(id, request, UserId(principal), finalClose: true));
             }
             catch (InvalidOperationException ex) { return ToCashError(ex); }
         }).RequireCashAdmin("cash.session.close.final");

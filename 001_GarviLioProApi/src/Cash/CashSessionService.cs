@@ -245,19 +245,19 @@ WHERE cs.session_number <> 'CASH-LEGACY'
         {
             long safeAccountId = await _treasury.GetDefaultAccountIdAsync(connection, transaction, "safe");
             await _treasury.PostAsync(connection, transaction, new TreasuryMovementCommand(
-                EventType: "opening_float",
-                OccurredAt: openedAt,
+                MovementKind: "opening_float",
+                MovementDate: openedAt,
                 SourceAccountId: safeAccountId,
                 DestinationAccountId: treasuryAccountId,
                 Amount: openingAmount,
                 CashSessionId: sessionId,
-                ExternalDocumentId: null,
-                RelatedDocumentId: null,
-                RelatedAllocationId: null,
+                SourceDocumentId: null,
+                CustomerMoneyMovementId: null,
+                SupplierMoneyMovementId: null,
                 IdempotencyKey: $"cash_session_opening:{sessionId}",
                 Notes: request.Notes,
                 CreatedByUserId: userId,
-                AccessUserId: userId));
+                ApprovedByUserId: userId));
         }
 
         await transaction.CommitAsync();
@@ -419,19 +419,19 @@ WHERE cs.session_number <> 'CASH-LEGACY'
 
         long safeAccountId = await _treasury.GetDefaultAccountIdAsync(connection, transaction, "safe");
         await _treasury.PostAsync(connection, transaction, new TreasuryMovementCommand(
-            EventType: "safe_drop",
-            OccurredAt: collectedAt,
+            MovementKind: "safe_drop",
+            MovementDate: collectedAt,
             SourceAccountId: session.TreasuryAccountId,
             DestinationAccountId: safeAccountId,
             Amount: amount,
             CashSessionId: sessionId,
-            ExternalDocumentId: null,
-            RelatedDocumentId: null,
-            RelatedAllocationId: null,
+            SourceDocumentId: null,
+            CustomerMoneyMovementId: null,
+            SupplierMoneyMovementId: null,
             IdempotencyKey: $"cash_session_safe_drop:{sessionId}:{collectedAt:O}:{amount}",
             Notes: request.Notes,
             CreatedByUserId: userId,
-            AccessUserId: userId));
+            ApprovedByUserId: userId));
         await transaction.CommitAsync();
         return await GetRequiredAsync(sessionId);
     }
@@ -625,7 +625,7 @@ WHERE cs.session_number <> 'CASH-LEGACY'
         long? resolvedSessionId = await ResolveEntriesSessionAsync(connection, sessionId, cancellationToken);
         if (!resolvedSessionId.HasValue)
         {
-            return new ReadPage<CashJournalEntryListItem>(Array.Empty<CashJournalEntryListItem>());
+            return new ReadPage<CashJournalEntryListItem>(Array.Empty<CashJournalEntryListItem>(), null);
         }
 
         return await GridPageSql.ReadAsync<CashJournalEntryListItem>(

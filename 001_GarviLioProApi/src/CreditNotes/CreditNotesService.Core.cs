@@ -214,8 +214,8 @@ public sealed class CreditNotesService(Db db, DocumentNumberingService numbering
                     sourceLine.LineDiscountAmount,
                     sourceLine.LineGlobalDiscountAmount,
                     sourceLine.TaxRate,
-                    isInvoice: source.DocumentTypeCode == "sales_invoice",
-                    priceContext: documentPrecision);
+                    taxable: source.DocumentTypeCode == "sales_invoice",
+                    precision: documentPrecision);
                 // Each serial unit becomes its own credit line with quantity 1. This keeps its
                 // net, tax, cost and source entry separate from the other units.
                 foreach (var sid in serialUnitIds)
@@ -257,8 +257,8 @@ public sealed class CreditNotesService(Db db, DocumentNumberingService numbering
                     sourceLine.LineDiscountAmount,
                     sourceLine.LineGlobalDiscountAmount,
                     sourceLine.TaxRate,
-                    isInvoice: source.DocumentTypeCode == "sales_invoice",
-                    priceContext: documentPrecision);
+                    taxable: source.DocumentTypeCode == "sales_invoice",
+                    precision: documentPrecision);
                 creditLines.Add(new CreditLineInput(
                     sourceLine,
                     requestLine.Quantity,

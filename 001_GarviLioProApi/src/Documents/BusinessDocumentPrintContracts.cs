@@ -144,3 +144,12 @@ internal sealed class DocumentRenderProfile
     public int DefaultCopies { get; set; } = 1;
     public string? PrinterName { get; set; }
 }
+
+internal sealed class DocumentRenderArchiveRow
+{
+    public long DocumentId { get; set; }
+    public string FileName { get; set; } = "";
+    public string ContentType { get; set; } = "";
+    public byte[] PdfBytes { get; set; } = [];
+    public string Sha256Hex { get; set; } = "";
+}

@@ -761,7 +761,7 @@ RETURNING id
             "customer_id",
             customerId,
             "customer_receipt",
-            sourceDocumentId: null,
+            documentId: null,
             moneyMovementId,
             $"RC-{moneyMovementId:D8}",
             paymentDate,
@@ -817,7 +817,7 @@ RETURNING id
             "supplier_id",
             supplierId,
             "supplier_payment",
-            sourceDocumentId: null,
+            documentId: null,
             moneyMovementId,
             $"PF-{moneyMovementId:D8}",
             paymentDate,
@@ -942,10 +942,10 @@ RETURNING id
             new TreasuryMovementCommand(
                 movementKind,
                 movementDate,
-                FromTreasuryAccountId: isIncoming ? null : resolvedTreasuryAccountId,
-                ToTreasuryAccountId: isIncoming ? resolvedTreasuryAccountId : null,
+                SourceAccountId: isIncoming ? null : resolvedTreasuryAccountId,
+                DestinationAccountId: isIncoming ? resolvedTreasuryAccountId : null,
                 Amount: amount,
-                ExchangeRate: null,
+                CashSessionId: null,
                 SourceDocumentId: sourceDocumentId,
                 CustomerMoneyMovementId: customerMoneyMovementId,
                 SupplierMoneyMovementId: supplierMoneyMovementId,
@@ -956,7 +956,7 @@ RETURNING id
                     supplierMoneyMovementId),
                 Notes: notes,
                 CreatedByUserId: userId,
-                PostedByUserId: userId));
+                ApprovedByUserId: userId));
     }
 
     /// <summary>

@@ -4,8 +4,103 @@ using System.Text.Json;
 using Dapper;
 using GarviLio.Pro.Api.Data;
 using GarviLio.Pro.Api.Shared;
+using GarviLio.Pro.Core.Payments;
 using Npgsql;
 namespace GarviLio.Pro.Api.Payments;
+
+/// <summary>
+/// Pairs a debit and a credit ledger entry of one customer or supplier for an amount. A settlement
+/// never takes more than either entry still has open, and one idempotency key settles once.
+/// </summary>
+public sealed class PaymentSettlementService
+{
+    public Task<SettlementResult?> SettleCustomerEntriesAsync(NpgsqlConnection connection, NpgsqlTransaction transaction, long customerId, long debitLedgerEntryId,
+        long creditLedgerEntryId, decimal amount, string settlementMethod, long? sourceDocumentId, long? paymentMovementId, string idempotencyKey, long? userId) =>
+        SettleAsync("customer", connection, transaction, customerId, debitLedgerEntryId, creditLedgerEntryId, amount, settlementMethod, sourceDocumentId, paymentMovementId, idempotencyKey, userId);
+
+    public Task<SettlementResult?> SettleSupplierEntriesAsync(NpgsqlConnection connection, NpgsqlTransaction transaction, long supplierId, long debitLedgerEntryId,
+        long creditLedgerEntryId, decimal amount, string settlementMethod, long? sourceDocumentId, long? paymentMovementId, string idempotencyKey, long? userId) =>
+        SettleAsync("supplier", connection, transaction, supplierId, debitLedgerEntryId, creditLedgerEntryId, amount, settlementMethod, sourceDocumentId, paymentMovementId, idempotencyKey, userId);
+
+    public Task AutoSettleCustomerCreditToDocumentAsync(NpgsqlConnection connection, NpgsqlTransaction transaction, long customerId, long documentId,
+        long creditNoteDocumentId, decimal amount, string settlementMethod, long? userId) =>
+        AutoSettleAsync("customer", connection, transaction, customerId, documentId, creditNoteDocumentId, amount, settlementMethod, userId);
+
+    public Task AutoSettleSupplierCreditToDocumentAsync(NpgsqlConnection connection, NpgsqlTransaction transaction, long supplierId, long documentId,
+        long creditNoteDocumentId, decimal amount, string settlementMethod, long? userId) =>
+        AutoSettleAsync("supplier", connection, transaction, supplierId, documentId, creditNoteDocumentId, amount, settlementMethod, userId);
+
+    /// <summary>
+    /// Settles the credit note's credit entry against the document's debit entry. Nothing happens
+    /// when either entry is missing (a zero total posts none) or nothing is left open.
+    /// </summary>
+    private static async Task AutoSettleAsync(string side, NpgsqlConnection connection, NpgsqlTransaction transaction, long partyId, long documentId,
+        long creditNoteDocumentId, decimal amount, string settlementMethod, long? userId)
+    {
+        var entries = await connection.QuerySingleAsync<(long? DebitId, long? CreditId)>($"""
+SELECT (SELECT id FROM {side}_ledger_entries WHERE {side}_id = @PartyId AND document_id = @DocumentId AND debit_amount > 0 ORDER BY id LIMIT 1),
+       (SELECT id FROM {side}_ledger_entries WHERE {side}_id = @PartyId AND document_id = @CreditNoteDocumentId AND credit_amount > 0 ORDER BY id LIMIT 1)
+""", new { PartyId = partyId, DocumentId = documentId, CreditNoteDocumentId = creditNoteDocumentId }, transaction);
+        if (entries.DebitId is null || entries.CreditId is null)
+        {
+            return;
+        }
+
+        await SettleAsync(side, connection, transaction, partyId, entries.DebitId.Value, entries.CreditId.Value, amount, settlementMethod, creditNoteDocumentId, null,
+            $"{side}:credit_note:{creditNoteDocumentId}:document:{documentId}", userId);
+    }
+
+    /// <summary>
+    /// Returns the stored settlement when the key was already used. Otherwise the amount is capped
+    /// at what both entries still have open; null when the entries do not pair (other party, wrong
+    /// side) or nothing is left to settle.
+    /// </summary>
+    private static async Task<SettlementResult?> SettleAsync(string side, NpgsqlConnection connection, NpgsqlTransaction transaction, long partyId,
+        long debitLedgerEntryId, long creditLedgerEntryId, decimal amount, string settlementMethod, long? sourceDocumentId, long? paymentMovementId,
+        string idempotencyKey, long? userId)
+    {
+        var args = new
+        {
+            PartyId = partyId,
+            DebitId = debitLedgerEntryId,
+            CreditId = creditLedgerEntryId,
+            Kind = settlementMethod,
+            SourceDocumentId = sourceDocumentId,
+            MovementId = paymentMovementId,
+            Key = idempotencyKey,
+            UserId = userId
+        };
+        // Both entries are locked before their open amounts are read, so two settlements of one
+        // entry cannot both see the same open amount.
+        var open = await connection.QuerySingleOrDefaultAsync<decimal?>($"""
+SELECT LEAST(d.debit_amount - COALESCE((SELECT SUM(amount) FROM {side}_settlements WHERE debit_ledger_entry_id = d.id), 0),
+             c.credit_amount - COALESCE((SELECT SUM(amount) FROM {side}_settlements WHERE credit_ledger_entry_id = c.id), 0))
+FROM {side}_ledger_entries d, {side}_ledger_entries c
+WHERE d.id = @DebitId AND c.id = @CreditId AND d.{side}_id = @PartyId AND c.{side}_id = @PartyId
+  AND d.debit_amount > 0 AND c.credit_amount > 0
+FOR UPDATE OF d, c
+""", args, transaction);
+        var existing = await connection.QuerySingleOrDefaultAsync<SettlementResult>(
+            $"SELECT id AS SettlementId, amount AS Amount FROM {side}_settlements WHERE idempotency_key = @Key", args, transaction);
+        if (existing is not null)
+        {
+            return existing;
+        }
+
+        var settled = PaymentAmounts.Round(Math.Min(amount, open ?? 0m));
+        if (settled <= 0m)
+        {
+            return null;
+        }
+
+        var id = await connection.ExecuteScalarAsync<long>($"""
+INSERT INTO {side}_settlements ({side}_id, debit_ledger_entry_id, credit_ledger_entry_id, amount, settlement_kind, source_document_id, money_movement_id, idempotency_key, created_by_user_id)
+VALUES (@PartyId, @DebitId, @CreditId, @Amount, @Kind, @SourceDocumentId, @MovementId, @Key, @UserId)
+RETURNING id
+""", new { args.PartyId, args.DebitId, args.CreditId, Amount = settled, args.Kind, args.SourceDocumentId, args.MovementId, args.Key, args.UserId }, transaction);
+        return new SettlementResult(id, settled);
+    }
+}
 
 public sealed record RefundCreditAllocationRequest(long CreditLedgerEntryId, decimal Amount);
 public sealed record LedgerSettlementAllocationRequest(long DebitLedgerEntryId, long CreditLedgerEntryId, decimal Amount);

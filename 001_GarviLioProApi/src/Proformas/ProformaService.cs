@@ -110,7 +110,7 @@ FROM company_legal_profiles WHERE is_active ORDER BY id LIMIT 1 FOR SHARE
         // persisted inputs match what was calculated.
         var calculation = LineMoneyMath.ComputeDocument(request.Lines.Select(x =>
             new DocumentLineInput(x.Quantity, x.UnitPrice, x.DiscountMode,
-                x.DiscountValue == 0m && x.DiscountMode == "percent" ? x.DiscountPercent : x.DiscountValue, x.TaxRate)).ToArray(),
+                x.DiscountValue == 0m && x.DiscountMode == "percent" ? x.DiscountPercent : x.DiscountValue, x.TaxRate, true)).ToArray(),
             request.GlobalDiscountMode, request.GlobalDiscountValue, precision);
         var documentId = await connection.ExecuteScalarAsync<long>("""
 INSERT INTO documents (document_type_code, status, document_date, counterparty_kind,

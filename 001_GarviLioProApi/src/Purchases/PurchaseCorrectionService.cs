@@ -22,7 +22,7 @@ public sealed class PurchaseCorrectionService
     {
         // Correction only validates and builds a replacement draft; it posts no credit note,
         // writes nothing and returns null credit-note fields.
-        var source = await _creditNotes.GetSourceAsync(sourceDocumentId, requireOpenableReturnForReceivableCorrection: true);
+        var source = await _creditNotes.GetSourceAsync(sourceDocumentId, isCorrection: true);
         if (source.DocumentTypeCode is not ("purchase_receipt" or "purchase_invoice"))
             throw new InvalidOperationException("unsupported_purchase_correction_source");
 
@@ -134,7 +134,7 @@ public sealed class PurchaseCorrectionService
         long sourceDocumentId,
         long? userId)
     {
-        var source = await _creditNotes.GetSourceAsync(sourceDocumentId, requireOpenableReturnForReceivableCorrection: false);
+        var source = await _creditNotes.GetSourceAsync(sourceDocumentId, isCorrection: false);
         if (source.DocumentTypeCode is not ("purchase_receipt" or "purchase_invoice"))
             throw new InvalidOperationException("unsupported_purchase_correction_source");
 
@@ -198,7 +198,7 @@ public sealed class PurchaseCorrectionService
                 null,
                 null),
             userId,
-            createNew: false);
+            isCorrection: false);
 
         await Documents.DocumentReversal.MarkReversedAsync(
             connection,
@@ -206,8 +206,8 @@ public sealed class PurchaseCorrectionService
             sourceDocumentId,
             creditNote.DocumentId,
             userId,
-            status: "cancelled",
-            reason: $"cancelled_by_document:{creditNote.DocumentId}");
+            correctionStatus: "cancelled",
+            historyNote: $"cancelled_by_document:{creditNote.DocumentId}");
 
         // ON CONFLICT DO NOTHING leaves an existing cancellation link in place instead of failing.
         await connection.ExecuteAsync(

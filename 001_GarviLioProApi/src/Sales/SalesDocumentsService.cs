@@ -314,7 +314,7 @@ ORDER BY d.document_date DESC, d.id DESC LIMIT @Limit
             query,
             ListDefinition,
             cancellationToken,
-            enablePostFilters: scope != "returnable");
+            pageCandidates: scope != "returnable");
     }
 
 }

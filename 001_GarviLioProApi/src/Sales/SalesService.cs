@@ -594,7 +594,7 @@ public sealed class SalesService
                         line.Quantity,
                         referenceType: "sales_order_line",
                         referenceId: salesOrderLineId.ToString(),
-                        userId: userId,
+                        createdByUserId: userId,
                         notes: line.Notes);
                 }
 

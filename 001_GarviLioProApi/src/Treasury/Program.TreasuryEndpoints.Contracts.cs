@@ -109,7 +109,7 @@ namespace GarviLio.Pro.Api.Treasury
                     {
                         // This endpoint passes allowSensitiveMovementKind as true for every caller
                         // who holds the transfer approval permission.
-                        var movement = await movements.TransferAsync(request, UserId(principal), allowSensitiveMovementKind: true);
+                        var movement = await movements.TransferAsync(request, UserId(principal), approved: true);
                         return Results.Ok(movement);
                     }
                     catch (InvalidOperationException ex)
