@@ -19,17 +19,22 @@ namespace GarviLio.Pro.Api
     using GarviLio.Pro.Api.Auth;
     using GarviLio.Pro.Api.Backup;
     using GarviLio.Pro.Api.Customers;
+    using GarviLio.Pro.Api.Cash;
+    using GarviLio.Pro.Api.CreditNotes;
     using GarviLio.Pro.Api.Data;
     using GarviLio.Pro.Api.Documents;
     using GarviLio.Pro.Api.Inventory;
     using GarviLio.Pro.Api.Network;
     using GarviLio.Pro.Api.Ops;
     using GarviLio.Pro.Api.Payments;
+    using GarviLio.Pro.Api.Proformas;
     using GarviLio.Pro.Api.Purchases;
     using GarviLio.Pro.Api.Runtime;
+    using GarviLio.Pro.Api.Sales;
     using GarviLio.Pro.Api.Settings;
     using GarviLio.Pro.Api.Shared;
     using GarviLio.Pro.Api.Suppliers;
+    using GarviLio.Pro.Api.Treasury;
     using GarviLio.Pro.Api.Users;
     using Microsoft.AspNetCore.Authentication.JwtBearer;
     using Microsoft.IdentityModel.Tokens;
@@ -87,6 +92,28 @@ namespace GarviLio.Pro.Api
             services.AddScoped<CustomersService>();
             services.AddScoped<SuppliersService>();
             services.AddScoped<SupplierSituationService>();
+            // Commerce: purchases, sales, proformas, credit notes, documents, payments, cash, treasury.
+            services.AddMemoryCache();
+            services.AddScoped<PaymentSettlementService>();
+            services.AddScoped<PaymentCommandService>();
+            services.AddScoped<CashJournalService>();
+            services.AddScoped<CashSessionService>();
+            services.AddScoped<TreasuryMovementService>();
+            services.AddScoped<TreasuryAccountService>();
+            services.AddScoped<TreasuryReportService>();
+            services.AddScoped<CustomerAccountingService>();
+            services.AddScoped<SupplierAccountingService>();
+            services.AddScoped<DocumentLifecycleService>();
+            services.AddScoped<DocumentRenderingService>();
+            services.AddScoped<PurchasesService>();
+            services.AddScoped<PurchaseCorrectionService>();
+            services.AddScoped<PurchaseCreditNotesService>();
+            services.AddScoped<CreditNotesService>();
+            services.AddScoped<SalesService>();
+            services.AddScoped<SalesDocumentsService>();
+            services.AddScoped<SalesCorrectionService>();
+            services.AddScoped<SalesCartService>();
+            services.AddScoped<ProformaService>();
 
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
             {
@@ -127,6 +154,15 @@ namespace GarviLio.Pro.Api
             app.MapInventoryCountEndpoints();
             app.MapCustomersEndpoints();
             app.MapSuppliersEndpoints();
+            // Commerce
+            app.MapPurchasesEndpoints();
+            app.MapSalesEndpoints();
+            app.MapSalesCartEndpoints();
+            app.MapProformaEndpoints();
+            app.MapCreditNotesEndpoints();
+            app.MapDocumentsEndpoints();
+            app.MapCashEndpoints();
+            app.MapTreasuryEndpoints();
         }
 
         public static async Task RunStartupStepsAsync(WebApplication app)
