@@ -24,6 +24,7 @@ namespace GarviLio.Pro.Api
     using GarviLio.Pro.Api.Network;
     using GarviLio.Pro.Api.Ops;
     using GarviLio.Pro.Api.Payments;
+    using GarviLio.Pro.Api.Products;
     using GarviLio.Pro.Api.Purchases;
     using GarviLio.Pro.Api.Runtime;
     using GarviLio.Pro.Api.Settings;
@@ -80,6 +81,12 @@ namespace GarviLio.Pro.Api
             services.AddScoped<SerialUnitQueries>();
             services.AddScoped<PaymentQueryService>();
             services.AddScoped<PurchaseDocumentsService>();
+            // Products and inventory
+            services.AddScoped<ProductsService>();
+            services.AddScoped<ProductBarcodeGenerationService>();
+            services.AddScoped<ProductLabelService>();
+            services.AddScoped<InventoryService>();
+            services.AddScoped<InventoryAdjustmentService>();
 
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
             {
@@ -118,6 +125,9 @@ namespace GarviLio.Pro.Api
             app.MapUsersEndpoints();
             app.MapSettingsEndpoints();
             app.MapInventoryCountEndpoints();
+            // Products and inventory
+            app.MapProductsEndpoints();
+            app.MapInventoryEndpoints();
         }
 
         public static async Task RunStartupStepsAsync(WebApplication app)

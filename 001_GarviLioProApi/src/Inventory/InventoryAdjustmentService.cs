@@ -702,8 +702,8 @@ ORDER BY PostedAt DESC, AdjustmentId DESC LIMIT @Limit
     /// GridPageSql.
     /// </summary>
     private static readonly GridReadDefinition<InventoryLossListItem> LossDefinition = new(
-        DefaultKeyField: "AdjustmentId",
-        DefaultSort: [new("PostedAt", true)]);
+        key: "AdjustmentId",
+        defaultSorts: [new("PostedAt", true)]);
 
     /// <summary>
     /// This is the same query as in SearchLossesAsync but without ORDER BY and LIMIT, because

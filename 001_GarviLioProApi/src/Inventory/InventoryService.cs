@@ -579,7 +579,7 @@ public async Task<IReadOnlyCollection<InventoryMovementListItem>> SearchMovement
             if (invalidExists) throw new InvalidOperationException("inventory_cost_source_missing");
             totals = await GridPageSql.SumAsync<InventoryValuationListItem>(
                 connection, ValuationListSql, args, query, ValuationDefinition,
-                ["StockValue", "PotentialMargin"], cancellationToken, ascending: false);
+                ["StockValue", "PotentialMargin"], cancellationToken);
         }
         var page = await GridPageSql.ReadAsync<InventoryValuationListItem>(
             connection, ValuationListSql, args, query, ValuationDefinition, cancellationToken);

@@ -6,8 +6,6 @@ public sealed record ProductSearchRequest(string? Search, bool IncludeInactive);
 
 public sealed record ProductBarcodeGenerationRequest(int Count, string? Format);
 
-public sealed record ProductBarcodeGenerationResult(string Format, IReadOnlyCollection<string> Barcodes);
-
 /// <summary>
 /// Imei is required, while SerialNumber, lot and condition may be absent for a unit.
 /// </summary>

@@ -164,7 +164,7 @@ internal static class ProductLabelPdfWriter
 
         if (settings.ShowBarcodeText)
         {
-            var code = Box(placed, LabelElementKind.BarcodeText, scale, spec.Height);
+            var code = Box(placed, LabelElementKind.Code, scale, spec.Height);
             var codeFont = FitBox(barcode, code.H, code.W);
             TextFit(
                 commands,

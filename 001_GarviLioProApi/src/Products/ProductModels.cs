@@ -41,6 +41,7 @@ public class ProductListItem
     public string? LegacyId { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
     public DateTimeOffset UpdatedAt { get; set; }
+    public decimal? LastUnitsPerCarton { get; set; }
 }
 
 public class ProductBarcodeItem

@@ -17,7 +17,7 @@ public static class ProductsEndpoints
         group.MapMethods("/page", new[] { "GET", "POST" }, (
             string? search,
             bool? includeInactive,
-            [AsParameters] GridReadRequest gridQuery,
+            GridReadRequest? gridQuery,
             ProductsService service,
             ClaimsPrincipal principal,
             CancellationToken cancellationToken) =>

@@ -14,8 +14,8 @@ public sealed class ProductsService
     /// its own.
     /// </summary>
     private static readonly GridReadDefinition<ProductListItem> ListDefinition = new(
-        PrimaryKey: "Id",
-        DefaultSort: [new GridSort("Name")]);
+        key: "Id",
+        defaultSorts: [new GridSort("Name")]);
     /// <summary>
     /// This is the shared product list query. It has no ORDER BY or LIMIT so that callers can
     /// append their own ordering or wrap it in grid paging. QuantityAvailable is on-hand stock

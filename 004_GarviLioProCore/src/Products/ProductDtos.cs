@@ -97,17 +97,16 @@ public sealed record ProductDetailItem(
 }
 
 /// <summary>
-/// TrackByLot, TrackingMode and Barcodes have defaults, so callers that pass only the earlier
-/// fields still compile. Barcode holds a single code, while Barcodes can hold several.
+/// TrackByLot and TrackingMode have defaults, so callers that pass only the earlier fields still
+/// compile. The API issues the SKU and reads every code from Barcodes.
 /// </summary>
 public sealed record ProductSaveRequest(
-    string Sku,
-    string? Barcode,
     string Name,
     string? Description,
     string ProductType,
     string? Category,
     string? Brand,
+    string? LifecycleState,
     string? UnitCode,
     decimal PurchasePrice,
     decimal SalePrice,
@@ -118,9 +117,9 @@ public sealed record ProductSaveRequest(
     bool CanBeSold,
     bool CanBePurchased,
     bool IsActive,
+    IReadOnlyCollection<ProductBarcodeSaveRequest> Barcodes,
     bool TrackByLot = false,
-    string? TrackingMode = null,
-    IReadOnlyList<ProductBarcodeSaveRequest>? Barcodes = null);
+    string? TrackingMode = null);
 
 public sealed record ProductBarcodeSaveRequest(
     string Barcode,
