@@ -28,6 +28,7 @@ namespace GarviLio.Pro.Api
     using GarviLio.Pro.Api.Ops;
     using GarviLio.Pro.Api.Payments;
     using GarviLio.Pro.Api.Proformas;
+    using GarviLio.Pro.Api.Products;
     using GarviLio.Pro.Api.Purchases;
     using GarviLio.Pro.Api.Runtime;
     using GarviLio.Pro.Api.Sales;
@@ -114,6 +115,12 @@ namespace GarviLio.Pro.Api
             services.AddScoped<SalesCorrectionService>();
             services.AddScoped<SalesCartService>();
             services.AddScoped<ProformaService>();
+            // Products and inventory
+            services.AddScoped<ProductsService>();
+            services.AddScoped<ProductBarcodeGenerationService>();
+            services.AddScoped<ProductLabelService>();
+            services.AddScoped<InventoryService>();
+            services.AddScoped<InventoryAdjustmentService>();
 
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
             {
@@ -163,6 +170,9 @@ namespace GarviLio.Pro.Api
             app.MapDocumentsEndpoints();
             app.MapCashEndpoints();
             app.MapTreasuryEndpoints();
+            // Products and inventory
+            app.MapProductsEndpoints();
+            app.MapInventoryEndpoints();
         }
 
         public static async Task RunStartupStepsAsync(WebApplication app)
