@@ -15,6 +15,7 @@ await app.RunAsync();
 namespace GarviLio.Pro.Api
 {
     using System.Text;
+    using Dapper;
     using GarviLio.Pro.Api.Audit;
     using GarviLio.Pro.Api.Auth;
     using GarviLio.Pro.Api.Backup;
@@ -88,6 +89,8 @@ namespace GarviLio.Pro.Api
             services.AddScoped<PurchaseDocumentsService>();
             // Commerce: purchases, sales, proformas, credit notes, documents, payments, cash, treasury.
             services.AddMemoryCache();
+            // Npgsql reads date columns as DateOnly; the rows (open entries, situations) hold DateTime.
+            SqlMapper.AddTypeHandler(new DateOnlyAsDateTimeHandler());
             services.AddScoped<PaymentSettlementService>();
             services.AddScoped<PaymentCommandService>();
             services.AddScoped<CashJournalService>();
@@ -153,6 +156,7 @@ namespace GarviLio.Pro.Api
             app.MapProformaEndpoints();
             app.MapCreditNotesEndpoints();
             app.MapDocumentsEndpoints();
+            app.MapPaymentsEndpoints();
             app.MapCashEndpoints();
             app.MapTreasuryEndpoints();
         }

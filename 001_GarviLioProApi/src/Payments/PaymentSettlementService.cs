@@ -31,8 +31,9 @@ public sealed class PaymentSettlementService
         AutoSettleAsync("supplier", connection, transaction, supplierId, documentId, creditNoteDocumentId, amount, settlementMethod, userId);
 
     /// <summary>
-    /// Settles the credit note's credit entry against the document's debit entry. Nothing happens
-    /// when either entry is missing (a zero total posts none) or nothing is left open.
+    /// Settles the credit note's credit entry against the document's debit entry, for no more than
+    /// both still have open. Nothing happens when either entry is missing (a zero total posts none)
+    /// or nothing is left open.
     /// </summary>
     private static async Task AutoSettleAsync(string side, NpgsqlConnection connection, NpgsqlTransaction transaction, long partyId, long documentId,
         long creditNoteDocumentId, decimal amount, string settlementMethod, long? userId)
@@ -47,58 +48,109 @@ SELECT (SELECT id FROM {side}_ledger_entries WHERE {side}_id = @PartyId AND docu
         }
 
         await SettleAsync(side, connection, transaction, partyId, entries.DebitId.Value, entries.CreditId.Value, amount, settlementMethod, creditNoteDocumentId, null,
-            $"{side}:credit_note:{creditNoteDocumentId}:document:{documentId}", userId);
+            $"{side}:credit_note:{creditNoteDocumentId}:document:{documentId}", userId, capAtOpen: true);
     }
 
     /// <summary>
-    /// Returns the stored settlement when the key was already used. Otherwise the amount is capped
-    /// at what both entries still have open; null when the entries do not pair (other party, wrong
-    /// side) or nothing is left to settle.
+    /// A key already used returns its settlement (null when it paired other entries). Otherwise the
+    /// amount must fit what both entries still have open; with capAtOpen it is cut down to that
+    /// instead, and null is returned when nothing is open.
     /// </summary>
     private static async Task<SettlementResult?> SettleAsync(string side, NpgsqlConnection connection, NpgsqlTransaction transaction, long partyId,
         long debitLedgerEntryId, long creditLedgerEntryId, decimal amount, string settlementMethod, long? sourceDocumentId, long? paymentMovementId,
-        string idempotencyKey, long? userId)
+        string idempotencyKey, long? userId, bool capAtOpen = false)
     {
-        var args = new
+        amount = PaymentAmounts.Round(amount);
+        if (amount <= 0m)
         {
-            PartyId = partyId,
-            DebitId = debitLedgerEntryId,
-            CreditId = creditLedgerEntryId,
-            Kind = settlementMethod,
-            SourceDocumentId = sourceDocumentId,
-            MovementId = paymentMovementId,
-            Key = idempotencyKey,
-            UserId = userId
-        };
-        // Both entries are locked before their open amounts are read, so two settlements of one
-        // entry cannot both see the same open amount.
-        var open = await connection.QuerySingleOrDefaultAsync<decimal?>($"""
-SELECT LEAST(d.debit_amount - COALESCE((SELECT SUM(amount) FROM {side}_settlements WHERE debit_ledger_entry_id = d.id), 0),
-             c.credit_amount - COALESCE((SELECT SUM(amount) FROM {side}_settlements WHERE credit_ledger_entry_id = c.id), 0))
-FROM {side}_ledger_entries d, {side}_ledger_entries c
-WHERE d.id = @DebitId AND c.id = @CreditId AND d.{side}_id = @PartyId AND c.{side}_id = @PartyId
-  AND d.debit_amount > 0 AND c.credit_amount > 0
-FOR UPDATE OF d, c
-""", args, transaction);
-        var existing = await connection.QuerySingleOrDefaultAsync<SettlementResult>(
-            $"SELECT id AS SettlementId, amount AS Amount FROM {side}_settlements WHERE idempotency_key = @Key", args, transaction);
-        if (existing is not null)
-        {
-            return existing;
+            throw new InvalidOperationException("settlement_amount_required");
         }
 
-        var settled = PaymentAmounts.Round(Math.Min(amount, open ?? 0m));
-        if (settled <= 0m)
+        // Both entries are locked before their open amounts are read, so two settlements of one
+        // entry cannot both see the same open amount.
+        var rows = (await connection.QueryAsync<EntryRow>($"""
+SELECT e.id AS Id, e.{side}_id AS PartyId, e.debit_amount AS DebitAmount, e.credit_amount AS CreditAmount,
+       e.debit_amount - COALESCE((SELECT SUM(s.amount) FROM {side}_settlements s WHERE s.debit_ledger_entry_id = e.id), 0) AS OpenDebit,
+       e.credit_amount - COALESCE((SELECT SUM(s.amount) FROM {side}_settlements s WHERE s.credit_ledger_entry_id = e.id), 0) AS OpenCredit
+FROM {side}_ledger_entries e
+WHERE e.id IN (@DebitId, @CreditId)
+ORDER BY e.id
+FOR UPDATE OF e
+""", new { DebitId = debitLedgerEntryId, CreditId = creditLedgerEntryId }, transaction)).AsList();
+        var debit = rows.Find(x => x.Id == debitLedgerEntryId);
+        var credit = rows.Find(x => x.Id == creditLedgerEntryId);
+        if (debit is null || credit is null)
         {
-            return null;
+            throw new InvalidOperationException("settlement_entry_not_found");
+        }
+
+        if (debit.PartyId != partyId || credit.PartyId != partyId)
+        {
+            throw new InvalidOperationException("settlement_counterparty_mismatch");
+        }
+
+        if (debit.DebitAmount <= 0m || credit.CreditAmount <= 0m || debit.Id == credit.Id)
+        {
+            throw new InvalidOperationException("settlement_direction_invalid");
+        }
+
+        var existing = await connection.QuerySingleOrDefaultAsync<ExistingRow>(
+            $"SELECT id AS Id, debit_ledger_entry_id AS DebitId, credit_ledger_entry_id AS CreditId, amount AS Amount FROM {side}_settlements WHERE idempotency_key = @Key",
+            new { Key = idempotencyKey }, transaction);
+        if (existing is not null)
+        {
+            return existing.DebitId == debit.Id && existing.CreditId == credit.Id ? new SettlementResult(existing.Id, existing.Amount) : null;
+        }
+
+        var open = Math.Min(debit.OpenDebit, credit.OpenCredit);
+        if (capAtOpen)
+        {
+            amount = Math.Min(amount, open);
+            if (amount <= 0m)
+            {
+                return null;
+            }
+        }
+        else if (amount > open)
+        {
+            throw new InvalidOperationException("settlement_exceeds_open_amount");
         }
 
         var id = await connection.ExecuteScalarAsync<long>($"""
 INSERT INTO {side}_settlements ({side}_id, debit_ledger_entry_id, credit_ledger_entry_id, amount, settlement_kind, source_document_id, money_movement_id, idempotency_key, created_by_user_id)
 VALUES (@PartyId, @DebitId, @CreditId, @Amount, @Kind, @SourceDocumentId, @MovementId, @Key, @UserId)
 RETURNING id
-""", new { args.PartyId, args.DebitId, args.CreditId, Amount = settled, args.Kind, args.SourceDocumentId, args.MovementId, args.Key, args.UserId }, transaction);
-        return new SettlementResult(id, settled);
+""", new
+        {
+            PartyId = partyId,
+            DebitId = debit.Id,
+            CreditId = credit.Id,
+            Amount = amount,
+            Kind = settlementMethod,
+            SourceDocumentId = sourceDocumentId,
+            MovementId = paymentMovementId,
+            Key = idempotencyKey,
+            UserId = userId
+        }, transaction);
+        return new SettlementResult(id, amount);
+    }
+
+    private sealed class EntryRow
+    {
+        public long Id { get; set; }
+        public long PartyId { get; set; }
+        public decimal DebitAmount { get; set; }
+        public decimal CreditAmount { get; set; }
+        public decimal OpenDebit { get; set; }
+        public decimal OpenCredit { get; set; }
+    }
+
+    private sealed class ExistingRow
+    {
+        public long Id { get; set; }
+        public long DebitId { get; set; }
+        public long CreditId { get; set; }
+        public decimal Amount { get; set; }
     }
 }
 
