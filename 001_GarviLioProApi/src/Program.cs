@@ -15,7 +15,6 @@ await app.RunAsync();
 namespace GarviLio.Pro.Api
 {
     using System.Text;
-    using Dapper;
     using GarviLio.Pro.Api.Audit;
     using GarviLio.Pro.Api.Auth;
     using GarviLio.Pro.Api.Backup;
@@ -87,10 +86,10 @@ namespace GarviLio.Pro.Api
             services.AddScoped<SerialUnitQueries>();
             services.AddScoped<PaymentQueryService>();
             services.AddScoped<PurchaseDocumentsService>();
+            // Customers and suppliers; their ledger rows read PostgreSQL dates into DateTime.
+            Dapper.SqlMapper.AddTypeHandler(new DateOnlyDateTimeHandler());
             // Commerce: purchases, sales, proformas, credit notes, documents, payments, cash, treasury.
             services.AddMemoryCache();
-            // Npgsql reads date columns as DateOnly; the rows (open entries, situations) hold DateTime.
-            SqlMapper.AddTypeHandler(new DateOnlyAsDateTimeHandler());
             services.AddScoped<PaymentSettlementService>();
             services.AddScoped<PaymentCommandService>();
             services.AddScoped<CashJournalService>();

@@ -4,10 +4,11 @@ using Dapper;
 namespace GarviLio.Pro.Api.Data;
 
 /// <summary>
-/// Npgsql reads a date column (such as entry_date::date) as DateOnly, while the rows declare it as
-/// DateTime; DateTime parameters are sent as before.
+/// Npgsql 10 reads a PostgreSQL date as DateOnly, where the API's rows (for example
+/// "entry_date::date AS EntryDate") hold a DateTime, as earlier Npgsql versions gave.
+/// Parameters are written as Dapper writes a DateTime.
 /// </summary>
-internal sealed class DateOnlyAsDateTimeHandler : SqlMapper.TypeHandler<DateTime>
+public sealed class DateOnlyDateTimeHandler : SqlMapper.TypeHandler<DateTime>
 {
     public override DateTime Parse(object value) => value is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : (DateTime)value;
 
