@@ -168,6 +168,7 @@ namespace GarviLio.Pro.Api
             app.MapProformaEndpoints();
             app.MapCreditNotesEndpoints();
             app.MapDocumentsEndpoints();
+            app.MapPaymentsEndpoints();
             app.MapCashEndpoints();
             app.MapTreasuryEndpoints();
             // Products and inventory
