@@ -81,6 +81,15 @@ namespace GarviLio.Pro.Api
             services.AddScoped<PaymentQueryService>();
             services.AddScoped<PurchaseDocumentsService>();
 
+            // Runtime handoff to the managed background service (Windows only; the desktop asks
+            // over DesktopSetupChannel).
+            if (OperatingSystem.IsWindows())
+            {
+                services.AddSingleton<BackgroundMachineSettingsCapture>();
+                services.AddScoped<BackgroundInstallAuthorization>();
+                services.AddScoped<BackgroundMobileConsentCapture>();
+            }
+
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
             {
                 var jwt = configuration.GetSection("Jwt").Get<JwtOptions>() ?? new JwtOptions();
@@ -129,6 +138,16 @@ namespace GarviLio.Pro.Api
                 using (new StartupTiming("developer_database_validation", logger))
                     await VisualStudioApiSession.ValidateDatabaseAsync(app.Configuration);
                 return;
+            }
+            // The installed service is checked and the default database password rotated before
+            // any pooled connection exists (the rotation refuses while other sessions are open).
+            if (OperatingSystem.IsWindows())
+            {
+                var dataDirectory = app.Configuration["PostgresPortable:DataDirectory"] ?? "";
+                using (new StartupTiming("existing_postgres_verification", logger))
+                    ExistingPostgresConfiguration.Verify(app.Configuration, dataDirectory);
+                using (new StartupTiming("local_credentials", logger))
+                    LocalDatabaseCredentialUpgrade.Run(app.Configuration, app.Services.GetRequiredService<Db>(), dataDirectory, new LocalCredentialDatabase());
             }
             using (new StartupTiming("database_schema", logger))
                 await app.Services.GetRequiredService<DatabaseInitializer>().EnsureAsync();

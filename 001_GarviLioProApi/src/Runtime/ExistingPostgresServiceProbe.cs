@@ -1,4 +1,5 @@
 using System.Management;
+using EnumerationOptions = System.Management.EnumerationOptions;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Security.AccessControl;

@@ -190,7 +190,7 @@ internal sealed class LocalCredentialUpgradeStore
         if (existingService is not null)
         {
             var key = root.Select(p => p.Key).SingleOrDefault(p => p.Equals("ExternalPostgres", StringComparison.OrdinalIgnoreCase)) ?? "ExternalPostgres";
-            root[key] = JsonSerializer.SerializeToNode(new { Enabled = true, SystemIdentifier = systemIdentifier, Identity = existingService });
+            root[key] = JsonSerializer.SerializeToNode(new { Enabled = true, SystemIdentifier = systemIdentifier, Service = existingService });
             var portableKey = root.Select(p => p.Key).SingleOrDefault(p => p.Equals("PostgresPortable", StringComparison.OrdinalIgnoreCase)) ?? "PostgresPortable";
             var portable = root[portableKey] as JsonObject;
             if (portable is null)
