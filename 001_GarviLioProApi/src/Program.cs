@@ -21,6 +21,7 @@ namespace GarviLio.Pro.Api
     using GarviLio.Pro.Api.Data;
     using GarviLio.Pro.Api.Documents;
     using GarviLio.Pro.Api.Inventory;
+    using GarviLio.Pro.Api.Mobile;
     using GarviLio.Pro.Api.Network;
     using GarviLio.Pro.Api.Ops;
     using GarviLio.Pro.Api.Payments;
@@ -90,6 +91,10 @@ namespace GarviLio.Pro.Api
                 services.AddScoped<BackgroundMobileConsentCapture>();
             }
 
+            // Mobile access: the phone web app on its own listener, its sessions, devices, licence
+            // state, renewal and the login/refresh rate limits.
+            services.AddMobileAccess(configuration);
+
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
             {
                 var jwt = configuration.GetSection("Jwt").Get<JwtOptions>() ?? new JwtOptions();
@@ -107,15 +112,24 @@ namespace GarviLio.Pro.Api
             services.AddAuthorization();
         }
 
-        public static void UseApiPipeline(WebApplication app)
+        /// <summary>
+        /// mobileBoundary false leaves out the mobile gate (its licence check among them), as tests
+        /// leave out the licence line.
+        /// </summary>
+        public static void UseApiPipeline(WebApplication app, bool mobileBoundary = true)
         {
+            app.AddMobileListener();
             // Outermost, so coded errors from Db.Open (session_database_changed, backup_restore_busy)
             // become JSON replies.
             app.UseMiddleware<DomainExceptionMiddleware>();
-            // Mobile (MobileBoundaryMiddleware, MobileAssetMiddleware, UseRateLimiter here and
-            // MobileSessionMiddleware after UseAuthentication) joins with the mobile issue.
+            // The mobile gate comes before authentication (it drops any Authorization header); the
+            // mobile session replaces the principal after it.
+            if (mobileBoundary) app.UseMiddleware<MobileBoundaryMiddleware>();
+            app.UseMiddleware<MobileAssetMiddleware>();
             app.UseMiddleware<RuntimeCompatibilityMiddleware>();
+            app.UseRateLimiter();
             app.UseAuthentication();
+            app.UseMiddleware<MobileSessionMiddleware>();
             app.UseAuthorization();
         }
 
@@ -127,6 +141,8 @@ namespace GarviLio.Pro.Api
             app.MapUsersEndpoints();
             app.MapSettingsEndpoints();
             app.MapInventoryCountEndpoints();
+            app.MapMobileAuthEndpoints();
+            app.MapMobileStatusEndpoints();
         }
 
         public static async Task RunStartupStepsAsync(WebApplication app)

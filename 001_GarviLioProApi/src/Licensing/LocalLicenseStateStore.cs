@@ -7,6 +7,10 @@ namespace GarviLio.Pro.Api.Licensing;
 public sealed class LocalLicenseState
 {
     public string? Token { get; set; }
+    /// <summary>
+    /// The key the desktop activated with; the mobile licence renewal checks it again.
+    /// </summary>
+    public string? LicenseKey { get; set; }
 }
 
 /// <summary>

@@ -50,7 +50,7 @@ public sealed class MobileDeviceService
         var session = await _sessions.CreateInTransactionAsync(connection, transaction, allowed.Value, context, deviceId);
         await AuditLogWriter.WriteAsync(connection, transaction, allowed.Value, "auth.mobile_device_remembered", ip: context.Connection.RemoteIpAddress?.ToString());
         await transaction.CommitAsync();
-        return new MobileDeviceSession(session.AccessToken, session.ExpiresAt, token);
+        return new MobileDeviceSession(session.Token, session.ExpiresAt, token);
     }
 
     public async Task<MobileDeviceSession?> RefreshAsync(string token, HttpContext context)
@@ -111,7 +111,7 @@ public sealed class MobileDeviceService
             "UPDATE mobile_sessions SET revoked_at = @Now WHERE device_id = @Id AND revoked_at IS NULL",
             new { ticket.Id, Now = now }, transaction);
         var session = await _sessions.CreateInTransactionAsync(connection, transaction, allowed.Value, context, ticket.Id);
-        var result = new MobileDeviceSession(session.AccessToken, session.ExpiresAt, next);
+        var result = new MobileDeviceSession(session.Token, session.ExpiresAt, next);
         // The response is stored protected so the next two minutes of retries get identical
         // tokens. Example: generation 3 becomes 4, and generation-3 retries replay until now plus
         // 2 minutes.
