@@ -60,6 +60,8 @@ namespace GarviLio.Pro.Api
 
             // Shared state: one gate, one Db (its connection string is swapped before serving).
             services.AddSingleton<BackupMaintenanceGate>();
+            // Backup: the bundled PostgreSQL (its tools serve backup and restore).
+            services.AddSingleton<PostgresPortableManager>();
             services.AddSingleton<Db>();
             services.AddSingleton<DatabaseInitializer>();
             services.AddSingleton<LocalMachineFingerprintService>();
@@ -123,6 +125,9 @@ namespace GarviLio.Pro.Api
         public static async Task RunStartupStepsAsync(WebApplication app)
         {
             var logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("GarviLio.Pro.Api.Startup");
+            // The bundled server, when enabled, must answer before anything opens the database.
+            using (new StartupTiming("postgres_portable", logger))
+                await app.Services.GetRequiredService<PostgresPortableManager>().StartAsync();
             // In the developer session the installed database must already hold every script.
             if (VisualStudioApiSession.Requested)
             {
