@@ -60,8 +60,9 @@ namespace GarviLio.Pro.Api
 
             // Shared state: one gate, one Db (its connection string is swapped before serving).
             services.AddSingleton<BackupMaintenanceGate>();
-            // Backup: the bundled PostgreSQL (its tools serve backup and restore).
+            // Backup: the bundled PostgreSQL (its tools serve backup and restore) and the restore.
             services.AddSingleton<PostgresPortableManager>();
+            services.AddScoped<BackupRestoreService>();
             services.AddSingleton<Db>();
             services.AddSingleton<DatabaseInitializer>();
             services.AddSingleton<LocalMachineFingerprintService>();
@@ -120,6 +121,8 @@ namespace GarviLio.Pro.Api
             app.MapUsersEndpoints();
             app.MapSettingsEndpoints();
             app.MapInventoryCountEndpoints();
+            // Backup: export, capabilities, restore.
+            app.MapBackupEndpoints();
         }
 
         public static async Task RunStartupStepsAsync(WebApplication app)
@@ -135,6 +138,11 @@ namespace GarviLio.Pro.Api
                     await VisualStudioApiSession.ValidateDatabaseAsync(app.Configuration);
                 return;
             }
+            // A switch left unfinished by an interrupted restore is finished or undone before the
+            // database is opened.
+            using (new StartupTiming("backup_restore_recovery", logger))
+            await using (var scope = app.Services.CreateAsyncScope())
+                await scope.ServiceProvider.GetRequiredService<BackupRestoreService>().RecoverStartupAsync();
             using (new StartupTiming("database_schema", logger))
                 await app.Services.GetRequiredService<DatabaseInitializer>().EnsureAsync();
         }

@@ -39,7 +39,7 @@ public sealed class ApiHostFixture : IAsyncLifetime
     }
 
     /// <summary>One more API instance on a database; its address is app.Urls.First().</summary>
-    public static async Task<WebApplication> StartAsync(string connectionString, bool runStartupSteps = true)
+    public static async Task<WebApplication> StartAsync(string connectionString, bool runStartupSteps = true, IDictionary<string, string?>? settings = null)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         ApiHost.AddApiConfiguration(builder);
@@ -49,6 +49,7 @@ public sealed class ApiHostFixture : IAsyncLifetime
             ["urls"] = "http://127.0.0.1:0",
             ["Logging:LogLevel:Default"] = "Warning"
         });
+        if (settings is not null) builder.Configuration.AddInMemoryCollection(settings);
         ApiHost.AddApiServices(builder);
         var app = builder.Build();
         ApiHost.UseApiPipeline(app);
