@@ -61,6 +61,9 @@ namespace GarviLio.Pro.Api
 
             // Shared state: one gate, one Db (its connection string is swapped before serving).
             services.AddSingleton<BackupMaintenanceGate>();
+            // Backup: the bundled PostgreSQL (its tools serve backup and restore) and the restore.
+            services.AddSingleton<PostgresPortableManager>();
+            services.AddScoped<BackupRestoreService>();
             services.AddSingleton<Db>();
             services.AddSingleton<DatabaseInitializer>();
             services.AddSingleton<LocalMachineFingerprintService>();
@@ -89,6 +92,10 @@ namespace GarviLio.Pro.Api
                 services.AddSingleton<BackgroundMachineSettingsCapture>();
                 services.AddScoped<BackgroundInstallAuthorization>();
                 services.AddScoped<BackgroundMobileConsentCapture>();
+                services.AddScoped<BackgroundRuntimeCaptureService>();
+                services.AddScoped<BackgroundRuntimeHandoffService>();
+                services.AddScoped<BackgroundInstallHandoff>();
+                services.AddHostedService<DesktopBackgroundSetupService>();
             }
 
             // Mobile access: the phone web app on its own listener, its sessions, devices, licence
@@ -143,11 +150,16 @@ namespace GarviLio.Pro.Api
             app.MapInventoryCountEndpoints();
             app.MapMobileAuthEndpoints();
             app.MapMobileStatusEndpoints();
+            // Backup: export, capabilities, restore.
+            app.MapBackupEndpoints();
         }
 
         public static async Task RunStartupStepsAsync(WebApplication app)
         {
             var logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("GarviLio.Pro.Api.Startup");
+            // The bundled server, when enabled, must answer before anything opens the database.
+            using (new StartupTiming("postgres_portable", logger))
+                await app.Services.GetRequiredService<PostgresPortableManager>().StartAsync();
             // In the developer session the installed database must already hold every script.
             if (VisualStudioApiSession.Requested)
             {
@@ -155,11 +167,16 @@ namespace GarviLio.Pro.Api
                     await VisualStudioApiSession.ValidateDatabaseAsync(app.Configuration);
                 return;
             }
+            // A switch left unfinished by an interrupted restore is finished or undone before the
+            // database is opened.
+            using (new StartupTiming("backup_restore_recovery", logger))
+            await using (var scope = app.Services.CreateAsyncScope())
+                await scope.ServiceProvider.GetRequiredService<BackupRestoreService>().RecoverStartupAsync();
             // The installed service is checked and the default database password rotated before
             // any pooled connection exists (the rotation refuses while other sessions are open).
             if (OperatingSystem.IsWindows())
             {
-                var dataDirectory = app.Configuration["PostgresPortable:DataDirectory"] ?? "";
+                var dataDirectory = app.Services.GetRequiredService<PostgresPortableManager>().DataDirectory;
                 using (new StartupTiming("existing_postgres_verification", logger))
                     ExistingPostgresConfiguration.Verify(app.Configuration, dataDirectory);
                 using (new StartupTiming("local_credentials", logger))
