@@ -24,6 +24,7 @@ namespace GarviLio.Pro.Api
     using GarviLio.Pro.Api.Data;
     using GarviLio.Pro.Api.Documents;
     using GarviLio.Pro.Api.Inventory;
+    using GarviLio.Pro.Api.Mobile;
     using GarviLio.Pro.Api.Network;
     using GarviLio.Pro.Api.Ops;
     using GarviLio.Pro.Api.Payments;
@@ -68,6 +69,9 @@ namespace GarviLio.Pro.Api
 
             // Shared state: one gate, one Db (its connection string is swapped before serving).
             services.AddSingleton<BackupMaintenanceGate>();
+            // Backup: the bundled PostgreSQL (its tools serve backup and restore) and the restore.
+            services.AddSingleton<PostgresPortableManager>();
+            services.AddScoped<BackupRestoreService>();
             services.AddSingleton<Db>();
             services.AddSingleton<DatabaseInitializer>();
             services.AddSingleton<LocalMachineFingerprintService>();
@@ -122,6 +126,23 @@ namespace GarviLio.Pro.Api
             services.AddScoped<InventoryService>();
             services.AddScoped<InventoryAdjustmentService>();
 
+            // Runtime handoff to the managed background service (Windows only; the desktop asks
+            // over DesktopSetupChannel).
+            if (OperatingSystem.IsWindows())
+            {
+                services.AddSingleton<BackgroundMachineSettingsCapture>();
+                services.AddScoped<BackgroundInstallAuthorization>();
+                services.AddScoped<BackgroundMobileConsentCapture>();
+                services.AddScoped<BackgroundRuntimeCaptureService>();
+                services.AddScoped<BackgroundRuntimeHandoffService>();
+                services.AddScoped<BackgroundInstallHandoff>();
+                services.AddHostedService<DesktopBackgroundSetupService>();
+            }
+
+            // Mobile access: the phone web app on its own listener, its sessions, devices, licence
+            // state, renewal and the login/refresh rate limits.
+            services.AddMobileAccess(configuration);
+
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
             {
                 var jwt = configuration.GetSection("Jwt").Get<JwtOptions>() ?? new JwtOptions();
@@ -139,15 +160,24 @@ namespace GarviLio.Pro.Api
             services.AddAuthorization();
         }
 
-        public static void UseApiPipeline(WebApplication app)
+        /// <summary>
+        /// mobileBoundary false leaves out the mobile gate (its licence check among them), as tests
+        /// leave out the licence line.
+        /// </summary>
+        public static void UseApiPipeline(WebApplication app, bool mobileBoundary = true)
         {
+            app.AddMobileListener();
             // Outermost, so coded errors from Db.Open (session_database_changed, backup_restore_busy)
             // become JSON replies.
             app.UseMiddleware<DomainExceptionMiddleware>();
-            // Mobile (MobileBoundaryMiddleware, MobileAssetMiddleware, UseRateLimiter here and
-            // MobileSessionMiddleware after UseAuthentication) joins with the mobile issue.
+            // The mobile gate comes before authentication (it drops any Authorization header); the
+            // mobile session replaces the principal after it.
+            if (mobileBoundary) app.UseMiddleware<MobileBoundaryMiddleware>();
+            app.UseMiddleware<MobileAssetMiddleware>();
             app.UseMiddleware<RuntimeCompatibilityMiddleware>();
+            app.UseRateLimiter();
             app.UseAuthentication();
+            app.UseMiddleware<MobileSessionMiddleware>();
             app.UseAuthorization();
         }
 
@@ -174,17 +204,39 @@ namespace GarviLio.Pro.Api
             // Products and inventory
             app.MapProductsEndpoints();
             app.MapInventoryEndpoints();
+            app.MapMobileAuthEndpoints();
+            app.MapMobileStatusEndpoints();
+            // Backup: export, capabilities, restore.
+            app.MapBackupEndpoints();
         }
 
         public static async Task RunStartupStepsAsync(WebApplication app)
         {
             var logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("GarviLio.Pro.Api.Startup");
+            // The bundled server, when enabled, must answer before anything opens the database.
+            using (new StartupTiming("postgres_portable", logger))
+                await app.Services.GetRequiredService<PostgresPortableManager>().StartAsync();
             // In the developer session the installed database must already hold every script.
             if (VisualStudioApiSession.Requested)
             {
                 using (new StartupTiming("developer_database_validation", logger))
                     await VisualStudioApiSession.ValidateDatabaseAsync(app.Configuration);
                 return;
+            }
+            // A switch left unfinished by an interrupted restore is finished or undone before the
+            // database is opened.
+            using (new StartupTiming("backup_restore_recovery", logger))
+            await using (var scope = app.Services.CreateAsyncScope())
+                await scope.ServiceProvider.GetRequiredService<BackupRestoreService>().RecoverStartupAsync();
+            // The installed service is checked and the default database password rotated before
+            // any pooled connection exists (the rotation refuses while other sessions are open).
+            if (OperatingSystem.IsWindows())
+            {
+                var dataDirectory = app.Services.GetRequiredService<PostgresPortableManager>().DataDirectory;
+                using (new StartupTiming("existing_postgres_verification", logger))
+                    ExistingPostgresConfiguration.Verify(app.Configuration, dataDirectory);
+                using (new StartupTiming("local_credentials", logger))
+                    LocalDatabaseCredentialUpgrade.Run(app.Configuration, app.Services.GetRequiredService<Db>(), dataDirectory, new LocalCredentialDatabase());
             }
             using (new StartupTiming("database_schema", logger))
                 await app.Services.GetRequiredService<DatabaseInitializer>().EnsureAsync();
