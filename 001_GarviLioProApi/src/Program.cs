@@ -83,6 +83,15 @@ namespace GarviLio.Pro.Api
             services.AddScoped<SerialUnitQueries>();
             services.AddScoped<PaymentQueryService>();
             services.AddScoped<PurchaseDocumentsService>();
+            // Network and ops: handshake, configuration, nodes, LAN discovery, installations.
+            services.AddScoped<NetworkConfigurationService>();
+            services.AddScoped<NetworkServerIdentityService>();
+            services.AddHostedService<LanDiscoveryHostedService>();
+            services.AddScoped<OpsService>();
+            services.AddSingleton<InstallationIdentityService>();
+            services.AddSingleton<InstallationStatusService>();
+            services.AddSingleton<InstallationLicensingProjectionService>();
+            services.AddSingleton<InstallationUpdateProjectionService>();
 
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
             {
@@ -123,6 +132,9 @@ namespace GarviLio.Pro.Api
             app.MapInventoryCountEndpoints();
             // Backup: export, capabilities, restore.
             app.MapBackupEndpoints();
+            // Network and ops.
+            app.MapNetworkEndpoints();
+            app.MapOpsEndpoints();
         }
 
         public static async Task RunStartupStepsAsync(WebApplication app)

@@ -54,8 +54,8 @@ public sealed class NetworkServerIdentityService
 
             return new NetworkServerSignedIdentity(
                 KeyId: identity.KeyId,
-                PublicKeySpki: Convert.ToBase64String(identity.PublicKeySpki),
-                PublicKeySha256: identity.PublicKeySha256,
+                PublicKey: Convert.ToBase64String(identity.PublicKeySpki),
+                PublicKeyFingerprint: identity.PublicKeySha256,
                 Signature: Convert.ToBase64String(signature),
                 SignatureAlgorithm: "ECDSA_P256_SHA256");
         }

@@ -73,7 +73,7 @@ public sealed class OpsService
     /// stable order between pages.
     /// </summary>
     private static readonly GridReadDefinition<InstallationListItem> InstallationsDefinition = new(
-        defaultSortColumn: "Id",
+        key: "Id",
         defaultSorts: new[]
         {
             new GridSort("LastSeenAt", true),
@@ -81,7 +81,7 @@ public sealed class OpsService
         });
 
     private static readonly GridReadDefinition<InstallationHeartbeatItem> HeartbeatsDefinition = new(
-        defaultSortColumn: "Id",
+        key: "Id",
         defaultSorts: new[]
         {
             new GridSort("ReceivedAt", true),
@@ -89,7 +89,7 @@ public sealed class OpsService
         });
 
     private static readonly GridReadDefinition<InstallationEventItem> EventsDefinition = new(
-        defaultSortColumn: "Id",
+        key: "Id",
         defaultSorts: new[]
         {
             new GridSort("CreatedAt", true),
@@ -705,7 +705,7 @@ public sealed class OpsService
                 LIMIT 200
                 """,
                 new { Channel = normalizedChannel },
-                commandFlags: CommandFlags.Buffered,
+                flags: CommandFlags.Buffered,
                 cancellationToken: cancellationToken));
 
         return rows.AsList();
@@ -919,7 +919,7 @@ public sealed class OpsService
                 LIMIT 1
                 """,
                 new { Channel = normalizedChannel },
-                commandFlags: CommandFlags.Buffered,
+                flags: CommandFlags.Buffered,
                 cancellationToken: cancellationToken));
 
         return ToManifest(release ?? throw new InvalidOperationException("ops_release_not_found"));
