@@ -142,6 +142,15 @@ namespace GarviLio.Pro.Api
             // Mobile access: the phone web app on its own listener, its sessions, devices, licence
             // state, renewal and the login/refresh rate limits.
             services.AddMobileAccess(configuration);
+            // Network and ops: handshake, configuration, nodes, LAN discovery, installations.
+            services.AddScoped<NetworkConfigurationService>();
+            services.AddScoped<NetworkServerIdentityService>();
+            services.AddHostedService<LanDiscoveryHostedService>();
+            services.AddScoped<OpsService>();
+            services.AddSingleton<InstallationIdentityService>();
+            services.AddSingleton<InstallationStatusService>();
+            services.AddSingleton<InstallationLicensingProjectionService>();
+            services.AddSingleton<InstallationUpdateProjectionService>();
 
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
             {
@@ -208,6 +217,9 @@ namespace GarviLio.Pro.Api
             app.MapMobileStatusEndpoints();
             // Backup: export, capabilities, restore.
             app.MapBackupEndpoints();
+            // Network and ops.
+            app.MapNetworkEndpoints();
+            app.MapOpsEndpoints();
         }
 
         public static async Task RunStartupStepsAsync(WebApplication app)
