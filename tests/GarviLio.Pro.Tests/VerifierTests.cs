@@ -3,51 +3,28 @@ using Npgsql;
 namespace GarviLio.Pro.Tests;
 
 /// <summary>
-/// A fresh database on the local cluster with the API's schema scripts applied, seeded by the
-/// verifier's own --seed. Temporary: plain Npgsql until DatabaseInitializer creates it.
+/// A fresh database on the local cluster, its schema applied by the API's own DatabaseInitializer
+/// (through ApiHostFixture), then seeded by the verifier's own --seed.
 /// </summary>
 public sealed class VerifierDatabase : IAsyncLifetime
 {
-    private const string Server = "Host=127.0.0.1;Port=5433;Username=garvilio_app;Password=change_me;Pooling=false";
-    private readonly string _name = "verifier_test_" + Guid.NewGuid().ToString("N");
-    public string ConnectionString => Server + ";Database=" + _name;
+    private readonly ApiHostFixture _api = new();
+    public string ConnectionString => _api.ConnectionString;
     public int SeedExitCode { get; private set; }
 
     public async Task InitializeAsync()
     {
-        await AdminAsync("CREATE DATABASE " + _name);
-        var data = Path.Combine(Root(), "001_GarviLioProApi", "Data");
-        await using (var connection = new NpgsqlConnection(ConnectionString))
-        {
-            await connection.OpenAsync();
-            foreach (var script in new[] { "Schema.sql", "Seed.sql" })
-                await new NpgsqlCommand(await File.ReadAllTextAsync(Path.Combine(data, script)), connection).ExecuteNonQueryAsync();
-            await new NpgsqlCommand("INSERT INTO users (username, full_name, role_id, password_hash, is_active) VALUES ('admin', 'Super Admin', 'admin', '-', TRUE)", connection).ExecuteNonQueryAsync();
-        }
+        await _api.InitializeAsync();
         SeedExitCode = await CoherenceVerifier.RunAsync(["--seed", "--connection=" + ConnectionString]);
     }
 
-    public Task DisposeAsync() => AdminAsync($"DROP DATABASE IF EXISTS {_name} WITH (FORCE)");
+    public Task DisposeAsync() => _api.DisposeAsync();
 
     public async Task ExecuteAsync(string sql)
     {
         await using var connection = new NpgsqlConnection(ConnectionString);
         await connection.OpenAsync();
         await new NpgsqlCommand(sql, connection).ExecuteNonQueryAsync();
-    }
-
-    private static async Task AdminAsync(string sql)
-    {
-        await using var connection = new NpgsqlConnection(Server + ";Database=postgres");
-        await connection.OpenAsync();
-        await new NpgsqlCommand(sql, connection).ExecuteNonQueryAsync();
-    }
-
-    private static string Root()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(directory.FullName, "GarviLioPro.sln"))) directory = directory.Parent!;
-        return directory.FullName;
     }
 }
 
