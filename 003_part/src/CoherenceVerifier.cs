@@ -324,7 +324,7 @@ WHERE schemaname = 'public'
            im.reference_id,
            CASE WHEN im.reference_id ~ '^[0-9]+$' THEN im.reference_id::BIGINT END AS reference_row_id
     FROM inventory_movements im
-    WHERE im.reference_type IS NOT NULL
+    WHERE im.reference_type IN ('purchase_order_line', 'sales_order_line', 'purchase_credit_note_line', 'sales_credit_note_line')
       AND im.reference_id IS NOT NULL
 )
 SELECT 'movement=' || refs.id || ' unresolved=' || refs.reference_type || ':' || refs.reference_id

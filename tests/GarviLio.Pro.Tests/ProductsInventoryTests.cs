@@ -131,6 +131,13 @@ public class ProductsInventoryTests(ApiHostFixture api) : IClassFixture<ApiHostF
         var cancelled = await inventory.OpenCountSessionAsync(new("full", null, null, true, "direct", null, null, null, null));
         Assert.Equal("cancelled", (await inventory.CancelCountSessionAsync(cancelled.Id, "later")).Status);
         Assert.Equal("invalid_scope_kind", (await Assert.ThrowsAsync<InventoryApiException>(() => inventory.OpenCountSessionAsync(new("shelf", null, null, null, "direct", null, null, null, null)))).Code);
+        // Count and loss movements resolve for the verifier, which a restore runs.
+        var previous = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try { await CoherenceVerifier.RunAsync(["--connection=" + api.ConnectionString]); }
+        finally { Console.SetOut(previous); }
+        Assert.Contains("PASS inventory.movement_references", output.ToString());
     }
 
     [Fact]
