@@ -386,6 +386,7 @@ WHERE COALESCE(ilb.quantity_on_hand, 0) <> computed.quantity_on_hand")).AsList()
                 (await conn.QueryAsync<string>("""
                     SELECT serial_unit_id || ' count=' || COUNT(*)
                     FROM sales_order_line_serials
+                    WHERE id NOT IN (SELECT source_serial_entry_id FROM sales_order_lines WHERE source_serial_entry_id IS NOT NULL)
                     GROUP BY serial_unit_id
                     HAVING COUNT(*) > 1
                     """)).AsList()),

@@ -14,7 +14,7 @@ public static class ProformaEndpoints
         // itself.
         var group = app.MapGroup("/sales/proformas").RequireAuthorization().WithTags("Proformas");
         group.MapMethods("/page", new[] { "GET", "POST" }, async (
-            [FromBody] GridReadRequest? gridQuery, ProformaService service, ClaimsPrincipal user, CancellationToken ct) =>
+            GridReadRequest? gridQuery, ProformaService service, ClaimsPrincipal user, CancellationToken ct) =>
                 Has(user, "sales.view")
                     ? await GridReadResult.ExecuteAsync(() => service.ListPageAsync(GridPageSql.Parse(gridQuery) ??
                         new GarviLio.Pro.Core.Lists.GridReadQuery(), ct))
