@@ -21,8 +21,10 @@ namespace GarviLio.Pro.Api
     using GarviLio.Pro.Api.Customers;
     using GarviLio.Pro.Api.Cash;
     using GarviLio.Pro.Api.CreditNotes;
+    using GarviLio.Pro.Api.Dashboard;
     using GarviLio.Pro.Api.Data;
     using GarviLio.Pro.Api.Documents;
+    using GarviLio.Pro.Api.Expenses;
     using GarviLio.Pro.Api.Inventory;
     using GarviLio.Pro.Api.Network;
     using GarviLio.Pro.Api.Ops;
@@ -30,6 +32,7 @@ namespace GarviLio.Pro.Api
     using GarviLio.Pro.Api.Proformas;
     using GarviLio.Pro.Api.Products;
     using GarviLio.Pro.Api.Purchases;
+    using GarviLio.Pro.Api.Reports;
     using GarviLio.Pro.Api.Runtime;
     using GarviLio.Pro.Api.Sales;
     using GarviLio.Pro.Api.Settings;
@@ -121,6 +124,11 @@ namespace GarviLio.Pro.Api
             services.AddScoped<ProductLabelService>();
             services.AddScoped<InventoryService>();
             services.AddScoped<InventoryAdjustmentService>();
+            // Expenses, reports and dashboard
+            services.AddScoped<ExpenseCalculationService>();
+            services.AddScoped<ExpensesService>();
+            services.AddScoped<ReportingService>();
+            services.AddScoped<DashboardService>();
 
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
             {
@@ -173,6 +181,10 @@ namespace GarviLio.Pro.Api
             // Products and inventory
             app.MapProductsEndpoints();
             app.MapInventoryEndpoints();
+            // Expenses, reports and dashboard
+            app.MapExpensesEndpoints();
+            app.MapReportsEndpoints();
+            app.MapDashboardEndpoints();
         }
 
         public static async Task RunStartupStepsAsync(WebApplication app)

@@ -1,6 +1,7 @@
 using System.Data;
 using GarviLio.Pro.Api.Documents;
 using GarviLio.Pro.Core.Calculations;
+using GarviLio.Pro.Core.Expenses;
 
 namespace GarviLio.Pro.Api.Expenses;
 
@@ -30,7 +31,7 @@ public sealed class ExpenseCalculationService
         // Each line is treated as quantity 1 with no discount, so the unit price is the line net
         // before rounding.
         var documentResult = LineMoneyMath.ComputeDocument(
-            sourceLines.Select(line => new DocumentLineInput(1m, line.AmountExcludingTax, "none", 0m, line.TaxRate)).ToArray(),
+            sourceLines.Select(line => new DocumentLineInput(1m, line.AmountExcludingTax, "none", 0m, line.TaxRate, true)).ToArray(),
             "none",
             0m,
             fiscalPolicy.RoundingPrecision);

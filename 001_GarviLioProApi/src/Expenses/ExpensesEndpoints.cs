@@ -1,5 +1,6 @@
 using System.Security.Claims;
 using GarviLio.Pro.Api.Data;
+using GarviLio.Pro.Core.Expenses;
 
 namespace GarviLio.Pro.Api.Expenses;
 

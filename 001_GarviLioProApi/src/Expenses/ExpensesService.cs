@@ -8,6 +8,7 @@ using GarviLio.Pro.Api.Audit;
 using GarviLio.Pro.Api.Cash;
 using GarviLio.Pro.Api.Data;
 using GarviLio.Pro.Api.Documents;
+using GarviLio.Pro.Core.Expenses;
 using GarviLio.Pro.Core.Lists;
 
 namespace GarviLio.Pro.Api.Expenses;
@@ -287,7 +288,7 @@ public sealed class ExpensesService
                 totalAmount = totals.Total,
                 paymentMethod
             },
-            ClientRequestId: clientRequestId));
+            CorrelationId: clientRequestId));
 
         await transaction.CommitAsync();
         return await GetAsync(expenseId);

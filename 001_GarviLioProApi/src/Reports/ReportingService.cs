@@ -5,6 +5,10 @@ using GarviLio.Pro.Api.Dashboard;
 using GarviLio.Pro.Api.Data;
 using GarviLio.Pro.Core.Dashboard;
 using GarviLio.Pro.Core.Lists;
+using DashboardSummary = GarviLio.Pro.Api.Dashboard.DashboardSummary;
+using DashboardMetric = GarviLio.Pro.Api.Dashboard.DashboardMetric;
+using DashboardChart = GarviLio.Pro.Api.Dashboard.DashboardChart;
+using DashboardChartPoint = GarviLio.Pro.Api.Dashboard.DashboardChartPoint;
 
 namespace GarviLio.Pro.Api.Reports;
 

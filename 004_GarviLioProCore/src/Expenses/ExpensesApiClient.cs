@@ -21,7 +21,7 @@ public sealed record CreateExpenseLineRequest(
     decimal TaxRate,
     string? Notes);
 
-public sealed class ExpenseListItem
+public class ExpenseListItem
 {
     public long Id { get; set; }
     public long DocumentId { get; set; }
