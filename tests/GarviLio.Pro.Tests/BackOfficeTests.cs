@@ -57,6 +57,10 @@ public class BackOfficeTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>
         Assert.Equal((140m, 22.6m, 162.6m, "posted", "Sonelgaz"), (created.TotalSubtotal, created.TotalTax, created.TotalAmount, created.Status, created.BeneficiaryName));
         Assert.Matches(@"^BDP/\d{4}/\d{6}$", created.DocumentNumber);
         Assert.Contains(await expenses.ListAsync(null, null, "sonelgaz"), x => x.Id == created.Id);
+        var reports = new ReportsApiClient(api.BaseUrl, await TokenAsync());
+        Assert.Contains(await reports.GetExpensesAsync(null, null), x => x.ExpenseId == created.Id && x.TotalAmount == 162.6m);
+        var reportPage = await reports.ReadPageAsync<ReportExpenseRow>("expenses", null, null, new GridReadQuery { Filters = [new GridFilter("DocumentNumber", "equals", created.DocumentNumber)] });
+        Assert.Equal("Sonelgaz", Assert.Single(reportPage.Items).BeneficiaryName);
 
         await expenses.CancelAsync(created.Id);
         var page = await expenses.ListPageAsync(null, null, null, new GridReadQuery { Filters = [new GridFilter("DocumentNumber", "equals", created.DocumentNumber)] });
