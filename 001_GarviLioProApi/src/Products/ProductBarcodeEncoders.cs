@@ -1,8 +1,5 @@
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
-
-[assembly: InternalsVisibleTo("GarviLio.Pro.Tests")]
 
 namespace GarviLio.Pro.Api.Products;
 
