@@ -88,10 +88,9 @@ public sealed class ApiHostManager : IDisposable
             await using (var pipe = new NamedPipeClientStream(".", "GarviLio.Pro.DesktopSetup." + api.Id, PipeDirection.InOut, PipeOptions.Asynchronous))
             {
                 await pipe.ConnectAsync(10_000);
-                await using var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
-                await writer.WriteLineAsync(JsonSerializer.Serialize(new { operationId, accessToken = session.AccessToken }));
-                using var reader = new StreamReader(pipe, leaveOpen: true);
-                using var reply = JsonDocument.Parse(await reader.ReadLineAsync() ?? throw new InvalidOperationException("background_installer_result_unknown"));
+                // The API's DesktopSetupChannel speaks length-prefixed frames of camelCase JSON.
+                await RuntimeHandoffFrames.WriteAsync(pipe, JsonSerializer.SerializeToUtf8Bytes(new { operationId, accessToken = session.AccessToken }), CancellationToken.None);
+                using var reply = JsonDocument.Parse(await RuntimeHandoffFrames.ReadAsync(pipe, 16384, CancellationToken.None));
                 if (reply.RootElement.GetProperty("status").GetString() != "transferred")
                     throw new InvalidOperationException(reply.RootElement.GetProperty("code").GetString() is { Length: > 0 } code ? code : "background_installer_failed");
             }
