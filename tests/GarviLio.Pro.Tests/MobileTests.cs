@@ -112,6 +112,9 @@ public class MobileTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>
         using (var me = await phone.SendAsync(HttpMethod.Get, "/mobile/auth/me"))
             Assert.Equal("admin", (await me.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("username").GetString());
         (await phone.SendAsync(HttpMethod.Get, "/mobile/installation-proof")).EnsureSuccessStatusCode();
+        // The session cookie signs the phone in on the routes it may read.
+        (await phone.SendAsync(HttpMethod.Get, "/dashboard/summary")).EnsureSuccessStatusCode();
+        (await phone.SendAsync(HttpMethod.Get, "/inventory/stock")).EnsureSuccessStatusCode();
 
         // A refresh rotates both cookies and ends the earlier session.
         var before = new Dictionary<string, string>(phone.Cookies);

@@ -1,5 +1,6 @@
 using GarviLio.Pro.Core.Auth;
 using GarviLio.Pro.Core.Cash;
+using GarviLio.Pro.Core.Customers;
 using GarviLio.Pro.Core.Lists;
 using GarviLio.Pro.Core.Payments;
 using GarviLio.Pro.Core.Sales;
@@ -42,6 +43,9 @@ public class PaymentsCashTests(ApiHostFixture api) : IClassFixture<ApiHostFixtur
         var open = (await payments.GetOpenEntriesPageAsync(true, customerId, new GridReadQuery())).Items;
         Assert.Equal(40m, open.Single(x => x.LedgerEntryId == debitId).OpenAmount);
         Assert.Equal(10m, open.Single(x => x.LedgerEntryId == first.LedgerEntryId).OpenAmount);
+        // The customer's situation shows the sale and the receipt: 100 owed, 70 paid.
+        var situation = (await new CustomersApiClient(api.BaseUrl, await TokenAsync()).GetSituationAsync(customerId))!;
+        Assert.Equal((100m, 70m, 30m), (situation.TotalDebit, situation.TotalCredit, situation.CurrentBalance));
 
         // The 10 left on the receipt is refunded; a second receipt is settled by hand against the sale.
         await payments.RegisterCustomerRefundAsync(new RegisterCustomerRefundRequest(customerId, null, null, "bank", 10m, "",
