@@ -7,12 +7,15 @@ using System.Windows.Input;
 using GarviLio.Pro.Core;
 using GarviLio.Pro.Core.Auth;
 using GarviLio.Pro.Core.Runtime;
+using DorleRa.CreditNotes;
+using DorleRa.Dashboard;
 using DorleRa.Ops;
 using DorleRa.Shared.Shell;
 using DorleRa.Shared.UnsavedChanges;
 using DorleRa.Shared.Updates;
 using DorleRa.Shared.UserFeedback;
 using DorleRa.Shell;
+using DorleRa.Treasury;
 using DorleRa.Workspace;
 
 namespace DorleRa;
@@ -43,8 +46,23 @@ public partial class MainWindow : Window
     /// </summary>
     private static readonly ModuleDescriptor[] ShellModules =
     [
+        new("dashboard", "Menu.Dashboard", "Nav.General", "dashboard", OpenDashboard),
+        new("treasury", "Menu.Treasury", "Nav.Finance", "treasury", s => new TreasuryView(s)),
+        new("credit-notes", "Menu.CreditNotes", "Nav.Operations", "credit-notes", s => new CreditNotesHubView(s)),
         new("ops", "Menu.Ops", "Nav.System", "ops", s => new OpsView(s))
     ];
+
+    /// <summary>
+    /// The dashboard loads for the session's permissions; its quick actions open their modules.
+    /// </summary>
+    private static DashboardView OpenDashboard(AuthSession session)
+    {
+        var view = new DashboardView();
+        view.Configure(session, new HashSet<string>(session.User.Permissions, StringComparer.OrdinalIgnoreCase));
+        view.ActionRequested += (_, item) => (Window.GetWindow(view) as MainWindow)?.OpenModule(item.Key);
+        view.Loaded += async (_, _) => await view.LoadAsync();
+        return view;
+    }
 
     private readonly AuthSession _session;
     private readonly AppSettings _settings = AppSettings.Load();

@@ -118,7 +118,7 @@ public partial class CashView : UserControl
         _isLoading = true;
         try
         {
-            var read = _api.CreateEntriesRead();
+            var read = _api.CreateEntriesRead(null);
             // A true result means the shared grid reader handled the load, including its own
             // errors. The fixed 500-row fetch below runs only when it returns false.
             if (await GridReadBinding.LoadAsync<CashJournalEntryRowView>(
@@ -130,7 +130,7 @@ public partial class CashView : UserControl
                 FeedbackHost.Clear(Feedback);
                 return;
             }
-            var items = await _api.GetEntriesAsync(limit: 500);
+            var items = await _api.GetEntriesAsync(null, limit: 500);
             EntriesGrid.ItemsSource = items.Select(x => new CashJournalEntryRowView(x)).ToArray();
             // This count is the number of rows received. It can stop at the 500-row limit even
             // when more entries exist.

@@ -12,7 +12,7 @@ public partial class CreditNotesHubView : UserControl
         InitializeComponent();
         // The same list views are reused with selectForCreditNote set, so picking a row here
         // chooses the source document for a credit note instead of opening it normally.
-        SalesSourcesHost.Content = new SalesDocumentsView(session, selectForCreditNote: true);
-        PurchaseSourcesHost.Content = new PurchaseDocumentsView(session, selectForCreditNote: true);
+        SalesSourcesHost.Content = new SalesDocumentsView(session, returnableOnly: true);
+        PurchaseSourcesHost.Content = new PurchaseDocumentsView(session, returnableOnly: true);
     }
 }

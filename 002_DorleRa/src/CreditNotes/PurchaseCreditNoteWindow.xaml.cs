@@ -272,7 +272,7 @@ namespace DorleRa.CreditNotes
                 // ExecuteAsync receives both the post and recover calls, while ResumeAsync
                 // receives only the resume call.
                 var result = resume
-                    ? await _recovery!.ResumeAsync(_pendingRequest!, execute: true,
+                    ? await _recovery!.ResumeAsync(_pendingRequest!, confirmed: true,
                         _api.ResumePurchaseAsync)
                     : await _recovery!.ExecuteAsync(_pendingRequest!, _api.PostPurchaseAsync,
                         _api.RecoverPurchaseAsync);

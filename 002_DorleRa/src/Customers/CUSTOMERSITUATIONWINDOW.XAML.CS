@@ -51,8 +51,8 @@ public partial class CustomerSituationWindow : Window
         ReadOnlyGridFactory.Create(
             SituationGrid,
             typeof(CustomerSituationRow),
-            total: null,
-            compactDetailGrids: false);
+            specializedView: null,
+            nativeOnly: false);
         Loaded += async (_, _) => await LoadRowsAsync();
     }
 
@@ -154,7 +154,7 @@ public partial class CustomerSituationWindow : Window
 
             CustomerSituationResponse situation = await _customersApi.GetSituationAsync(
                 _customerId,
-                includeEntry: true);
+                includeItems: true);
             Render(situation);
         }
         catch (OperationCanceledException)
@@ -202,7 +202,7 @@ public partial class CustomerSituationWindow : Window
 
         try
         {
-            Render(await _customersApi.GetSituationAsync(_customerId, includeEntry: false));
+            Render(await _customersApi.GetSituationAsync(_customerId, includeItems: false));
             await LoadRowsAsync();
             if (dialog.PostedCreditNote is not null)
             {

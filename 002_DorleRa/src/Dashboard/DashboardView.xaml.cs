@@ -296,7 +296,7 @@ public partial class DashboardView : UserControl
             : Text("Dashboard.CategoryActions");
         // Item returns null for actions the role or permissions do not allow, and those are
         // dropped here. With no allowed action, the panel hides and the empty text shows.
-        _currentActions = [Item("Menu.Sales", "sales", "sales.create", "+"), Item("Menu.PointOfSale", "pos", "pos.view", "P"), Item("Menu.Purchases", "purchases", "purchases.create", "+"), Item("Menu.Products", "products", "products.create", "+"), Item("Menu.Customers", "customers", "customers.create", "+"), Item("Menu.Reports", "reports", "reports.view", "%")].Where(i => i is not null).Cast<NavItem>().ToArray();
+        _currentActions = new[] { Item("Menu.Sales", "sales", "sales.create", "+"), Item("Menu.PointOfSale", "pos", "pos.view", "P"), Item("Menu.Purchases", "purchases", "purchases.create", "+"), Item("Menu.Products", "products", "products.create", "+"), Item("Menu.Customers", "customers", "customers.create", "+"), Item("Menu.Reports", "reports", "reports.view", "%") }.Where(i => i is not null).Cast<NavItem>().ToArray();
         ActionsControl.ItemsSource = _currentActions;
         NoActionsText.Visibility = _currentActions.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         ActionsPanel.Visibility = _currentActions.Count == 0 ? Visibility.Collapsed : Visibility.Visible;

@@ -340,7 +340,7 @@ public partial class InventoryCountView : UserControl, IHasUnsavedChanges
             null,
             BlindBox.IsChecked == true,
             ComboValue(ValidationBox) ?? "approval",
-            threshold);
+            threshold, null, null, null);
         await RunAsync(async () =>
         {
             var detail = await _api.OpenCountSessionAsync(request);
@@ -645,7 +645,7 @@ public partial class InventoryCountView : UserControl, IHasUnsavedChanges
             SessionsGrid.SelectedItem = rows.FirstOrDefault(x => x.Id == id);
     }
 
-    private static string? ComboValue(ComboBox comboBox) =>
+    private static string? ComboValue(System.Windows.Controls.Primitives.Selector comboBox) =>
         (comboBox.SelectedItem as ComboBoxItem)?.Tag?.ToString();
 
     private static bool TryParseDecimal(string text, out decimal value)

@@ -290,7 +290,7 @@ public partial class PaymentsView : UserControl, IHasUnsavedChanges
         var loaded = false;
         await RunAsync(async () =>
         {
-            var items = await _customersApi.SearchAsync(CustomerSearchBox.Text);
+            var items = await _customersApi.SearchAsync(CustomerSearchBox.Text, includeInactive: false);
             // Swapping ItemsSource and setting SelectedIndex raise SelectionChanged. The flag
             // keeps ChangeCounterpartyAsync out until the state below is reset.
             _changingCounterparty = true;
@@ -402,7 +402,7 @@ public partial class PaymentsView : UserControl, IHasUnsavedChanges
 
         var entries = await _paymentsApi.GetCustomerOpenEntriesAsync(customerId);
         CustomerEntriesGrid.ItemsSource = entries
-            .Select(x => new PaymentOpenEntryRow(x, customer: true))
+            .Select(x => new PaymentOpenEntryRow(x, isCustomer: true))
             .ToArray();
         CustomerAmountBox.Text = "";
     }
@@ -417,7 +417,7 @@ public partial class PaymentsView : UserControl, IHasUnsavedChanges
 
         var entries = await _paymentsApi.GetSupplierOpenEntriesAsync(supplierId);
         SupplierEntriesGrid.ItemsSource = entries
-            .Select(x => new PaymentOpenEntryRow(x, customer: false))
+            .Select(x => new PaymentOpenEntryRow(x, isCustomer: false))
             .ToArray();
         SupplierAmountBox.Text = "";
     }
@@ -446,13 +446,13 @@ public partial class PaymentsView : UserControl, IHasUnsavedChanges
         {
             await _paymentsApi.RegisterCustomerReceiptAsync(new RegisterCustomerPaymentRequest(
                 CustomerId: customer.Id,
-                OccurredAt: DateTimeOffset.UtcNow,
+                PaymentDate: DateTimeOffset.UtcNow,
                 PaymentMethod: SelectedPaymentMethod(CustomerMethodBox),
-                TotalAmount: amount,
+                Amount: amount,
                 Notes: CustomerNotesBox.Text,
-                Allocations: rows.Select(x => new DebtAllocationRequest(x.LedgerEntryId, x.AllocationAmount)).ToArray(),
+                DebtAllocations: rows.Select(x => new DebtAllocationRequest(x.LedgerEntryId, x.AllocationAmount)).ToArray(),
                 TreasuryAccountId: SelectedTreasuryAccountId(CustomerTreasuryAccountBox),
-                IdempotencyKey: requestId));
+                ClientRequestId: requestId));
             // The grid is detached before reloading so old rows and allocations cannot be posted
             // again while the reload runs.
             CustomerEntriesGrid.ItemsSource = null;
@@ -482,14 +482,14 @@ public partial class PaymentsView : UserControl, IHasUnsavedChanges
         {
             await _paymentsApi.RegisterCustomerRefundAsync(new RegisterCustomerRefundRequest(
                 CustomerId: customer.Id,
-                SourceSaleInvoiceId: null,
-                OccurredAt: DateTimeOffset.UtcNow,
+                SourceDocumentId: null,
+                RefundDate: DateTimeOffset.UtcNow,
                 PaymentMethod: SelectedPaymentMethod(CustomerMethodBox),
-                TotalAmount: amount,
+                Amount: amount,
                 Notes: CustomerNotesBox.Text,
-                Allocations: rows.Select(x => new RefundCreditAllocationRequest(x.LedgerEntryId, x.AllocationAmount)).ToArray(),
+                CreditAllocations: rows.Select(x => new RefundCreditAllocationRequest(x.LedgerEntryId, x.AllocationAmount)).ToArray(),
                 TreasuryAccountId: SelectedTreasuryAccountId(CustomerTreasuryAccountBox),
-                IdempotencyKey: requestId));
+                ClientRequestId: requestId));
             CustomerEntriesGrid.ItemsSource = null;
             CustomerAmountBox.Text = "";
             await LoadCustomerEntriesAsync(customer.Id);
@@ -515,7 +515,7 @@ public partial class PaymentsView : UserControl, IHasUnsavedChanges
         {
             await _paymentsApi.RegisterCustomerSettlementAsync(new RegisterCustomerSettlementRequest(
                 CustomerId: customer.Id,
-                IdempotencyKey: Guid.NewGuid().ToString("N"),
+                ClientRequestId: Guid.NewGuid().ToString("N"),
                 Allocations: allocations));
             CustomerEntriesGrid.ItemsSource = null;
             CustomerAmountBox.Text = "";
@@ -545,13 +545,13 @@ public partial class PaymentsView : UserControl, IHasUnsavedChanges
         {
             await _paymentsApi.RegisterSupplierPaymentAsync(new RegisterSupplierPaymentRequest(
                 SupplierId: supplier.Id,
-                OccurredAt: DateTimeOffset.UtcNow,
+                PaymentDate: DateTimeOffset.UtcNow,
                 PaymentMethod: SelectedPaymentMethod(SupplierMethodBox),
-                TotalAmount: amount,
+                Amount: amount,
                 Notes: SupplierNotesBox.Text,
-                Allocations: rows.Select(x => new DebtAllocationRequest(x.LedgerEntryId, x.AllocationAmount)).ToArray(),
+                DebtAllocations: rows.Select(x => new DebtAllocationRequest(x.LedgerEntryId, x.AllocationAmount)).ToArray(),
                 TreasuryAccountId: SelectedTreasuryAccountId(SupplierTreasuryAccountBox),
-                IdempotencyKey: requestId));
+                ClientRequestId: requestId));
             SupplierEntriesGrid.ItemsSource = null;
             SupplierAmountBox.Text = "";
             await LoadSupplierEntriesAsync(supplier.Id);
@@ -578,14 +578,14 @@ public partial class PaymentsView : UserControl, IHasUnsavedChanges
         {
             await _paymentsApi.RegisterSupplierRefundReceivedAsync(new RegisterSupplierRefundRequest(
                 SupplierId: supplier.Id,
-                SourcePurchaseInvoiceId: null,
-                OccurredAt: DateTimeOffset.UtcNow,
+                SourceDocumentId: null,
+                RefundDate: DateTimeOffset.UtcNow,
                 PaymentMethod: SelectedPaymentMethod(SupplierMethodBox),
-                TotalAmount: amount,
+                Amount: amount,
                 Notes: SupplierNotesBox.Text,
-                Allocations: rows.Select(x => new RefundCreditAllocationRequest(x.LedgerEntryId, x.AllocationAmount)).ToArray(),
+                CreditAllocations: rows.Select(x => new RefundCreditAllocationRequest(x.LedgerEntryId, x.AllocationAmount)).ToArray(),
                 TreasuryAccountId: SelectedTreasuryAccountId(SupplierTreasuryAccountBox),
-                IdempotencyKey: requestId));
+                ClientRequestId: requestId));
             SupplierEntriesGrid.ItemsSource = null;
             SupplierAmountBox.Text = "";
             await LoadSupplierEntriesAsync(supplier.Id);
@@ -609,7 +609,7 @@ public partial class PaymentsView : UserControl, IHasUnsavedChanges
         {
             await _paymentsApi.RegisterSupplierSettlementAsync(new RegisterSupplierSettlementRequest(
                 SupplierId: supplier.Id,
-                IdempotencyKey: Guid.NewGuid().ToString("N"),
+                ClientRequestId: Guid.NewGuid().ToString("N"),
                 Allocations: allocations));
             SupplierEntriesGrid.ItemsSource = null;
             SupplierAmountBox.Text = "";

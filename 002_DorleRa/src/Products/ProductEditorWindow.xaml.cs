@@ -105,6 +105,9 @@ public partial class ProductEditorWindow : System.Windows.Window
         LoadLastPurchase(product);
     }
 
+    private void LoadLastPurchase(ProductDetailItem? product) => _lastSupplierId = LastPurchaseDisplay.Show(
+        product, NoLastPurchaseText, LastPurchaseGrid, LastSupplierText, LastPurchaseDateText, LastPurchaseCostText);
+
     private async void LastSupplierText_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         // Clicking does nothing when no suppliers client was supplied or the last purchase has no

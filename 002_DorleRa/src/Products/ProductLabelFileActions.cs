@@ -282,7 +282,7 @@ public static class ProductLabelFileActions
 
         if (payload.ShowBarcodeText)
         {
-            var rect = Box(elements, LabelElementKind.BarcodeText, unit);
+            var rect = Box(elements, LabelElementKind.Code, unit);
             // A serial's IMEI replaces the product's barcode text in the caption. The bars
             // themselves always come from the payload.
             var text = barcodeTextOverride ?? payload.BarcodeText;

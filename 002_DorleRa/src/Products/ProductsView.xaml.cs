@@ -528,6 +528,27 @@ public partial class ProductsView : UserControl, IPresetSearchView
             UiDisplayFormat.Quantity(product.ReorderPoint);
     }
 
+    /// <summary>
+    /// Applied only while the pane still shows that product, since the selection may have moved on.
+    /// </summary>
+    private async Task LoadLastPurchaseAsync(long productId)
+    {
+        _detailProductId = productId;
+        ProductDetailItem? detail;
+        try
+        {
+            detail = await _api.GetAsync(productId);
+        }
+        catch
+        {
+            FeedbackHost.Show(Feedback, AppMessageKind.Error, Text("Products.LoadFailed"));
+            return;
+        }
+        if (_detailProductId == productId)
+            _lastSupplierId = LastPurchaseDisplay.Show(detail, NoLastPurchaseText, LastPurchaseTilesPanel,
+                LastSupplierText, LastPurchaseDateText, LastPurchaseCostText);
+    }
+
     private void ShowDetail(ProductListItem product)
     {
         _isDetailPaneOpen = true;

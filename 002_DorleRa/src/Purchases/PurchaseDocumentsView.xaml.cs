@@ -63,7 +63,7 @@ public partial class PurchaseDocumentsView : UserControl, IPresetSearchView
     public PurchaseDocumentsView(
         AuthSession session,
         bool returnableOnly = false) : this(session,
-            returnableOnly ? PurchaseDocumentsViewMode.ReturnableSources : PurchaseDocumentsViewMode.Operational)
+            returnableOnly ? PurchaseDocumentsViewMode.ReturnableSources : PurchaseDocumentsViewMode.OperationalDocuments)
     {
     }
 
@@ -237,11 +237,11 @@ public partial class PurchaseDocumentsView : UserControl, IPresetSearchView
         EditDocumentMenuItem.IsEnabled = selected;
         // Correction and cancellation are offered only in operational mode, and only for receipts
         // or invoices that still allow a credit note.
-        CorrectDocumentMenuItem.IsEnabled = _mode == PurchaseDocumentsViewMode.Operational
+        CorrectDocumentMenuItem.IsEnabled = _mode == PurchaseDocumentsViewMode.OperationalDocuments
             ? DocumentsGrid.SelectedItem is PurchaseDocumentRowView documentRow && documentRow.CanCreateCreditNote &&
               documentRow.DocumentTypeCode is "purchase_receipt" or "purchase_invoice"
             : false;
-        CancelDocumentMenuItem.IsEnabled = _mode == PurchaseDocumentsViewMode.Operational
+        CancelDocumentMenuItem.IsEnabled = _mode == PurchaseDocumentsViewMode.OperationalDocuments
             ? DocumentsGrid.SelectedItem is PurchaseDocumentRowView cancellableRow && cancellableRow.CanCreateCreditNote &&
               cancellableRow.DocumentTypeCode is "purchase_receipt" or "purchase_invoice"
             : false;
@@ -543,7 +543,7 @@ public partial class PurchaseDocumentsView : UserControl, IPresetSearchView
         if (_mode == PurchaseDocumentsViewMode.CreditNotes)
             return item.DocumentTypeCode == "purchase_credit_note";
 
-        if (_mode == PurchaseDocumentsViewMode.Operational)
+        if (_mode == PurchaseDocumentsViewMode.OperationalDocuments)
         {
             return item.DocumentTypeCode is "purchase_receipt"
                 or "purchase_invoice" or "purchase_order";

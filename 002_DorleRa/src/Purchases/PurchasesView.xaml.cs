@@ -230,7 +230,7 @@ public partial class PurchasesView : UserControl, Shared.UnsavedChanges.IHasUnsa
             return;
         }
 
-        var window = new ProductEditorWindow(_productsApi)
+        var window = new ProductEditorWindow(_productsApi, null, false)
         {
             Owner = Window.GetWindow(this)
         };
@@ -839,7 +839,7 @@ public partial class PurchasesView : UserControl, Shared.UnsavedChanges.IHasUnsa
             return;
         }
 
-        var products = await _productsApi.SearchAsync(searchText);
+        var products = await _productsApi.SearchAsync(searchText, includeInactive: false);
         // Only active products that can be purchased are listed.
         _products = products.Where(x => x.CanBePurchased && x.IsActive).ToArray();
         ProductResultsList.ItemsSource = _products;
@@ -952,7 +952,7 @@ public partial class PurchasesView : UserControl, Shared.UnsavedChanges.IHasUnsa
         var searchText = (_activeProductSearchBox?.Text ?? _searchLine.ProductSearchText).Trim();
         if (!string.IsNullOrWhiteSpace(searchText))
         {
-            var match = await _productsApi.ResolveScanAsync(searchText);
+            var match = await _productsApi.ResolveScanAsync(searchText, includeInactive: true);
             if (match is not null)
             {
                 // A scanned product that is inactive or not purchasable is rejected with a message
@@ -1423,6 +1423,7 @@ public partial class PurchasesView : UserControl, Shared.UnsavedChanges.IHasUnsa
                 x.ExpiresAt is { } lotExpiresAt ? new DateTimeOffset(lotExpiresAt.Date, TimeZoneInfo.Local.GetUtcOffset(lotExpiresAt.Date)) : null,
                 null,
                 x.SerialUnits.Select(s => new PurchaseLineSerialCreateRequest(s.Imei, s.SerialNumber, s.ConditionCode, s.ConditionNotes, s.PurchasePrice, s.PlannedSalePrice, s.Notes)).ToArray(),
+                x.DiscountMode, x.DiscountValue,
                 x.HasCarton ? x.CartonsCount : null,
                 x.HasCarton ? x.UnitsPerCarton : null)).ToArray(),
             _correctionSourceDocumentId);

@@ -72,7 +72,7 @@ public partial class SalesDocumentsView : UserControl, IPresetSearchView
     private readonly TransactionColumnChooser _columnChooser;
 
     public SalesDocumentsView(AuthSession session, bool returnableOnly = false)
-        : this(session, returnableOnly ? SalesDocumentsViewMode.ReturnableSources : SalesDocumentsViewMode.Documents)
+        : this(session, returnableOnly ? SalesDocumentsViewMode.ReturnableSources : SalesDocumentsViewMode.OperationalDocuments)
     {
     }
 
@@ -267,11 +267,11 @@ public partial class SalesDocumentsView : UserControl, IPresetSearchView
         EditDocumentMenuItem.IsEnabled = selected;
         // Correction and cancellation are offered only in Documents mode, for deliveries and
         // invoices that can still take a credit note.
-        CorrectDocumentMenuItem.IsEnabled = _mode == SalesDocumentsViewMode.Documents
+        CorrectDocumentMenuItem.IsEnabled = _mode == SalesDocumentsViewMode.OperationalDocuments
             && DocumentsGrid.SelectedItem is SalesDocumentRowView correction
             && correction.DocumentTypeCode is "sales_delivery" or "sales_invoice"
             && correction.CanCreateCreditNote;
-        CancelDocumentMenuItem.IsEnabled = _mode == SalesDocumentsViewMode.Documents
+        CancelDocumentMenuItem.IsEnabled = _mode == SalesDocumentsViewMode.OperationalDocuments
             && DocumentsGrid.SelectedItem is SalesDocumentRowView cancellation
             && cancellation.DocumentTypeCode is "sales_delivery" or "sales_invoice"
             && cancellation.CanCreateCreditNote;
@@ -571,7 +571,7 @@ public partial class SalesDocumentsView : UserControl, IPresetSearchView
     /// </summary>
     private bool ShouldDisplay(SalesDocumentListItem item) => _mode == SalesDocumentsViewMode.CreditNotes
         ? item.DocumentTypeCode == "sales_credit_note"
-        : _mode == SalesDocumentsViewMode.Documents
+        : _mode == SalesDocumentsViewMode.OperationalDocuments
             ? item.DocumentTypeCode is "sales_delivery" or "sales_invoice"
             : item.CanCreateCreditNote && item.DocumentTypeCode is "sales_delivery" or "sales_invoice";
 

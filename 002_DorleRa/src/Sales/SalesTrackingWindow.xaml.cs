@@ -122,7 +122,7 @@ public partial class SalesTrackingWindow : Window, IHasUnsavedChanges
         {
             var native = await Grids.GridReadBinding.LoadAsync(LotsGrid,
                 (query, ct) => _inventoryApi.ReadGridAsync<InventoryLotListItem>(
-                    "lots", query, search, productId: _line.ProductId, ct: ct), (page, _) =>
+                    "lots", query, search, productId: _line.ProductId, cancellationToken: ct), (page, _) =>
                 {
                     // After each page the chosen lot is looked up by id, not by reference, because
                     // every read brings new item objects; it falls back to the line's saved lot
@@ -139,7 +139,7 @@ public partial class SalesTrackingWindow : Window, IHasUnsavedChanges
                 var selected = (await _inventoryApi.ReadGridAsync<InventoryLotListItem>("lots",
                     new Lists.GridReadQuery { Limit = 1,
                     Filters = [new Lists.GridFilter("LotId", "equals", id.ToString(System.Globalization.CultureInfo.
-                    InvariantCulture))] }, search, productId: _line.ProductId, ct: Grids.GridLifetime.ReadToken(this)))
+                    InvariantCulture))] }, search, productId: _line.ProductId, cancellationToken: Grids.GridLifetime.ReadToken(this)))
                     .Items.FirstOrDefault();
                 _selectedLot = selected;
             }

@@ -197,7 +197,7 @@ public partial class SalesView : UserControl, IHasUnsavedChanges
         {
             // On the first suspected scan character, the control's text and selection are saved so
             // they can be restored if the burst is confirmed as a scan.
-            case ScanCharAction.Candidate:
+            case ScanCharAction.PassThrough:
                 _scanStrayBox = Keyboard.FocusedElement as TextBox;
                 _scanStrayText = _scanStrayBox?.Text;
                 _scanStraySelectionStart = _scanStrayBox?.SelectionStart ?? 0;
@@ -206,7 +206,7 @@ public partial class SalesView : UserControl, IHasUnsavedChanges
             // Once the burst is confirmed, the control gets back its saved text so the first
             // scanned character does not stay in the user's field; this and later scan characters
             // are swallowed.
-            case ScanCharAction.Confirmed:
+            case ScanCharAction.SwallowAndUndoStray:
                 RemoveStrayScanChar();
                 break;
         }
@@ -294,8 +294,8 @@ public partial class SalesView : UserControl, IHasUnsavedChanges
             {
                 var isQuotation = CurrentDocumentType == SalesDocumentType.Proforma;
                 // Kits are expanded into parts for sales but kept whole on quotations.
-                var match = await _productsApi.ResolveScanAsync(code, trackUsage: false,
-                    expandKits: !isQuotation);
+                var match = await _productsApi.ResolveScanAsync(code, includeInactive: false,
+                    forSale: !isQuotation);
                 if (generation != _cartGeneration || _switchingCart)
                 {
                     return;
@@ -817,7 +817,7 @@ public partial class SalesView : UserControl, IHasUnsavedChanges
             return "Proformas.MappingRequired";
         }
 
-        if (CurrentDocumentType == SalesDocumentType.Standard && _selectedCustomer is null)
+        if (CurrentDocumentType == SalesDocumentType.Sale && _selectedCustomer is null)
         {
             return "Sales.CustomerRequired";
         }

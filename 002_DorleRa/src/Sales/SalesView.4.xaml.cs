@@ -85,7 +85,7 @@ public partial class SalesView : System.Windows.Controls.UserControl, IHasUnsave
         _lines.Add(_searchLine);
         _selectedCustomer = null;
         CustomerBox.Clear();
-        ResetProductSearch();
+        ResetProductSearch(false);
         NotesBox.Clear();
         GlobalDiscountValueBox.Clear();
         _globalDiscountMode = "percent";

@@ -182,7 +182,7 @@ public partial class SalesView : UserControl, IHasUnsavedChanges
                         ApplyDraft(draft);
                         _recoveredLegacyCart = true;
                     },
-                    () => ResetEditor(clearMessage: true));
+                    () => ResetEditor(newDocument: true));
             }
 
             // Carts are only set up for users with sales.create. They are skipped while a posted
@@ -307,7 +307,7 @@ public partial class SalesView : UserControl, IHasUnsavedChanges
     private void ApplyPostedDocument(SalesDocumentDetail document)
     {
         _isPostedDocumentView = true;
-        ClearConversion(show: false);
+        ClearConversion(refresh: false);
         _pendingPostedDocumentId = document.DocumentId;
 
         // Document type follows the posted document.
@@ -441,7 +441,7 @@ public partial class SalesView : UserControl, IHasUnsavedChanges
     private void ApplyReplacementDraft(SalesDocumentDetail document)
     {
         _isPostedDocumentView = false;
-        ClearConversion(show: false);
+        ClearConversion(refresh: false);
         ApplyEditableState();
         // Only an invoice maps to Invoice here. Any other type becomes a Delivery Note.
         if (document.DocumentTypeCode == "sales_invoice")

@@ -280,6 +280,16 @@ namespace DorleRa.Sales
             }
         }
 
+        /// <summary>
+        /// Serial lines of the same product and lot with the same discount and tax merge into one;
+        /// the merged line's price is then the average of its units' prices.
+        /// </summary>
+        private static bool CanMergeSerialLine(SalesEditorLine target, SalesEditorLine source) =>
+            !source.IsSearchRow && source.IsSerialTracked && source.ProductId == target.ProductId
+            && source.LotId == target.LotId && source.TaxRate == target.TaxRate
+            && source.DiscountMode == target.DiscountMode && source.DiscountValue == target.DiscountValue
+            && source.DiscountPercent == target.DiscountPercent;
+
         private void LinesGrid_CellEditEnding(object? sender, DataGridCellEditEndingEventArgs e)
         {
             // Recalculation is queued on the dispatcher so it runs after the grid commits the

@@ -31,13 +31,17 @@ namespace DorleRa.Sales;
 public partial class SalesView : UserControl, IHasUnsavedChanges
 {
     private readonly SalesCartApiClient _cartsApi;
+#if false // broken repeats; SalesView.4/.5.xaml.cs and SalesView.cs hold these members
     private readonly ObservableCollection<SalesCartSummary> _carts = [];
     private readonly Dictionary<Guid, int> _cartDisplayNumbers = [];
     private readonly SemaphoreSlim _cartGate = new(1, 1);
+#endif
     private int _nextCartDisplayNumber;
     private Guid? _activeCart;
     private long _cartVersion;
+#if false // broken repeats; SalesView.4/.5.xaml.cs and SalesView.cs hold these members
     private string? _serverCartSignature;
+#endif
     private bool _switchingCart;
     private bool _selectingCart;
     private SalesCartSubmission? _pendingCartSubmission;
@@ -52,6 +56,7 @@ public partial class SalesView : UserControl, IHasUnsavedChanges
     private string _conversionSourceIdentity = "";
     private SalesEditorLine? _proformaMappingLine;
     private SalesOrderCreateRequest? _pendingConversionRequest;
+#if false // broken repeats; SalesView.4/.5.xaml.cs and SalesView.cs hold these members
     private readonly BarcodeScanBuffer _scanBuffer;
     private string _cleanSignature = "";
     private decimal CurrentTaxRate => GarviLio.Pro.Shared.Tax.TaxRate.Parse(TaxRateBox.Text);
@@ -74,6 +79,7 @@ public partial class SalesView : UserControl, IHasUnsavedChanges
             "\u001f",
             System.Text.Json.JsonSerializer.Serialize(Collect()))
         != _cleanSignature;
+#endif
     private readonly SalesApiClient _salesApi;
     private readonly CustomersApiClient _customersApi;
     private readonly ProductsApiClient _productsApi;
@@ -82,10 +88,12 @@ public partial class SalesView : UserControl, IHasUnsavedChanges
     private readonly DocumentPdfApiClient _documentsApi;
     private CustomerListItem? _selectedCustomer;
     private ProductListItem? _selectedProduct;
+#if false // broken repeats; SalesView.4/.5.xaml.cs and SalesView.cs hold these members
     private string CurrentDocumentTypeCode =>
         DeliveryTypeRadio.IsChecked == true ? SalesDocumentType.DeliveryCode :
         ProformaTypeRadio.IsChecked == true ? SalesDocumentType.ProformaCode :
         SalesDocumentType.InvoiceCode;
+#endif
     private TextBox? _activeProductSearchBox;
     private TextBox? _scanStrayBox;
     private string _scanStrayText = "";
@@ -203,7 +211,7 @@ public partial class SalesView : UserControl, IHasUnsavedChanges
                 ApplyCartSnapshot(snapshot);
             else if (DraftRecoveryService.Resolve(Window.GetWindow(this), snapshot, ApplyCartSnapshot, () =>
                      {
-                         ResetEditor(resetPaymentDefaults: true);
+                         ResetEditor();
                          _activeCart = snapshot.Id; _cartVersion = snapshot.Version;
                          _pendingCartSubmission = null;
                          _serverCartSignature = "";

@@ -199,7 +199,7 @@ public partial class SettingsView
             if (candidates.Count == 0)
             {
                 NetworkDiagnostics.Add(new NetworkDiagnosticViewModel(new NetworkDiagnosticItem(
-                    "warning", "network_diagnostics_discovery_none")));
+                    "warning", "network_diagnostics_discovery_none", "")));
                 return;
             }
 
@@ -212,7 +212,7 @@ public partial class SettingsView
         catch
         {
             NetworkDiagnostics.Add(new NetworkDiagnosticViewModel(new NetworkDiagnosticItem(
-                "error", "network_diagnostics_discovery_failed")));
+                "error", "network_diagnostics_discovery_failed", "")));
         }
     }
 
@@ -282,7 +282,7 @@ public partial class SettingsView
             NetworkDiagnostics.Clear();
             NetworkDiagnostics.Add(new NetworkDiagnosticViewModel(
                 new NetworkDiagnosticItem("error", (exception as SettingsApiException)?.Code
-                    ?? "network_diagnostics_load_failed")));
+                    ?? "network_diagnostics_load_failed", "")));
         }
     }
     private void ApplyNetworkServiceStatus(ApiServiceStatus status)
@@ -529,12 +529,12 @@ public partial class SettingsView
                 new DocumentPrintCompany(LegalNameBox.Text, null, null, null, null, RcBox.Text, NifBox.Text,
                     NisBox.Text, AiBox.Text, AddressBox.Text, CityBox.Text, null, PhoneBox.Text, null, null),
                 new DocumentPrintHeader(label, label, now, now, Text("Settings.Ticket.SampleCustomer"),
-                    null, "paid", "cash"),
+                    null, "paid", "cash", null),
                 [new DocumentPrintLine("DEMO", Text("Settings.Ticket.SampleProduct"), "", 2m, 250m, 10m, 0m, 450m, 450m, 0m)],
                 new DocumentPrintTotals(450m, 450m, 0m, 450m, 0m),
                 FooterTextBox.Text, null, _logoContentType, _logoBytes,
                 PrintProfiles.FirstOrDefault(x => x.DocumentTypeCode == "sales_delivery")?.IncludeLogo == true,
-                false, Array.Empty<string>(), TicketEditor.Value);
+                false, Array.Empty<string>());
             DocumentPdfFileActions.Preview(payload);
         }
         catch { ShowStatus(Text("Documents.PrintFailed"), true); }

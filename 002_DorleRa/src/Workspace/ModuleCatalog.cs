@@ -1,6 +1,7 @@
 using DorleRa.Backup;
 using DorleRa.About;
 using DorleRa.Audit;
+using DorleRa.Cash;
 using DorleRa.Customers;
 using DorleRa.Expenses;
 using DorleRa.Inventory;
@@ -29,10 +30,30 @@ public static class ModuleCatalog
     private static readonly IReadOnlyDictionary<string, ModuleDescriptor> Descriptors =
         new[]
         {
+            Descriptor("sales", "Menu.Sales", "Nav.Operations", "sales",
+                s => new SalesView(s)),
+            Descriptor("pos", "Menu.PointOfSale", "Nav.Operations", "pos",
+                s => new CashView(s)),
+            Descriptor("transactions", "Menu.Transactions", "Nav.Operations", "transactions",
+                s => new TransactionsView(s)),
+            Descriptor("purchases", "Menu.Purchases", "Nav.Operations", "purchases",
+                s => new PurchasesView(s)),
+            Descriptor("products", "Menu.Products", "Nav.Management", "products",
+                s => new ProductsView(s)),
             Descriptor("inventory", "Menu.Inventory", "Nav.Management", "inventory",
                 s => new InventoryView(s)),
+            Descriptor("inventory-count", "Menu.InventoryCount", "Nav.Management", "inventory-count",
+                s => new InventoryCountView(s)),
+            Descriptor("customers", "Menu.Customers", "Nav.Management", "customers",
+                s => new CustomersView(s)),
+            Descriptor("suppliers", "Menu.Suppliers", "Nav.Management", "suppliers",
+                s => new SuppliersView(s)),
+            Descriptor("payments", "Menu.Payments", "Nav.Finance", "payments",
+                s => new PaymentsView(s)),
             Descriptor("expenses", "Menu.Expenses", "Nav.Finance", "expenses",
                 s => new ExpensesView(s)),
+            Descriptor("settings", "Menu.Settings", "Nav.System", "settings",
+                s => new SettingsView(s)),
             Descriptor("users", "Menu.Users", "Nav.System", "users",
                 s => new UsersView(s)),
             Descriptor("backup", "Menu.Backup", "Nav.System", "backup",
