@@ -9,6 +9,7 @@ using DorleRa.Payments;
 using DorleRa.Products;
 using DorleRa.Purchases;
 using DorleRa.Sales;
+using DorleRa.Reports;
 using DorleRa.Suppliers;
 using DorleRa.Settings;
 using DorleRa.Users;
@@ -52,6 +53,8 @@ public static class ModuleCatalog
                 s => new PaymentsView(s)),
             Descriptor("expenses", "Menu.Expenses", "Nav.Finance", "expenses",
                 s => new ExpensesView(s)),
+            Descriptor("reports", "Menu.Reports", "Nav.Finance", "reports",
+                s => new ReportsView(s)),
             Descriptor("settings", "Menu.Settings", "Nav.System", "settings",
                 s => new SettingsView(s)),
             Descriptor("users", "Menu.Users", "Nav.System", "users",
