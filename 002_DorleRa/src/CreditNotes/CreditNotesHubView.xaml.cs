@@ -10,7 +10,7 @@ public partial class CreditNotesHubView : UserControl
     public CreditNotesHubView(AuthSession session)
     {
         InitializeComponent();
-        // The same list views are reused with selectForCreditNote set, so picking a row here
+        // The same list views are reused with returnableOnly set, so picking a row here
         // chooses the source document for a credit note instead of opening it normally.
         SalesSourcesHost.Content = new SalesDocumentsView(session, returnableOnly: true);
         PurchaseSourcesHost.Content = new PurchaseDocumentsView(session, returnableOnly: true);
