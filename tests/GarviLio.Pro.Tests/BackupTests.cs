@@ -1,6 +1,7 @@
 using System.Net;
 using GarviLio.Pro.Api.Backup;
 using GarviLio.Pro.Core.Auth;
+using GarviLio.Pro.Core.Sales;
 using GarviLio.Pro.Core.Settings;
 using GarviLio.Pro.Core.Users;
 using Npgsql;
@@ -23,6 +24,10 @@ public class BackupTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>, ID
         var admin = (await new AuthApiClient(url).LoginAsync("admin", "admin123", default))!;
         var users = new UsersApiClient(url, admin.AccessToken);
         await users.CreateUserAsync(new CreateUserRequest("kept", "Kept User", "kept@example.test", "admin", "kept-pass-123"));
+        var customerId = await api.ScalarAsync<long>("INSERT INTO customers (code, name) VALUES ('C-BACKUP', 'Client') RETURNING id");
+        var productId = await api.ScalarAsync<long>("INSERT INTO products (sku, name, sale_price, track_inventory) VALUES ('P-BACKUP', 'Article', 25, FALSE) RETURNING id");
+        var sale = await new SalesApiClient(url, admin.AccessToken).PostAsync(new SalesOrderCreateRequest(Guid.NewGuid().ToString(), "sales_delivery", customerId,
+            "Client", null, "pending", "cash", 0m, null, [new SalesOrderLineCreateRequest(productId, 1m, 25m, 0m, 0m, null, null)]));
         var archive = Path.Combine(_directory, "export.ebbackup");
         await new BackupApiClient(url, admin.AccessToken).ExportAsync(archive);
         await users.CreateUserAsync(new CreateUserRequest("later", "Later User", "later@example.test", "admin", "later-pass-123"));
@@ -38,6 +43,7 @@ public class BackupTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>, ID
             var names = (await new UsersApiClient(url, again.AccessToken).GetUsersAsync()).Select(u => u.Username).ToArray();
             Assert.Contains("kept", names);
             Assert.DoesNotContain("later", names);
+            Assert.Contains(await new SalesApiClient(url, again.AccessToken).SearchDocumentsAsync(null, null), d => d.DocumentId == sale.DocumentId);
             Assert.Equal(1L, await api.ScalarAsync<long>($"SELECT count(*) FROM pg_database WHERE datname = '{result.PreviousDatabase}'"));
         }
         finally { await AdminAsync($"DROP DATABASE IF EXISTS {result.PreviousDatabase} WITH (FORCE)"); }
