@@ -124,6 +124,10 @@ public class BackOfficeTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>
         var detailed = await reports.ReadDetailedPageAsync(from, to, ["sales"], null, 2380m, 2380m, new GridReadQuery());
         Assert.Contains(detailed.Items, x => x.DocumentNumber == invoice.OfficialNumber);
         Assert.Equal(detailed.Items.Sum(x => x.TotalAmount), detailed.Totals!["TotalAmount"]);
+        // The category the desktop sends for purchases.
+        var purchases = await reports.ReadDetailedPageAsync(from, to, ["purchases"], null, null, null, new GridReadQuery());
+        Assert.Contains(purchases.Items, x => x.DocumentTypeCode == "purchase_receipt");
+        Assert.DoesNotContain(purchases.Items, x => x.DocumentNumber == invoice.OfficialNumber);
         Assert.True((await reports.GetSummaryAsync(from, to))!.Metrics.Single(x => x.Key == "Reports.Sales").Value >= 2380m);
         Assert.Contains(await reports.GetPurchasesAsync(from, to), x => x.TotalAmount == 6000m);
         Assert.Contains(await reports.GetInventoryAsync(to), x => x.QuantityOnHand == 8m);

@@ -59,15 +59,17 @@ public class NetworkOpsTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>
         var fingerprint = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         var registered = (await ops.RegisterOrUpdateInstallationAsync(new OpsRegistrationRequest(fingerprint.ToLowerInvariant(), null, "POS-1", "clerk", "Linux", "1.0.19", "19", "stable",
             null, "Trial", null, null, 14, false, "running", "local", true, null, false, null, null), default))!;
-        Assert.Equal((fingerprint[..10], "offline", "trial", "unknown"), (registered.MachineShortId, registered.Status, registered.LicenseType, registered.ActivationStatus));
+        Assert.Equal((fingerprint[..10], "online", "trial", "unknown"), (registered.MachineShortId, registered.Status, registered.LicenseType, registered.ActivationStatus));
         var id = registered.InstallationId;
+        var token = await TokenAsync();
+        var admin = new OpsAdminApiClient(api.BaseUrl, token);
+        // The admin read right after registering changes no status (the events below hold no status_changed).
+        Assert.Equal("online", (await admin.GetDetailAsync(id, default)).Status);
 
         await ops.SendHeartbeatAsync(id, new OpsHeartbeatRequest("1.0.19", "19", "stable", "trial", null, null, 13, false, "running", "local", null, true, null, false, null, null), default);
         await ops.SendEventAsync(id, new OpsEventRequest("app_started", "Started"), default);
         await ops.SendUpdateStatusAsync(id, new OpsUpdateStatusRequest("1.0.19", "stable", "1.0.20", false, DateTimeOffset.UtcNow, null), default);
 
-        var token = await TokenAsync();
-        var admin = new OpsAdminApiClient(api.BaseUrl, token);
         var detail = await admin.GetDetailAsync(id, default);
         // A later version available marks it outdated although the client did not say so.
         Assert.Equal(("online", true, "1.0.20"), (detail.Status, detail.IsOutdated, detail.LatestAvailableVersion));

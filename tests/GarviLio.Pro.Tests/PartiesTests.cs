@@ -1,7 +1,9 @@
+using System.Net;
 using GarviLio.Pro.Core.Audit;
 using GarviLio.Pro.Core.Auth;
 using GarviLio.Pro.Core.Customers;
 using GarviLio.Pro.Core.Lists;
+using GarviLio.Pro.Core.Runtime;
 using GarviLio.Pro.Core.Suppliers;
 using GarviLio.Pro.Core.Users;
 
@@ -26,6 +28,20 @@ public class UsersAuditTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>
         var logins = await new AuditApiClient(api.BaseUrl, admin).ListPageAsync(null, null, "auth.login_success", null, null,
             new GridReadQuery { Filters = [new GridFilter("UserId", "equals", clerk.ToString())] });
         Assert.Equal(clerk, Assert.Single(logins.Items).UserId);
+    }
+
+    [Fact]
+    public async Task A_user_of_the_seeded_user_role_is_refused_a_route_until_an_admin_grants_its_permission()
+    {
+        var users = new UsersApiClient(api.BaseUrl, await PartiesTests.SignInAsync(api, "admin", "admin123"));
+        Assert.Contains(await users.GetRolesAsync(), r => r.Id == "user" && !r.IsSystemRole);
+        await users.CreateUserAsync(new("vendeur", "Vendeur", "", "user", "secret1"));
+        var own = new UsersApiClient(api.BaseUrl, await PartiesTests.SignInAsync(api, "vendeur", "secret1"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await Assert.ThrowsAsync<ApiReadException>(() => own.GetGridPageAsync(new GridReadQuery()))).StatusCode);
+
+        await users.UpdateRolePermissionsAsync("user", ["dashboard.view", "users.view"]);
+        own = new UsersApiClient(api.BaseUrl, await PartiesTests.SignInAsync(api, "vendeur", "secret1"));
+        Assert.Contains((await own.GetGridPageAsync(new GridReadQuery())).Items, u => u.Username == "vendeur" && u.RoleId == "user");
     }
 
     [Fact]

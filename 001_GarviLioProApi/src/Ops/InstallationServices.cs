@@ -16,12 +16,12 @@ public sealed class InstallationIdentityService
 
 /// <summary>
 /// Online while last seen within OfflineAfterMinutes (at least one minute, as reconciliation
-/// counts it); never seen counts as offline.
+/// counts it); a null last-seen means seen now, as at registration.
 /// </summary>
 public sealed class InstallationStatusService(IOptions<OpsOptions> options)
 {
     public string ResolveStatus(DateTimeOffset now, DateTimeOffset? lastSeen) =>
-        lastSeen >= now.AddMinutes(-Math.Max(1, options.Value.OfflineAfterMinutes)) ? "online" : "offline";
+        (lastSeen ?? now) >= now.AddMinutes(-Math.Max(1, options.Value.OfflineAfterMinutes)) ? "online" : "offline";
 }
 
 public sealed record InstallationLicensing(string LicenseType, string ActivationStatus);

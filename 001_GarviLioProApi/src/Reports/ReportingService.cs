@@ -1060,7 +1060,7 @@ WHERE d.status = 'posted'
 WITH unified AS (
     SELECT
         d.id AS RowId,
-        CASE WHEN d.document_type_code LIKE 'sales%' THEN 'sales' ELSE 'purchase' END AS category,
+        CASE WHEN d.document_type_code LIKE 'sales%' THEN 'sales' ELSE 'purchases' END AS category,
         d.document_type_code AS DocumentTypeCode,
         COALESCE(d.official_number, d.draft_number, d.id::text) AS DocumentNumber,
         d.document_date AS DocumentDate,
@@ -1089,7 +1089,7 @@ WITH unified AS (
     UNION ALL
     SELECT
         ev.id AS RowId,
-        'expense' AS category,
+        'expenses' AS category,
         'expense_voucher' AS DocumentTypeCode,
         ev.document_number AS DocumentNumber,
         ev.voucher_date AS DocumentDate,
