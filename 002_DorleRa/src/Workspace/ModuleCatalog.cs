@@ -103,6 +103,7 @@ public sealed class WorkspaceTab(
     public ModuleDescriptor Descriptor { get; } = descriptor;
     public string Key => Descriptor.Key;
     public string Icon => Descriptor.Icon;
+    public bool CanDetach => ModuleCatalog.TryGet(Key, out _);
     public string Title { get; } = title;
     public string Breadcrumb { get; } = breadcrumb;
     public UIElement Content { get; } = content;
