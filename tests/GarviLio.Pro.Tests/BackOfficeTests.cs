@@ -65,6 +65,7 @@ public class BackOfficeTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>
         await expenses.CancelAsync(created.Id);
         var page = await expenses.ListPageAsync(null, null, null, new GridReadQuery { Filters = [new GridFilter("DocumentNumber", "equals", created.DocumentNumber)] });
         Assert.Equal("cancelled", Assert.Single(page.Items).Status);
+        Assert.Equal("card", (await expenses.CreateAsync(new(null, null, " Card ", null, null, [new(category.Id, "TPE", 10m, 0m, null)]))).PaymentMethod);
     }
 
     [Fact]
@@ -150,7 +151,7 @@ public class BackOfficeTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>
 
         Assert.Equal(HttpStatusCode.BadRequest, await Status(() => expenses.CreateAsync(Request("bank"))));
         Assert.Equal(HttpStatusCode.BadRequest, await Status(() => expenses.CreateAsync(Request("bank", new(categoryId, "x", 0m, 19m, null)))));
-        Assert.Equal(HttpStatusCode.BadRequest, await Status(() => expenses.CreateAsync(Request("card", new(categoryId, "x", 10m, 19m, null)))));
+        Assert.Equal(HttpStatusCode.BadRequest, await Status(() => expenses.CreateAsync(Request("cheque", new(categoryId, "x", 10m, 19m, null)))));
         Assert.Equal(HttpStatusCode.NotFound, await Status(() => expenses.CreateAsync(Request("bank", new(999_999, "x", 10m, 19m, null)))));
         Assert.Equal(HttpStatusCode.NotFound, await Status(() => expenses.CancelAsync(999_999)));
         // A replayed client request id returns the first voucher; a second cancel changes nothing.

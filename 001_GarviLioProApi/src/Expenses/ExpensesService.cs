@@ -266,7 +266,7 @@ public sealed class ExpensesService
         }
 
         await WriteDocumentHistoryAsync(connection, transaction, documentId, null, "posted", userId, "expense_posted");
-        // Only cash vouchers touch the cash journal. Bank and other methods produce no journal
+        // Only cash vouchers touch the cash journal. Card, bank and other methods produce no journal
         // entry here, and cancelling them produces no refund.
         if (paymentMethod == "cash")
         {
@@ -470,13 +470,14 @@ public sealed class ExpensesService
     }
 
     /// <summary>
-    /// Matching ignores case and surrounding whitespace: " Cash " is stored as "cash". Blank input
-    /// throws "invalid_expense_request".
+    /// Accepts cash, card, bank and other; only cash writes a cash-journal entry. Matching ignores
+    /// case and surrounding whitespace: " Cash " is stored as "cash". Blank input throws
+    /// "invalid_expense_request".
     /// </summary>
     private static string NormalizePaymentMethod(string value)
     {
         var normalized = NormalizeRequired(value).ToLowerInvariant();
-        if (normalized is not ("cash" or "bank" or "other"))
+        if (normalized is not ("cash" or "card" or "bank" or "other"))
             throw new InvalidOperationException("invalid_expense_payment_method");
         return normalized;
     }
