@@ -161,7 +161,7 @@ public static partial class GridPageSql
             "COALESCE(SUM(" + definition.Get(field).Sql + "), 0) AS \"" + field + "\""));
         if (includeCount)
             list += ", COUNT(*) AS \"GridRowCount\"";
-        var summary = "SELECT " + list + " FROM (\n" + sql + "\n) grid_rows" +
+        var summary = "SELECT " + list + " FROM (\n" + sql.Trim().TrimEnd(';') + "\n) grid_rows" +
                       (predicates.Count == 0 ? "" : " WHERE " + string.Join(" AND ", predicates));
         var values = await connection.QuerySingleAsync(new CommandDefinition(
             summary, args, cancellationToken: cancellationToken));
@@ -186,7 +186,7 @@ public static partial class GridPageSql
         var predicates = Conditions(query, definition, args);
         var where = predicates.Count == 0 ? "" : " WHERE " + string.Join(" AND ", predicates);
         return connection.ExecuteScalarAsync<long>(new CommandDefinition(
-            "SELECT COUNT(*) FROM (" + sql + ") grid_rows" + where,
+            "SELECT COUNT(*) FROM (\n" + sql.Trim().TrimEnd(';') + "\n) grid_rows" + where,
             args,
             transaction: transaction,
             cancellationToken: cancellationToken));
