@@ -90,6 +90,13 @@ public class PurchasesTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>
         var draft = (await s.Purchases.CorrectDocumentAsync(source.DocumentId, new("quantité erronée"))).ReplacementDraft;
         Assert.Equal((s.Supplier.Id, 2), (draft.SupplierId, draft.Lines.Count));
 
+        // An IMEI held by another product's unit is refused, not taken over by the replacement.
+        var other = await SetUpAsync("Corr other");
+        await other.Purchases.ReceiveAsync(Invoice(other, "F-199", "IMEI-C0"));
+        await Assert.ThrowsAsync<PurchasesApiException>(() => s.Purchases.ReceiveAsync(
+            Invoice(s, "F-201", "IMEI-C1", "IMEI-C0") with { CorrectionSourceDocumentId = source.DocumentId }));
+        Assert.Equal("IMEI-C0", Assert.Single(await other.Inventory.SearchAvailableSerialsAsync(other.Serial.Id, null)).Imei);
+
         var replacement = Invoice(s, "F-201", "IMEI-C1") with { CorrectionSourceDocumentId = source.DocumentId };
         replacement = replacement with { Lines = [replacement.Lines.First() with { Quantity = 8, CartonsCount = null, UnitsPerCarton = null }, replacement.Lines.Last()] };
         var corrected = await s.Purchases.ReceiveAsync(replacement);

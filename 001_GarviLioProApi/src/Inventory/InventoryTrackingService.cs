@@ -412,9 +412,11 @@ public sealed class InventoryTrackingService
                         SELECT id AS Id, status AS Status
                         FROM product_serial_units
                         WHERE upper(btrim(imei)) = upper(btrim(@Imei))
+                          AND product_id = @ProductId
+                          AND status = 'returned_to_supplier'
                         LIMIT 1
                         """,
-                        new { unit.Imei },
+                        new { unit.Imei, ProductId = productId },
                         transaction);
                     if (existing is not null)
                     {
@@ -426,8 +428,8 @@ public sealed class InventoryTrackingService
                         var originalStatus = "available";
                         // The status the unit had just before its latest supplier return is
                         // restored; with no such event, or an empty one, the unit comes back as
-                        // "available". A unit re-received while already "sold" would therefore
-                        // return to the status before that earlier return, not stay sold.
+                        // "available". Only units of this product currently returned to the
+                        // supplier are matched; any other IMEI falls through to the insert.
                         var returnedStatus = await connection.QueryFirstOrDefaultAsync<string?>(
                             """
                             SELECT from_status
