@@ -146,5 +146,17 @@ public class MobileTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>
         await new SettingsApiClient(app.Urls.First(), session.AccessToken).RevokeMobileDevicesAsync();
         Assert.Equal("401 mobile_session_required", await phone.ErrorAsync(HttpMethod.Get, "/mobile/auth/me"));
         Assert.Equal("401 mobile_device_required", await phone.ErrorAsync(HttpMethod.Post, "/mobile/auth/refresh"));
+
+        // A device cookie two rotations old is a replay: the device and the session it last gave end.
+        (await phone.SendAsync(HttpMethod.Post, "/mobile/auth/login", remember)).EnsureSuccessStatusCode();
+        var rotated = phone.Cookies["__Host-GarviLio-Device"];
+        (await phone.SendAsync(HttpMethod.Post, "/mobile/auth/refresh")).EnsureSuccessStatusCode();
+        (await phone.SendAsync(HttpMethod.Post, "/mobile/auth/refresh")).EnsureSuccessStatusCode();
+        using (var replay = new Phone(url))
+        {
+            replay.Cookies["__Host-GarviLio-Device"] = rotated;
+            Assert.Equal("401 mobile_device_required", await replay.ErrorAsync(HttpMethod.Post, "/mobile/auth/refresh"));
+        }
+        Assert.Equal("401 mobile_session_required", await phone.ErrorAsync(HttpMethod.Get, "/mobile/auth/me"));
     }
 }

@@ -97,6 +97,9 @@ public sealed class MobileDeviceService
             {
                 await connection.ExecuteAsync(
                     "UPDATE mobile_devices SET revoked_at = @Now WHERE id = @Id", new { ticket.Id, Now = now }, transaction);
+                await connection.ExecuteAsync(
+                    "UPDATE mobile_sessions SET revoked_at = @Now WHERE device_id = @Id AND revoked_at IS NULL",
+                    new { ticket.Id, Now = now }, transaction);
                 await AuditLogWriter.WriteAsync(connection, transaction, allowed.Value, "auth.mobile_device_replay",
                     ip: context.Connection.RemoteIpAddress?.ToString());
                 await transaction.CommitAsync();
