@@ -24,6 +24,7 @@ public partial class CustomersView : UserControl, IPresetSearchView
     private readonly SettingsApiClient _settingsApi;
     private readonly string _printedBy;
     private bool _isLoading;
+    private bool _reloadPending;
 
     public void PresetSearch(string term) => SearchBox.Text = term ?? string.Empty;
 
@@ -40,10 +41,11 @@ public partial class CustomersView : UserControl, IPresetSearchView
 
     private async Task LoadAsync()
     {
-        // A reload already running normally swallows this call. When the grid is bound through
+        // A reload already running normally defers this call until it ends. When the grid is bound through
         // GridReadBinding, the call goes on, so the paged grid can still refresh.
         if (_isLoading && !GridReadBinding.IsActive(CustomersGrid))
         {
+            _reloadPending = true;
             return;
         }
 
@@ -75,11 +77,17 @@ public partial class CustomersView : UserControl, IPresetSearchView
                 }
 
                 // On this path selecting the first row goes through the grid wrapper, not
-                // SelectedIndex. Loading the detail is left to the selection handler.
+                // SelectedIndex. The detail is loaded here because the guard flag blocks the
+                // selection handler.
                 var grid = ReadOnlyGridFactory.Existing(CustomersGrid);
                 if (grid != null && grid.SelectedItem == null)
                 {
                     grid.SelectFirst();
+                }
+
+                if (CustomersGrid.SelectedItem is CustomerListItem current)
+                {
+                    await LoadDetailAsync(current.Id);
                 }
 
                 return;
@@ -141,6 +149,11 @@ public partial class CustomersView : UserControl, IPresetSearchView
             // Cleared even on failure or cancellation, so later searches and selection changes are
             // not blocked for good.
             _isLoading = false;
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                await LoadAsync();
+            }
         }
     }
 
