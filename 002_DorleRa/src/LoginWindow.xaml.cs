@@ -114,9 +114,12 @@ public partial class LoginWindow
             ErrorText.Visibility = System.Windows.Visibility.Visible;
             LicenseAccessCoordinator.HandleIfLicenseError(ex.Code, this);
         }
-        catch
+        catch (Exception ex)
         {
-            ErrorText.Text = Text("Auth.InvalidCredentials");
+            System.Diagnostics.Trace.TraceError(ex.ToString());
+            ErrorText.Text = ex is AuthApiException ? Text("Auth.InvalidCredentials")
+                : ex is HttpRequestException or System.Threading.Tasks.TaskCanceledException ? Text("Login.ServiceUnavailable")
+                : ex.Message;
             ErrorText.Visibility = System.Windows.Visibility.Visible;
         }
         finally
