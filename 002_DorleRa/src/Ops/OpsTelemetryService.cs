@@ -74,7 +74,10 @@ public sealed class OpsTelemetryService : IDisposable
 
         // The close event is sent before the service token is cancelled; cancelling first would
         // abort this send at once.
-        await TrySendEventAsync("app_closed", "Desktop app closed", shutdownCts.Token);
+        if (_settings.Ops.Enabled)
+        {
+            await TrySendEventAsync("app_closed", "Desktop app closed", shutdownCts.Token);
+        }
         _cts.Cancel();
         try
         {
@@ -93,6 +96,11 @@ public sealed class OpsTelemetryService : IDisposable
 
     public async Task NotifyVersionChangedAsync()
     {
+        if (!_settings.Ops.Enabled)
+        {
+            return;
+        }
+
         // Built before the registration attempt and reused after it, so the version sent is read
         // once.
         var update = BuildUpdateProjection();
