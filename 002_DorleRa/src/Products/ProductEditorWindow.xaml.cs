@@ -47,6 +47,7 @@ public partial class ProductEditorWindow : System.Windows.Window
     private async void ProductEditorWindow_Loaded(object? sender, System.Windows.RoutedEventArgs e)
     {
         ProductDetailItem? detail = null;
+        var loadFailed = false;
         if (_product is not null)
         {
             try
@@ -55,15 +56,18 @@ public partial class ProductEditorWindow : System.Windows.Window
             }
             catch
             {
-                // A failed load still opens the form as if for a new product, with the error shown
-                // inline. Saving afterward still updates the existing id.
+                // A failed load still opens the form, with the error shown inline. It is read-only
+                // and cannot be saved, so the existing product is not overwritten with defaults.
+                loadFailed = true;
+                SaveButton.IsEnabled = false;
+                SaveButton.Visibility = System.Windows.Visibility.Collapsed;
                 FeedbackHost.ShowForm(FormMessageHost, FormMessageText, AppMessageKind.Error, ApiErrorMapper.Text("Products.LoadFailed"));
             }
         }
 
         TitleText.Text = detail is null ? Text("Products.NewProduct") : detail.Name;
         LoadProduct(detail);
-        ApplyReadOnly(_isReadOnly);
+        ApplyReadOnly(_isReadOnly || loadFailed);
         // The baseline is captured only after loading and read-only handling. Defaults applied on
         // load, such as a service type zeroing its purchase fields, therefore do not count as user
         // edits.
