@@ -28,6 +28,7 @@ public partial class ProductsView : UserControl, IPresetSearchView
     private readonly InventoryApiClient _inventoryApi;
     private readonly SuppliersApiClient _suppliersApi;
     private bool _isLoading;
+    private bool _reloadPending;
     private bool _isDetailPaneOpen;
     private long? _detailProductId;
     private long? _lastSupplierId;
@@ -94,11 +95,13 @@ public partial class ProductsView : UserControl, IPresetSearchView
 
     private async Task LoadAsync()
     {
-        // A second load is skipped while one is already running. When the grid uses the paged read
+        // A second load requested while one is already running is deferred and runs once the
+        // current one finishes. When the grid uses the paged read
         // binding, the new load still goes through, so the binding can take over from the older
         // query, and the older query then ends in OperationCanceledException.
         if (_isLoading && !GridReadBinding.IsActive(ProductsGrid))
         {
+            _reloadPending = true;
             return;
         }
 
@@ -228,6 +231,11 @@ public partial class ProductsView : UserControl, IPresetSearchView
         finally
         {
             _isLoading = false;
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                await LoadAsync();
+            }
         }
     }
 
