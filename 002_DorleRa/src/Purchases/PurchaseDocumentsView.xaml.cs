@@ -30,6 +30,7 @@ public partial class PurchaseDocumentsView : UserControl, IPresetSearchView
     readonly PurchaseDocumentsViewMode _mode;
     readonly ICollectionView _view;
     bool _isLoading;
+    bool _reloadPending;
     readonly TransactionColumnChooser _columnChooser;
 
     void InitializeOptionalGrid()
@@ -109,9 +110,9 @@ public partial class PurchaseDocumentsView : UserControl, IPresetSearchView
 
     async Task LoadAsync(string? serverSearch = null)
     {
-        // Reentrancy guard: a load already in flight drops this call unless the grid is bound to a
-        // server read. Later filter changes are then lost rather than queued.
-        if (_isLoading && !GridReadBinding.IsActive(DocumentsGrid)) return;
+        // Reentrancy guard: a load already in flight defers this call unless the grid is bound to a
+        // server read. Later filter changes are then queued as one reload after the current load.
+        if (_isLoading && !GridReadBinding.IsActive(DocumentsGrid)) { _reloadPending = true; return; }
         _isLoading = true;
         try
         {
@@ -168,7 +169,11 @@ public partial class PurchaseDocumentsView : UserControl, IPresetSearchView
         {
             FeedbackHost.Show(Feedback, AppMessageKind.Error, Text("Transactions.PurchasesLoadFailed"));
         }
-        finally { _isLoading = false; }
+        finally
+        {
+            _isLoading = false;
+            if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
+        }
     }
 
     /// <summary>
