@@ -69,6 +69,7 @@ public partial class SalesDocumentsView : UserControl, IPresetSearchView
     private readonly ICollectionView _view;
     private readonly ObservableCollection<SalesDocumentRowView> _documents = [];
     private bool _isLoading;
+    private bool _reloadPending;
     private readonly TransactionColumnChooser _columnChooser;
 
     public SalesDocumentsView(AuthSession session, bool returnableOnly = false)
@@ -115,10 +116,11 @@ public partial class SalesDocumentsView : UserControl, IPresetSearchView
 
     private async Task LoadAsync(string? serverSearch = null)
     {
-        // Skips a second load while one is running. The exception is when the paged grid binding
-        // is active, which runs its own loads.
+        // Defers a second load while one is running and runs it once the current load ends. The
+        // exception is when the paged grid binding is active, which runs its own loads.
         if (_isLoading && !GridReadBinding.IsActive(DocumentsGrid))
         {
+            _reloadPending = true;
             return;
         }
 
@@ -196,6 +198,11 @@ public partial class SalesDocumentsView : UserControl, IPresetSearchView
         finally
         {
             _isLoading = false;
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                await LoadAsync();
+            }
         }
     }
 
