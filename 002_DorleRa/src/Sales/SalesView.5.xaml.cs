@@ -110,7 +110,7 @@ public partial class SalesView : UserControl, IHasUnsavedChanges
             return;
         }
 
-        if (e.Key == Key.F10)
+        if (e.Key == Key.F10 || (e.Key == Key.System && e.SystemKey == Key.F10))
         {
             // F10 posts and closes, and F11 posts and prints. Both go through the same posting
             // path.
