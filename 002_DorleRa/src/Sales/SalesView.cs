@@ -92,14 +92,6 @@ namespace DorleRa.Sales
                 return;
             }
 
-            var searchLine = _lines.FirstOrDefault(x => x.IsSearchRow);
-            if (searchLine is not null)
-            {
-                searchLine.Quantity += 1;
-                ResetProductSearch(true);
-                return;
-            }
-
             var line = new SalesEditorLine
             {
                 ProductId = product.Id,
