@@ -361,10 +361,25 @@ public partial class SettingsView : UserControl, IHasUnsavedChanges
             return;
         }
 
-        _logoBytes = File.ReadAllBytes(dialog.FileName);
-        _logoFileName = file.Name;
-        _logoContentType = contentType;
-        RenderLogo();
+        var previousLogoBytes = _logoBytes;
+        var previousLogoFileName = _logoFileName;
+        var previousLogoContentType = _logoContentType;
+        try
+        {
+            _logoBytes = File.ReadAllBytes(dialog.FileName);
+            _logoFileName = file.Name;
+            _logoContentType = contentType;
+            RenderLogo();
+        }
+        catch (Exception)
+        {
+            _logoBytes = previousLogoBytes;
+            _logoFileName = previousLogoFileName;
+            _logoContentType = previousLogoContentType;
+            RenderLogo();
+            ShowStatus(Text("Settings.InvalidLogoType"), isError: true);
+            return;
+        }
         MarkChanged();
         ClearStatus();
     }
