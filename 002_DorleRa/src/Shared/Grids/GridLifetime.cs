@@ -49,6 +49,7 @@ internal static class GridLifetime
     private static void ReleaseReads(FrameworkElement owner)
     {
         if (!Reads.TryGetValue(owner, out var lifetime)) return;
+        Reads.Remove(owner);
         lifetime.Release();
     }
 
