@@ -126,8 +126,8 @@ public static class ResponsiveTwoPane
             return;
         }
 
-        var state = EnsureState(grid);
         EnsureRows(grid);
+        var state = EnsureState(grid);
 
         // Zero width counts as not compact, so an unmeasured grid is never collapsed.
         var isCompact = grid.ActualWidth > 0 && grid.ActualWidth < GetBreakpoint(grid);
@@ -167,7 +167,8 @@ public static class ResponsiveTwoPane
             GapWidth = grid.ColumnDefinitions[1].Width,
             SecondaryWidth = grid.ColumnDefinitions[2].Width,
             GapMinimumWidth = grid.ColumnDefinitions[1].MinWidth,
-            SecondaryMinimumWidth = grid.ColumnDefinitions[2].MinWidth
+            SecondaryMinimumWidth = grid.ColumnDefinitions[2].MinWidth,
+            SecondaryRowHeight = grid.RowDefinitions[1].Height
         };
         grid.SetValue(StateProperty, state);
         return state;
@@ -227,7 +228,7 @@ public static class ResponsiveTwoPane
     }
 
     /// <summary>
-    /// Restores the captured widths and minimums and collapses the extra row; only children
+    /// Restores the captured widths, minimums and second row height; only children
     /// captured earlier are moved back.
     /// </summary>
     private static void ApplyNormal(Grid grid, TwoPaneState state)
@@ -237,7 +238,7 @@ public static class ResponsiveTwoPane
         grid.ColumnDefinitions[0].Width = state.PrimaryWidth;
         grid.ColumnDefinitions[1].Width = state.GapWidth;
         grid.ColumnDefinitions[2].Width = state.SecondaryWidth;
-        grid.RowDefinitions[1].Height = new GridLength(0);
+        grid.RowDefinitions[1].Height = state.SecondaryRowHeight;
 
         foreach (UIElement child in grid.Children)
         {
@@ -254,6 +255,7 @@ public static class ResponsiveTwoPane
         public GridLength SecondaryWidth { get; init; }
         public double GapMinimumWidth { get; init; }
         public double SecondaryMinimumWidth { get; init; }
+        public GridLength SecondaryRowHeight { get; init; }
         public bool? IsCompact { get; set; }
 
         /// <summary>
