@@ -95,6 +95,10 @@ public partial class SupplierEditorWindow : Window
             return;
         }
 
+        var saveButton = sender as UIElement;
+        if (saveButton is not null)
+            saveButton.IsEnabled = false;
+
         try
         {
             var request = new SupplierSaveRequest(
@@ -141,6 +145,11 @@ public partial class SupplierEditorWindow : Window
         catch
         {
             FeedbackHost.ShowForm(FormMessageHost, FormMessageText, AppMessageKind.Error, ApiErrorMapper.Text("Suppliers.SaveFailed"));
+        }
+        finally
+        {
+            if (saveButton is not null)
+                saveButton.IsEnabled = true;
         }
     }
 
