@@ -29,6 +29,7 @@ public partial class SuppliersView : UserControl, IPresetSearchView
     private readonly GarviLio.Pro.Core.Settings.SettingsApiClient _settingsApi;
     private readonly string _printedBy;
     private bool _isLoading;
+    private bool _reloadPending;
 
     public void PresetSearch(string term) => SearchBox.Text = term ?? string.Empty;
 
@@ -46,10 +47,11 @@ public partial class SuppliersView : UserControl, IPresetSearchView
 
     private async Task LoadAsync()
     {
-        // A reload already in progress is skipped, except when the grid is bound to server paging;
-        // then the new search is passed on to the paged read.
+        // A reload already in progress defers this call until it ends, except when the grid is
+        // bound to server paging; then the new search is passed on to the paged read.
         if (_isLoading && !GridReadBinding.IsActive(SuppliersGrid))
         {
+            _reloadPending = true;
             return;
         }
 
@@ -82,6 +84,11 @@ public partial class SuppliersView : UserControl, IPresetSearchView
                 if (grid is { SelectedItem: null })
                 {
                     grid.SelectFirst();
+                }
+
+                if (SuppliersGrid.SelectedItem is SupplierListItem current)
+                {
+                    await LoadDetailAsync(current.Id);
                 }
 
                 return;
@@ -132,6 +139,11 @@ public partial class SuppliersView : UserControl, IPresetSearchView
             // The flag is reset in finally, so a failed load does not block later reloads or
             // selection changes.
             _isLoading = false;
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                await LoadAsync();
+            }
         }
     }
 
