@@ -29,7 +29,7 @@ internal static class DocumentRoundingChecks
                 AND conname = 'ck_document_rounding_policy' AND contype = 'c' AND convalidated)
             """);
         // tgtype is a bit mask of row level, timing and events; 27 is a BEFORE row trigger on
-        // insert and update, 21 an AFTER row trigger on insert and update, 29 an AFTER row trigger
+        // update and delete, 21 an AFTER row trigger on insert and update, 29 an AFTER row trigger
         // on insert, update and delete.
         int triggers = await connection.ExecuteScalarAsync<int>(
             """
