@@ -329,9 +329,10 @@ public sealed class CreditNotesApiClient
         try
         {
             using var document = JsonDocument.Parse(body);
-            // A non-string "error" value makes GetString throw InvalidOperationException, which is
-            // not caught here.
-            return document.RootElement.TryGetProperty("error", out var error)
+            // A root that is not an object, or an "error" value that is not a string, yields null.
+            return document.RootElement.ValueKind == JsonValueKind.Object &&
+                   document.RootElement.TryGetProperty("error", out var error) &&
+                   error.ValueKind == JsonValueKind.String
                 ? error.GetString()
                 : null;
         }
