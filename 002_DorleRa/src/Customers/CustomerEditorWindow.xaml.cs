@@ -66,6 +66,10 @@ public partial class CustomerEditorWindow : Window
             return;
         }
 
+        var saveButton = sender as UIElement;
+        if (saveButton is not null)
+            saveButton.IsEnabled = false;
+
         try
         {
             var request = new CustomerSaveRequest(
@@ -116,6 +120,11 @@ public partial class CustomerEditorWindow : Window
         {
             FeedbackHost.ShowForm(FormMessageHost, FormMessageText, AppMessageKind.Error,
                 ApiErrorMapper.Text("Customers.SaveFailed"));
+        }
+        finally
+        {
+            if (saveButton is not null)
+                saveButton.IsEnabled = true;
         }
     }
 

@@ -144,6 +144,7 @@ public partial class ProductEditorWindow : System.Windows.Window
             return;
         }
 
+        SaveButton.IsEnabled = false;
         try
         {
             if (_product is null)
@@ -178,6 +179,10 @@ public partial class ProductEditorWindow : System.Windows.Window
         catch
         {
             FeedbackHost.ShowForm(FormMessageHost, FormMessageText, AppMessageKind.Error, ApiErrorMapper.Text("Products.SaveFailed"));
+        }
+        finally
+        {
+            SaveButton.IsEnabled = true;
         }
     }
 
