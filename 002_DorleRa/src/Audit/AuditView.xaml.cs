@@ -1,145 +1,95 @@
 using System;
-using System.Collections.Generic;
-using System.Globalization;
-using System.Linq;
-using System.Text;
-using System.Text.Json;
-using System.Windows;
-using DorleRa.Shared;
+using System.Threading.Tasks;
 using GarviLio.Pro.Core.Audit;
+using GarviLio.Pro.Core.Auth;
+using DorleRa.Shared.Forms;
+using DorleRa.Shared.Grids;
+using DorleRa.Shared.Layout;
+using DorleRa.Shared.UserFeedback;
+using System.Collections.ObjectModel;
+using System.Windows;
+using System.Windows.Controls;
 
 namespace DorleRa.Audit;
 
-public static class AuditDisplayFormatter
+public partial class AuditView : UserControl
 {
-    public static void Apply(AuditLogItem item)
+    private readonly AuditApiClient _api;
+
+    public AuditView(AuthSession session)
     {
-        // The time is converted to local time first. The fixed pattern keeps the day first
-        // whatever the culture.
-        item.CreatedAtDisplay = item.CreatedAt.ToLocalTime()
-            .ToString("dd/MM/yyyy HH:mm", CultureInfo.CurrentCulture);
-        // Unknown action codes show the raw code.
-        item.ActionDisplay = Text("Audit.ActionCode." + item.Action, item.Action);
-        item.EntityTypeDisplay = string.IsNullOrWhiteSpace(item.EntityType)
-            ? Text("Audit.NoEntity")
-            : Text("Audit.EntityType." + item.EntityType, item.EntityType);
-        item.EntityIdDisplay = string.IsNullOrWhiteSpace(item.EntityId) ? Text("Audit.NoEntityId") : item.EntityId!;
-        item.DetailsDisplay = FormatDetails(item);
+        InitializeComponent();
+        _api = new AuditApiClient(GarviLio.Pro.Core.AppSettings.Load().Api.BaseUrl, session.AccessToken);
+        Logs = new ObservableCollection<AuditLogItem>();
+        // The default range is the last seven days up to today.
+        FromDatePicker.SelectedDate = DateTime.Today.AddDays(-7);
+        ToDatePicker.SelectedDate = DateTime.Today;
+        // Loaded can fire again whenever the view is re-added to the visual tree, so each time it
+        // is shown the list reloads.
+        Loaded += async (_, _) => await LoadAsync();
     }
 
-    private static string FormatDetails(AuditLogItem item)
+    public ObservableCollection<AuditLogItem> Logs { get; }
+
+    private async void RefreshButton_Click(object sender, RoutedEventArgs e) => await LoadAsync();
+
+    private async Task LoadAsync()
     {
-        var lines = new List<string>
-        {
-            Pair("Audit.Action", item.ActionDisplay),
-            Pair("Audit.User", string.IsNullOrWhiteSpace(item.Username) ? Text("Audit.SystemUser") : item.Username),
-            Pair("Audit.Date", item.CreatedAtDisplay),
-            Pair("Audit.Machine", string.IsNullOrWhiteSpace(item.MachineName) ? Text("Audit.NoMachine") : item.MachineName)
-        };
-        if (!string.IsNullOrWhiteSpace(item.EntityType))
-            lines.Add(Pair("Audit.Entity", item.EntityTypeDisplay));
-        if (!string.IsNullOrWhiteSpace(item.EntityId))
-            lines.Add(Pair("Audit.EntityId", item.EntityId!));
-        if (!string.IsNullOrWhiteSpace(item.CorrelationId))
-            lines.Add(Pair("Audit.CorrelationId", item.CorrelationId!));
-
-        var detailText = FormatDetailsJson(item.DetailsJson);
-        lines.Add("");
-        lines.Add(Text("Audit.EventData"));
-        lines.Add(string.IsNullOrWhiteSpace(detailText) ? Text("Audit.NoDetails") : detailText);
-        return string.Join(Environment.NewLine, lines);
-    }
-
-    private static string FormatDetailsJson(string json)
-    {
-        // "{}" counts as empty, so the caller shows the "no details" text.
-        if (string.IsNullOrWhiteSpace(json) || string.Equals(json.Trim(), "{}", StringComparison.Ordinal))
-            return "";
-
         try
         {
-            using var document = JsonDocument.Parse(json);
-            // A non-object root, such as an array or a number, is formatted as a single value
-            // without labels.
-            if (document.RootElement.ValueKind != JsonValueKind.Object)
-                return FormatJsonValue(document.RootElement);
-
-            var lines = new List<string>();
-            foreach (var property in document.RootElement.EnumerateObject())
+            // Filters are read into locals here, so every page request the grid makes later uses
+            // the filters as they were at this refresh.
+            var from = FromDatePicker.SelectedDate;
+            var to = ToDatePicker.SelectedDate;
+            var action = ActionBox.Text;
+            var entity = EntityTypeBox.Text;
+            var search = SearchBox.Text;
+            // A true result means the grid is bound to paged loading through the API, so the
+            // full-list load below is skipped.
+            if (await GridReadBinding.LoadAsync<AuditLogItem>(
+                AuditGrid,
+                async (query, token) => (await _api.ListPageAsync(from, to, action, entity, search, query, token)).Select(row =>
+                    {
+                        AuditDisplayFormatter.Apply(row);
+                        return row;
+                    }),
+                failed: error => FeedbackHost.Show(StatusBanner, AppMessageKind.Error,
+                    ApiErrorMapper.FromException(error, "Grid.LoadFailed"))))
             {
-                // Null properties are dropped, so only recorded values are listed.
-                if (property.Value.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined)
-                    continue;
-                // The property name is used as the label fallback, for example "amount : 12.00"
-                // when there is no resource.
-                lines.Add(Pair("Audit.Detail." + property.Name, FormatJsonValue(property.Value), property.Name));
+                FeedbackHost.Clear(StatusBanner);
+                return;
             }
-            return string.Join(Environment.NewLine, lines);
+
+            // This full-list load reads the filter controls again rather than the captured locals.
+            var logs = await _api.ListAsync(FromDatePicker.SelectedDate, ToDatePicker.SelectedDate, ActionBox.Text, EntityTypeBox.Text, SearchBox.Text);
+            Logs.Clear();
+            foreach (var log in logs)
+            {
+                // Each row is formatted before it is added, so the bound grid only ever sees rows
+                // with their display fields set.
+                AuditDisplayFormatter.Apply(log);
+                Logs.Add(log);
+            }
+            FeedbackHost.Clear(StatusBanner);
         }
-        catch (JsonException)
+        catch (OperationCanceledException)
         {
-            return Text("Audit.DetailsUnreadable");
         }
-    }
-
-    private static string FormatJsonValue(JsonElement value) => value.ValueKind switch
-    {
-        JsonValueKind.String => FormatCodeValue(value.GetString() ?? ""),
-        JsonValueKind.Number when value.TryGetDecimal(out var number) => number.ToString("N2", CultureInfo.CurrentCulture),
-        JsonValueKind.True => Text("App.Yes", "Oui"),
-        JsonValueKind.False => Text("App.No", "Non"),
-        JsonValueKind.Array => FormatArray(value),
-        JsonValueKind.Object => FormatObject(value),
-        _ => ""
-    };
-
-    private static string FormatArray(JsonElement value)
-    {
-        var items = value.EnumerateArray().Select(FormatJsonValue).Where(x => !string.IsNullOrWhiteSpace(x));
-        return string.Join(", ", items);
-    }
-
-    private static string FormatObject(JsonElement value)
-    {
-        var builder = new StringBuilder();
-        foreach (var property in value.EnumerateObject())
+        catch
         {
-            if (builder.Length > 0) builder.Append("; ");
-            // Names without a resource are split before capital letters, for example "unitPrice"
-            // becomes "unit Price".
-            builder.Append(Text("Audit.Detail." + property.Name, Humanize(property.Name)))
-                .Append(": ")
-                .Append(FormatJsonValue(property.Value));
+            FeedbackHost.Show(StatusBanner, AppMessageKind.Error, Text("Audit.LoadFailed"));
         }
-        return builder.ToString();
     }
 
-    private static string FormatCodeValue(string value)
-    {
-        if (string.IsNullOrWhiteSpace(value)) return "";
-        var key = "Audit.Value." + value;
-        // An explicit Audit.Value resource takes precedence over the catalog code translation.
-        var translated = Application.Current.TryFindResource(key) as string;
-        if (!string.IsNullOrWhiteSpace(translated)) return translated;
-        return CatalogDisplayText.TranslateKnownCode(value);
-    }
+    /// <summary>
+    /// No selection or a non-log item clears the details panel.
+    /// </summary>
+    private void AuditGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        => DetailsText.Text = AuditGrid.SelectedItem is AuditLogItem item ? item.DetailsDisplay : "";
 
-    private static string Pair(string labelKey, string? value, string? fallbackLabel = null) =>
-        Text(labelKey, fallbackLabel ?? labelKey) + " : " + value;
-
-    private static string Text(string key, string? fallback = null) =>
-        Application.Current.TryFindResource(key) as string ?? fallback ?? key;
-
-    private static string Humanize(string value)
-    {
-        if (string.IsNullOrWhiteSpace(value)) return "";
-        var builder = new StringBuilder();
-        for (var i = 0; i < value.Length; i++)
-        {
-            // The builder.Length check keeps a leading capital from producing a leading space.
-            if (builder.Length > 0 && char.IsUpper(value[i])) builder.Append(' ');
-            builder.Append(value[i]);
-        }
-        return builder.ToString();
-    }
+    /// <summary>
+    /// A missing resource falls back to its key, so untranslated text still shows something.
+    /// </summary>
+    private static string Text(string key)
+        => Application.Current.TryFindResource(key) as string ?? key;
 }

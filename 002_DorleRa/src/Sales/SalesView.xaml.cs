@@ -1,525 +1,558 @@
-using System;
+using System.Globalization;
 using System.Collections.ObjectModel;
-using System.Collections.Generic;
-using System.Linq;
-using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Threading;
+using System.Printing;
+using GarviLio.Pro.Core;
+using GarviLio.Pro.Core.Auth;
 using GarviLio.Pro.Core.Customers;
 using GarviLio.Pro.Core.Documents;
 using GarviLio.Pro.Core.Inventory;
 using GarviLio.Pro.Core.Products;
-using GarviLio.Pro.Core.Proformas;
 using GarviLio.Pro.Core.Sales;
-using GarviLio.Pro.Core.Shared;
 using GarviLio.Pro.Core.Settings;
-using DorleRa.Shared.UnsavedChanges;
-using Microsoft.Win32;
-using DorleRa.Shared.Forms;
+using DorleRa.Documents;
+using GarviLio.Pro.Core.Shared;
 using DorleRa.Shared.Grids;
-using DorleRa.Shared.Printing;
+using DorleRa.Shared.UnsavedChanges;
 using DorleRa.Shared.UserFeedback;
-using DorleRa.Shell;
-using Velopack;
+using Microsoft.Win32;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Interop;
 
 namespace DorleRa.Sales;
 
 public partial class SalesView : UserControl, IHasUnsavedChanges
 {
-    private readonly SalesCartApiClient _cartsApi;
-#if false // broken repeats; SalesView.4/.5.xaml.cs and SalesView.cs hold these members
     private readonly ObservableCollection<SalesCartSummary> _carts = [];
     private readonly Dictionary<Guid, int> _cartDisplayNumbers = [];
     private readonly SemaphoreSlim _cartGate = new(1, 1);
-#endif
-    private int _nextCartDisplayNumber;
-    private Guid? _activeCart;
-    private long _cartVersion;
-#if false // broken repeats; SalesView.4/.5.xaml.cs and SalesView.cs hold these members
-    private string? _serverCartSignature;
-#endif
-    private bool _switchingCart;
-    private bool _selectingCart;
-    private SalesCartSubmission? _pendingCartSubmission;
-    private bool _recoveredLegacyCart;
-    private int _cartGeneration;
-    private SalesDocumentType _lastEntryType = SalesDocumentType.Delivery;
-    private bool _restoringEntryType;
-    private ProformaIssueRequest? _pendingProformaRequest;
-    private GridLength[]? _settlementWidths;
-    private long? _conversionSourceDocumentId;
-    private string _conversionSourceNumber = "";
-    private string _conversionSourceIdentity = "";
-    private SalesEditorLine? _proformaMappingLine;
-    private SalesOrderCreateRequest? _pendingConversionRequest;
-#if false // broken repeats; SalesView.4/.5.xaml.cs and SalesView.cs hold these members
-    private readonly BarcodeScanBuffer _scanBuffer;
+    private string _serverCartSignature = "";
+    private string _globalDiscountMode = "percent";
+    private readonly DocumentEntryRows<SalesEditorLine> _lines = new(x => x.IsSearchRow);
+    private SalesEditorLine _searchLine = CreateSearchLine();
+    private IReadOnlyCollection<CustomerListItem> _customers = Array.Empty<CustomerListItem>();
+    private IReadOnlyCollection<ProductListItem> _products = Array.Empty<ProductListItem>();
+    private readonly BarcodeScanBuffer _scanBuffer = new();
+    private decimal _roundingPrecision = 0.01m;
     private string _cleanSignature = "";
-    private decimal CurrentTaxRate => GarviLio.Pro.Shared.Tax.TaxRate.Parse(TaxRateBox.Text);
 
-    /// <summary>
-    /// The unit separator between fields keeps adjacent values from running together, so "ab"+"c"
-    /// and "a"+"bc" give different signatures.
-    /// </summary>
-    public bool HasUnsavedChanges => !_isPostedDocumentView
-        && string.Concat(
-            _selectedCustomer?.Id.ToString() ?? "",
-            "\u001f",
-            CustomerBox.Text,
-            "\u001f",
-            NotesBox.Text,
-            "\u001f",
-            PaidAmountBox.Text,
-            "\u001f",
-            DocumentDatePicker.Text,
-            "\u001f",
-            System.Text.Json.JsonSerializer.Serialize(Collect()))
-        != _cleanSignature;
-#endif
-    private readonly SalesApiClient _salesApi;
-    private readonly CustomersApiClient _customersApi;
-    private readonly ProductsApiClient _productsApi;
-    private readonly InventoryApiClient _inventoryApi;
-    private readonly SettingsApiClient _settingsApi;
-    private readonly DocumentPdfApiClient _documentsApi;
-    private CustomerListItem? _selectedCustomer;
-    private ProductListItem? _selectedProduct;
-#if false // broken repeats; SalesView.4/.5.xaml.cs and SalesView.cs hold these members
-    private string CurrentDocumentTypeCode =>
-        DeliveryTypeRadio.IsChecked == true ? SalesDocumentType.DeliveryCode :
-        ProformaTypeRadio.IsChecked == true ? SalesDocumentType.ProformaCode :
-        SalesDocumentType.InvoiceCode;
-#endif
-    private TextBox? _activeProductSearchBox;
-    private TextBox? _scanStrayBox;
-    private string _scanStrayText = "";
-    private int _scanStraySelectionStart;
-    private int _scanStraySelectionLength;
-    private readonly DispatcherTimer _productSearchDebounceTimer;
-    private readonly DispatcherTimer _draftAutoSaveTimer;
-    private bool _suspendCustomerRefresh;
-    private bool _suspendProductRefresh;
-    private bool _suspendPaidAmountTextChanged;
-    private bool _initialLoadCompleted;
-    private bool _isPostedDocumentView;
-    private long? _pendingPostedDocumentId;
-    private SalesDocumentCorrectionResult? _pendingCorrectionDraft;
-    private long? _correctionSourceDocumentId;
-    private string? _submitClientRequestId;
-    private bool _isPosting;
-
-    private readonly bool _canViewPurchasePrice;
-    private readonly bool _canPostSales;
-    private readonly bool _canCreateProformaProduct;
-    private readonly bool _canConvertProforma;
-
-    /// <summary>
-    /// Reset is blocked while any submission, proforma issue or conversion is pending, since those
-    /// carry an outcome that must not be overwritten.
-    /// </summary>
-    private bool CanResetCart => _canPostSales && !_isPostedDocumentView && _activeCart.HasValue && _pendingCartSubmission is null
-        && _pendingProformaRequest is null && _pendingConversionRequest is null;
-    private void UpdateResetCartState() => ResetCartButton.IsEnabled = CanResetCart && !_isPosting;
-    private async void ResetCart_Click(object sender, RoutedEventArgs e) =>
-        await ResetCurrentCartAsync(() => UnsavedChangesGuard.ConfirmDiscard(Window.GetWindow(this), "Sales.Carts.ResetConfirm", "Sales.Carts.Reset"));
-
-    private async Task ResetCurrentCartAsync(Func<bool> confirm)
+    public SalesView(AuthSession session)
     {
-        // Checked once before the confirmation dialog and again inside the gate, because posting
-        // or a switch may start while the dialog is open.
-        if (!_initialLoadCompleted || _switchingCart || _isPosting || !CanResetCart || !confirm())
-            return;
-        await ChangeCartAsync(async () =>
+        InitializeComponent();
+        GridEditing.Register(LinesGrid, CanBeginLineEdit, EndLineEdit);
+        _canCreateProformaProduct = session.User.Permissions.Contains("products.create", StringComparer.OrdinalIgnoreCase);
+        _canConvertProforma = session.User.Permissions.Contains("sales.create", StringComparer.OrdinalIgnoreCase)
+            && session.User.Permissions.Contains("sales.view", StringComparer.OrdinalIgnoreCase);
+        _canViewPurchasePrice = session.User.Permissions.Contains("products.cost.view", StringComparer.OrdinalIgnoreCase);
+        // Either permission enables posting. Converting a proforma needs both create and view.
+        _canPostSales = session.User.Permissions.Contains("sales.create", StringComparer.OrdinalIgnoreCase)
+            || session.User.Permissions.Contains("sales.edit", StringComparer.OrdinalIgnoreCase);
+        CartBar.Visibility = session.User.Permissions.Contains("sales.create", StringComparer.OrdinalIgnoreCase)
+            ? Visibility.Visible : Visibility.Collapsed;
+        // The stock permission is passed through Tag so the list template can decide whether to
+        // show stock.
+        ProductResultsList.Tag = session.User.Permissions.Contains("sales.product_stock.view", StringComparer.OrdinalIgnoreCase);
+        var settings = AppSettings.Load();
+        _salesApi = new SalesApiClient(settings.Api.BaseUrl, session.AccessToken);
+        _customersApi = new CustomersApiClient(settings.Api.BaseUrl, session.AccessToken);
+        _productsApi = new ProductsApiClient(settings.Api.BaseUrl, session.AccessToken);
+        _inventoryApi = new InventoryApiClient(settings.Api.BaseUrl, session.AccessToken);
+        _settingsApi = new SettingsApiClient(settings.Api.BaseUrl, session.AccessToken);
+        _documentsApi = new DocumentPdfApiClient(settings.Api.BaseUrl, session.AccessToken);
+        _cartsApi = new SalesCartApiClient(settings.Api.BaseUrl, session.AccessToken);
+        _carts.CollectionChanged += (_, _) => UpdateCartDiscardState();
+        UpdateCartDiscardState();
+        // A proforma is valid for 30 days from today by default.
+        ProformaValidUntilPicker.SelectedDate = DateTime.Today.AddDays(30);
+        _productSearchDebounceTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        // The timer restarts on each keystroke, so products load only after 250 ms without typing.
+        _productSearchDebounceTimer.Tick += async (_, _) => { _productSearchDebounceTimer.Stop(); await LoadProductsAsync(); };
+        _draftAutoSaveTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        // The timer is stopped first so a single burst of edits saves once. The local draft is
+        // written before the server cart.
+        _draftAutoSaveTimer.Tick += async (_, _) =>
         {
-            if (_isPosting || !CanResetCart || _activeCart is not { } id)
-                return;
-            var version = _cartVersion;
-            var empty = new SalesDraftDto
-            {
-                DocumentTypeCode = CurrentDocumentTypeCode,
-                DocumentDate = DateTime.Today,
-                ProformaValidUntil = DateTime.Today.AddDays(30),
-                PaymentStatus = "paid",
-                PaymentMethod = "cash",
-                TaxRate = CurrentTaxRate
-            };
-            SalesCartSnapshot saved;
-            try
-            {
-                saved = await _cartsApi.SaveAsync(id, new SalesCartSave(version, empty));
-            }
-            catch (SalesApiException error) when (error.Code == "sales_cart_conflict")
-            {
-                saved = await _cartsApi.GetAsync(id);
-                // A conflict here may mean the reset was actually stored and only the reply was
-                // lost; accept it only when the server sits exactly one version ahead, holds no
-                // pending submission and carries the same empty payload, otherwise rethrow the
-                // conflict.
-                if (saved.Version != version + 1 || saved.PendingSubmission is not null
-                    || JsonSerializer.Serialize(saved.Payload) != JsonSerializer.Serialize(empty))
-                    throw;
-            }
-            _cartVersion = saved.Version;
-            ApplyDraft(saved.Payload);
-            _serverCartSignature = CartSignature();
-            MarkClean();
-            DraftRecoveryService.DeleteDraft(CurrentRecoveryKey);
-            _selectingCart = true;
-            try { var index = _carts.IndexOf(_carts.First(x => x.Id == id)); _carts[index] = CartLabel(new SalesCartSummary(id, saved.Version, "")); }
-            finally { _selectingCart = false; }
-            SelectActiveCart();
-            FocusProductSearchRow();
-            ShowFormSuccess(Text("Sales.Carts.ResetDone"));
-        });
-    }
-    /// <summary>
-    /// Each cart has its own recovery key built from its id; "sales_order" is used only when no
-    /// cart is active.
-    /// </summary>
-    private string CurrentRecoveryKey => _activeCart is { } id ? "sales_cart_" + id.ToString("N") : "sales_order";
-    private string CartSignature() => JsonSerializer.Serialize(CaptureDraft());
-    private void UpdateCartDiscardState()
-    {
-        UpdateResetCartState();
-        DiscardCartButton.IsEnabled = _carts.Count > 1;
-        DiscardCartButton.SetResourceReference(System.Windows.FrameworkElement.ToolTipProperty, _carts.Count > 1 ? "Sales.Carts.Discard" : "Sales.Carts.LastRequired");
-    }
-    private async Task InitializeCartsAsync(DraftRecoveryDecision recovery, Func<bool>? confirmRecovery = null)
-    {
-        CartTabs.ItemsSource = _carts;
-        var loaded = await _cartsApi.ListAsync();
-        _cartDisplayNumbers.Clear();
-        _nextCartDisplayNumber = 0;
-        _carts.Clear(); foreach (var row in loaded) _carts.Add(CartLabel(row));
-        // The local editor wins over the server list when recovery was declined, a legacy single
-        // draft was recovered, the editor is dirty, or no cart exists yet; in the legacy case the
-        // old "sales_order" draft is removed once saved.
-        if (recovery == DraftRecoveryDecision.Declined || _recoveredLegacyCart || CurrentSignature() != _cleanSignature || _carts.Count == 0)
-        { await SaveCartCoreAsync(); if (_recoveredLegacyCart) DraftRecoveryService.DeleteDraft("sales_order"); _recoveredLegacyCart = false; }
-        else
-        {
-            var snapshot = await _cartsApi.GetAsync(_carts[0].Id);
-            // A cart with any pending request, or whose payload already matches the editor, is
-            // applied directly; only a genuinely diverging draft goes through the recovery prompt.
-            if (snapshot.PendingSubmission is not null || snapshot.Payload.PendingCartSubmission is not null
-                || snapshot.Payload.PendingProformaRequest is not null || snapshot.Payload.PendingConversionRequest is not null
-                || JsonSerializer.Serialize(snapshot.Payload) == CartSignature())
-                ApplyCartSnapshot(snapshot);
-            else if (DraftRecoveryService.Resolve(Window.GetWindow(this), snapshot, ApplyCartSnapshot, () =>
-                     {
-                         ResetEditor();
-                         _activeCart = snapshot.Id; _cartVersion = snapshot.Version;
-                         _pendingCartSubmission = null;
-                         _serverCartSignature = "";
-                     }, confirm: confirmRecovery) == DraftRecoveryDecision.Declined)
-                await SaveCartCoreAsync(force: true);
-        }
-        SelectActiveCart();
-    }
-
-    private SalesCartSummary CartLabel(SalesCartSummary row)
-    {
-        // Display numbers are handed out once per id and never reused within a load, so a tab
-        // keeps its number when relabelled; only a full reload or list init restarts them at 1.
-        if (!_cartDisplayNumbers.TryGetValue(row.Id, out var number))
-            _cartDisplayNumbers[row.Id] = number = ++_nextCartDisplayNumber;
-        return row with
-        {
-            Label = string.IsNullOrWhiteSpace(row.Label)
-                ? string.Format(Text("Sales.Carts.Unnamed"), number)
-                : row.Label
+            _draftAutoSaveTimer.Stop();
+            ExecuteAutoSave();
+            await SaveCurrentCartAsync();
         };
-    }
 
-    private void SelectActiveCart()
-    {
-        // _selectingCart suppresses CartTabs_SelectionChanged while the selection is set from
-        // code, so it is not mistaken for a user switch.
-        _selectingCart = true;
-        try
-        {
-            CartTabs.SelectedItem = _carts.FirstOrDefault(x => x.Id == _activeCart);
-            if (CartTabs.SelectedItem is not null)
-                CartTabs.ScrollIntoView(CartTabs.SelectedItem);
-        }
-        finally { _selectingCart = false; }
-    }
-    private async Task SaveCartCoreAsync(bool force = false)
-    {
-        if (_isPostedDocumentView) return;
-        // Pending grid cell and row edits must be committed first, or the captured draft would
-        // miss the row being typed.
-        if (!GridEditing.Commit(LinesGrid) || !GridEditing.Commit(LinesGrid, DataGridEditingUnit.Row))
-            throw new SalesApiException("sales_cart_invalid");
-        var signature = CartSignature();
-        // Skips the round trip when the cart already exists on the server and nothing changed
-        // since the last save or load.
-        if (_activeCart.HasValue && _cartVersion > 0 && !force && signature == _serverCartSignature)
-            return;
-        if (_activeCart is null) _activeCart = Guid.NewGuid();
-        var id = _activeCart.Value;
-        var payload = CaptureDraft();
-        SalesCartSnapshot saved;
-        try { saved = await _cartsApi.SaveAsync(id, new SalesCartSave(_cartVersion, payload)); }
-        catch (SalesApiException error) when (error.Code == "sales_cart_conflict")
-        {
-            saved = await _cartsApi.GetAsync(id);
-            // On a version conflict the save is treated as already applied only when the server
-            // payload serializes identically to what was sent; any difference means another writer
-            // changed the cart, so the conflict propagates.
-            if (JsonSerializer.Serialize(saved.Payload) != JsonSerializer.Serialize(payload)) throw;
-        }
-        _cartVersion = saved.Version;
-        _serverCartSignature = signature;
-        var existing = _carts.FirstOrDefault(x => x.Id == id);
-        _selectingCart = true;
-        try
-        {
-            if (existing is not null)
-                _carts[_carts.IndexOf(existing)] = CartLabel(new SalesCartSummary(id, saved.Version, payload.CustomerName));
-            else _carts.Add(CartLabel(new SalesCartSummary(id, saved.Version, payload.CustomerName)));
-        }
-        finally { _selectingCart = false; }
-        SelectActiveCart();
-    }
-
-    private async Task<bool> SaveCurrentCartAsync()
-    {
-        if (!_initialLoadCompleted || _switchingCart || _isPosting || _isPostedDocumentView || _pendingCartSubmission is not null)
-            return false;
-        await _cartGate.WaitAsync();
-        try { await SaveCartCoreAsync(); return true; }
-        catch (Exception error) { ShowCartError(error); return false; }
-        finally { _cartGate.Release(); }
-    }
-
-    private async Task OpenCartAsync(Guid id)
-    {
-        _cartGeneration++;
-        ApplyCartSnapshot(await _cartsApi.GetAsync(id));
-    }
-
-    private void ApplyCartSnapshot(SalesCartSnapshot snapshot)
-    {
-        _activeCart = snapshot.Id;
-        _cartVersion = snapshot.Version;
-        // A pending submission may come either from the server record or from the saved payload;
-        // either one means the outcome of an earlier submit is unknown, so the cart stays locked.
-        _pendingCartSubmission = snapshot.PendingSubmission ?? snapshot.Payload.PendingCartSubmission;
-        ApplyDraft(snapshot.Payload);
-        LockCartIntent(_pendingCartSubmission is not null || _pendingProformaRequest is not null || _pendingConversionRequest is not null);
-        if (_pendingCartSubmission is not null)
-        {
-            LockCartIntent(true);
-            ShowFormWarning(Text("Sales.Carts.ResultUnknown"));
-        }
-        _serverCartSignature = CartSignature();
-        SelectActiveCart();
-        if (_pendingCartSubmission is null) FocusProductSearchRow();
-    }
-
-    private async void CartTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
-    {
-        if (_selectingCart || CartTabs.SelectedItem is not SalesCartSummary target || target.Id == _activeCart) return;
-        // The tab selection is restored to the active cart at once; it moves to the target only
-        // after the switch succeeds and SelectActiveCart runs again.
-        SelectActiveCart();
-        if (_switchingCart || _isPosting) { return; }
-        await ChangeCartAsync(async () => { if (_pendingCartSubmission is null) await SaveCartCoreAsync(); await OpenCartAsync(target.Id); });
-    }
-
-    private async Task ChangeCartAsync(Func<Task> change)
-    {
-        _switchingCart = true;
+        _lines.Add(_searchLine);
+        LinesGrid.ItemsSource = _lines;
+        // Every add or remove, including the search row, triggers a full recalculation.
+        _lines.CollectionChanged += (_, _) => RecalculateDocument();
+        PreviewKeyDown += SalesView_PreviewKeyDown;
+        Loaded += SalesView_Loaded;
+        NotesBox.TextChanged += (_, _) => AutoSaveDraft();
+        DocumentDatePicker.SelectedDateChanged += (_, _) => AutoSaveDraft();
+        // The view stays disabled until SalesView_Loaded finishes its initial loads.
         IsEnabled = false;
-        // Bumping the generation lets work started for the previous cart tell that it is stale.
-        _cartGeneration++;
-        _draftAutoSaveTimer.Stop();
-        _productSearchDebounceTimer.Stop();
-        HideCustomerSearch();
-        HideProductSearch();
-        // Drains any partially buffered scan so keystrokes meant for the old cart are not applied
-        // to the new one.
-        _scanBuffer.TryTake(DateTime.MaxValue, out _);
-        await _cartGate.WaitAsync();
-        try { ClearFormMessage(); await change(); }
-        catch (Exception error) { ShowCartError(error); }
-        finally { SelectActiveCart(); _cartGate.Release(); _switchingCart = false; IsEnabled = true; }
     }
 
-    private async void NewCart_Click(object sender, RoutedEventArgs e)
+    private async void SalesView_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (_switchingCart || _isPosting || !_canPostSales) return;
-        await ChangeCartAsync(async () =>
+        // Shortcuts must never fire while a posted document is showing — it is strictly read-only.
+        if (_isPostedDocumentView) return;
+        // An Enter that completes a buffered barcode scan is consumed here, so it never reaches
+        // the grid or search box.
+        if (e.Key == Key.Enter && TryTakeScannedCode(out var scannedCode))
         {
-            // An unsaved blank editor with no cart yet is simply saved as the new cart rather than
-            // creating a second one.
-            if (_activeCart is null && !_isPostedDocumentView && CurrentSignature() == _cleanSignature)
+            e.Handled = true;
+            await AddScannedCodeAsync(scannedCode);
+            return;
+        }
+
+        if (e.Key == Key.F1)
+        {
+            FocusProductSearchRow();
+            e.Handled = true;
+            return;
+        }
+
+        if (e.Key == Key.F10 || (e.Key == Key.System && e.SystemKey == Key.F10))
+        {
+            // F10 posts and closes, and F11 posts and prints. Both go through the same posting
+            // path.
+            await PostSaleAsync(DocumentPostPrintAction.Close);
+            e.Handled = true;
+            return;
+        }
+
+        if (e.Key == Key.F11)
+        {
+            await PostSaleAsync(DocumentPostPrintAction.Print);
+            e.Handled = true;
+        }
+    }
+
+    private async void SalesView_Loaded(object sender, RoutedEventArgs e)
+    {
+        // Loaded can fire again when the control is re-added to the visual tree. This guard keeps
+        // startup, including the draft prompt, to a single run.
+        if (_initialLoadCompleted) return;
+
+        DeliveryTypeRadio.IsChecked = true;
+        DocumentDatePicker.SelectedDate = DateTime.Today;
+        SelectPaymentStatus("paid");
+        SelectPaymentMethod("cash");
+        await LoadTaxDefaultsAsync();
+        await LoadCustomersAsync();
+        await LoadProductsAsync();
+        UpdateDocumentTypeUi();
+        RecalculateDocument();
+        // This baseline is captured before any draft, cart or document is applied. Each of those
+        // paths sets its own signature afterwards.
+        _cleanSignature = CurrentSignature();
+
+        _initialLoadCompleted = true;
+        DraftRecoveryDecision recovery = DraftRecoveryDecision.Missing;
+        // Set while drafts, documents and carts are applied during startup. The finally block
+        // clears it and re-enables the view even if loading throws.
+        _switchingCart = true;
+        try
+        {
+            // A posted-document open from the register wins over the draft flow.
+            if (_pendingPostedDocumentId is { } pendingId)
             {
-                await SaveCartCoreAsync();
-                return;
+                await LoadPostedDocumentAsync(pendingId);
             }
-            if (_pendingCartSubmission is null) await SaveCartCoreAsync();
-            // At most 20 carts; the current cart is saved before the limit is checked so its edits
-            // are not lost when the limit is hit.
-            if (_carts.Count >= 20) throw new SalesApiException("sales_cart_limit");
-            _activeCart = null; _cartVersion = 0; _pendingCartSubmission = null; _pendingProformaRequest = null; _serverCartSignature = ""; LockCartIntent(false);
-            _isPostedDocumentView = false;
-            ApplyEditableState();
-            ResetAfterPost();
-            await SaveCartCoreAsync();
-        });
-    }
-
-    private async void ReloadCarts_Click(object sender, RoutedEventArgs e)
-    {
-        if (_switchingCart || _isPosting) return;
-        if (HasUnsavedChanges && !UnsavedChangesGuard.ConfirmDiscard(Window.GetWindow(this))) return;
-        await ChangeCartAsync(async () =>
-        {
-            _activeCart = null;
-            _cartVersion = 0;
-            _pendingCartSubmission = null;
-            _pendingProformaRequest = null;
-            _serverCartSignature = "";
-            _carts.Clear();
-            _cartDisplayNumbers.Clear();
-            _nextCartDisplayNumber = 0;
-            foreach (var row in await _cartsApi.ListAsync()) _carts.Add(CartLabel(row));
-            if (_carts.Count > 0)
-                await OpenCartAsync(_carts[0].Id);
+            else if (_pendingCorrectionDraft is not null)
+            {
+                await LoadCorrectionDraftAsync(_pendingCorrectionDraft);
+            }
+            else if (DraftRecoveryService.LoadDraft<SalesDraftDto>("sales_order") is { } existingDraft
+                && (existingDraft.PendingProformaRequest is not null || existingDraft.PendingConversionRequest is not null))
+            {
+                ApplyDraft(existingDraft);
+                // A draft holding a pending proforma or conversion request is applied without
+                // prompting. The warning tells the cashier that the server result of that request
+                // is unknown.
+                _recoveredLegacyCart = true;
+                ShowFormWarning(Text(existingDraft.PendingConversionRequest is not null
+                    ? "Proformas.ConversionResultUnknown"
+                    : "Proformas.ResultUnknown"));
+            }
             else
             {
-                LockCartIntent(false);
-                ResetAfterPost();
-                await SaveCartCoreAsync();
-            }
-        });
-    }
-
-    private async void DiscardCart_Click(object sender, RoutedEventArgs e)
-    {
-        if (_switchingCart || _isPosting || _activeCart is not { } id || _carts.Count <= 1 || _isPostedDocumentView) return;
-        // A cart with an unresolved submission or request cannot be discarded, because its server
-        // outcome is still unknown.
-        if (_pendingCartSubmission is not null || _pendingProformaRequest is not null || _pendingConversionRequest is not null)
-        { ShowFormWarning(Text("Sales.Carts.ResultUnknown")); return; }
-        if (!UnsavedChangesGuard.ConfirmDiscard(Window.GetWindow(this))) return;
-        await ChangeCartAsync(async () =>
-        {
-            await _cartsApi.DiscardAsync(id, _cartVersion);
-            await FinishCartAsync();
-        });
-    }
-
-    private async Task<SalesCartResult> SubmitCartAsync(
-        SalesOrderCreateRequest sale, ProformaIssueRequest? proforma = null)
-    {
-        await _cartGate.WaitAsync();
-        try
-        {
-            if (_pendingCartSubmission is null)
-            {
-                await SaveCartCoreAsync();
-                // The submission records the version the cart will have after the next save
-                // (current plus one), so it travels inside the cart itself and can be replayed or
-                // recognised after a crash or lost reply.
-                _pendingCartSubmission = new SalesCartSubmission(_cartVersion + 1, sale, proforma);
-                ExecuteAutoSave();
-                // force is needed because the signature may not change when only the pending
-                // submission is set, and the unforced save would skip the write.
-                await SaveCartCoreAsync(force: true);
+                recovery = DraftRecoveryService.PromptAndLoadDraft<SalesDraftDto>(
+                    Window.GetWindow(this), "sales_order",
+                    draft =>
+                    {
+                        ApplyDraft(draft);
+                        _recoveredLegacyCart = true;
+                    },
+                    () => ResetEditor(newDocument: true));
             }
 
-            LockCartIntent(true);
-            try { return await _cartsApi.SubmitAsync(_activeCart!.Value, _pendingCartSubmission); }
-            catch (SalesApiException error) when (!error.Code.StartsWith("sales_cart_", StringComparison.Ordinal))
+            // Carts are only set up for users with sales.create. They are skipped while a posted
+            // document is open, because that view has no editable cart. A cart failure is shown
+            // but does not abort loading.
+            if (CartBar.Visibility == Visibility.Visible && !_isPostedDocumentView)
             {
-                _pendingCartSubmission = null;
-                LockCartIntent(false);
-                throw;
+                try { await InitializeCartsAsync(recovery); }
+                catch (Exception ex) { ShowCartError(ex); }
             }
         }
-        finally { _cartGate.Release(); }
+        finally
+        {
+            _switchingCart = false;
+            IsEnabled = true;
+        }
     }
 
-    private async Task<bool> FinishCartAsync()
+    private async Task LoadTaxDefaultsAsync()
     {
-        // FinishCartAsync may run inside ChangeCartAsync, so the earlier switching flag is
-        // restored rather than cleared.
-        var wasSwitching = _switchingCart;
-        _switchingCart = true;
         try
         {
-            if (_activeCart is { } id)
-                _cartDisplayNumbers.Remove(id);
-            var row = _carts.FirstOrDefault(x => x.Id == _activeCart);
-            if (row is not null) _carts.Remove(row);
-            // Must run before _activeCart is cleared, since the recovery key is derived from it.
-            DraftRecoveryService.DeleteDraft(CurrentRecoveryKey);
-            _activeCart = null; _cartVersion = 0; _serverCartSignature = "";
-            _pendingCartSubmission = null;
-            _pendingProformaRequest = null;
-            LockCartIntent(false);
-            ResetAfterPost();
-            var loaded = true;
-            if (_carts.Count > 0)
-            {
-                // Failing to open the next cart is reported but not thrown, so the finished cart
-                // stays removed; the return value tells the caller whether an editor is loaded.
-                try
-                {
-                    await OpenCartAsync(_carts[0].Id);
-                }
-                catch (Exception error)
-                {
-                    ShowCartError(error);
-                    loaded = false;
-                }
-            }
-
-            SelectActiveCart();
-            return loaded;
+            TaxSettingsItem settings = await _settingsApi.GetTaxDefaultsAsync();
+            // A zero or negative precision from the server falls back to 0.01, so later rounding
+            // never divides by or steps in zero.
+            _roundingPrecision = settings.RoundingPrecision <= 0m ? 0.01m : settings.RoundingPrecision;
+            TaxRateBox.Text = settings.DefaultSalesVatRate.ToString("0.##", CultureInfo.CurrentCulture);
         }
-        finally { _switchingCart = wasSwitching; }
-    }
-    private void ShowCartError(Exception error) =>
-        ShowFormError(error is SalesApiException sale
-            ? ApiErrorMapper.ToMessage(sale.Code, "Sales.Carts.SaveFailed")
-            : Text("Sales.Carts.SaveFailed"));
-
-    private void LockCartIntent(bool locked)
-    {
-        LockPendingProforma(locked);
-        PaymentStatusBox.IsEnabled = PaymentMethodBox.IsEnabled =
-            PaidAmountBox.IsEnabled = TaxRateBox.IsEnabled = !locked;
-        if (!locked)
-            UpdatePaymentUi();
+        catch
+        {
+            // If the endpoint is unavailable, keep the cashier form usable with no VAT
+            // rather than inventing a rate locally.
+            _roundingPrecision = 0.01m;
+            TaxRateBox.Text = "0";
+        }
     }
 
-    private async Task DetachCurrentCartAsync()
+    /// <summary>Document type picked by the Delivery Note / Invoice / Proforma radios.</summary>
+    private SalesDocumentType CurrentDocumentType => ProformaTypeRadio.IsChecked == true
+        ? SalesDocumentType.Proforma
+        : InvoiceTypeRadio.IsChecked == true
+            ? SalesDocumentType.Invoice
+            : SalesDocumentType.Delivery;
+
+    /// <summary>Document type code for the current document type; an empty selection draws a Delivery Note.</summary>
+    private string CurrentDocumentTypeCode => CurrentDocumentType switch
     {
-        _cartGeneration++;
-        // The current cart is saved before detaching unless a submission is pending; a failed save
-        // aborts so unsaved work is not silently dropped.
-        if (_activeCart is not null && !_isPostedDocumentView
-            && _pendingCartSubmission is null
-            && !await SaveCurrentCartAsync())
-            throw new SalesApiException("sales_cart_save_failed");
-        _activeCart = null;
-        _cartVersion = 0;
-        _pendingCartSubmission = null;
-        _serverCartSignature = "";
-        SelectActiveCart();
+        SalesDocumentType.Proforma => "sales_proforma",
+        SalesDocumentType.Invoice => "sales_invoice",
+        _ => "sales_delivery"
+    };
+
+    private static string Text(string key) => ApiErrorMapper.Text(key);
+
+    private void ShowFormError(string message) => FeedbackHost.Show(Feedback, AppMessageKind.Error, message);
+
+    private void ShowFormSuccess(string message) => FeedbackHost.Show(Feedback, AppMessageKind.Success, message);
+
+    private void ShowFormWarning(string message) => FeedbackHost.Show(Feedback, AppMessageKind.Warning, message);
+
+    private void ClearFormMessage() => FeedbackHost.Clear(Feedback);
+
+    private static SalesEditorLine CreateSearchLine() => new()
+    {
+        IsSearchRow = true,
+        UnitCode = "",
+        Quantity = 0m
+    };
+
+    /// <summary>
+    /// Opens a posted invoice/delivery note read-only. The current cart is
+    /// detached first.
+    /// </summary>
+    public async Task LoadPostedDocumentAsync(long documentId)
+    {
+        // The id is stored before the loaded check so that a call made before the first Loaded is
+        // replayed by SalesView_Loaded, which checks this field first.
+        _pendingPostedDocumentId = documentId;
+        if (!_initialLoadCompleted) return;
+
+        ClearFormMessage();
+        try
+        {
+            SalesDocumentDetail document = await _salesApi.GetDocumentAsync(documentId);
+            // The document is fetched before the cart is detached, so a failed fetch leaves the
+            // current cart attached.
+            await DetachCurrentCartAsync();
+            ApplyPostedDocument(document);
+            ShowFormWarning(string.Format(Text("Sales.PostedDocumentReadOnly"),
+                document.OfficialNumber ?? document.DocumentId.ToString(CultureInfo.CurrentCulture)));
+        }
+        catch (SalesApiException ex)
+        {
+            ShowFormError(ApiErrorMapper.ToMessage(ex.Code, "SalesDocuments.LoadFailed"));
+        }
+        catch
+        {
+            ShowFormError(Text("SalesDocuments.LoadFailed"));
+        }
     }
-    private void AddSelectedProductToLines()
+
+    /// <summary>Loads the physical replacement document produced after a credit note.</summary>
+    public async Task LoadCorrectionDraftAsync(SalesDocumentCorrectionResult correction)
     {
-        _selectedProduct ??= ProductResultsList.SelectedItem as ProductListItem;
-        if (_selectedProduct is null) { ShowFormError(Text("Sales.SelectProduct")); return; }
-        AddProductToLines(_selectedProduct);
+        // Stored for the same reason as in LoadPostedDocumentAsync. Setting it clears any pending
+        // posted-document id, so the correction draft wins if both were requested before load. It
+        // is reset to null only after the draft is applied.
+        _pendingCorrectionDraft = correction;
+        _pendingPostedDocumentId = null;
+        if (!_initialLoadCompleted) return;
+
+        ClearFormMessage();
+        await DetachCurrentCartAsync();
+        _correctionSourceDocumentId = correction.SourceDocumentId;
+        ApplyReplacementDraft(correction.ReplacementDraft);
+        // The success message names the credit note that produced this replacement.
+        ShowFormSuccess(string.Format(Text("Sales.CorrectionDraftReady"), correction.CreditNoteOfficialNumber));
+        _pendingCorrectionDraft = null;
+    }
+
+    // ----------------------------------------------------- posted document
+    private void ApplyPostedDocument(SalesDocumentDetail document)
+    {
+        _isPostedDocumentView = true;
+        ClearConversion(refresh: false);
+        _pendingPostedDocumentId = document.DocumentId;
+
+        // Document type follows the posted document.
+        if (document.DocumentTypeCode is "sales_invoice" or "sales_credit_note")
+        {
+            InvoiceTypeRadio.IsChecked = true;
+        }
+        else
+        {
+            DeliveryTypeRadio.IsChecked = true;
+        }
+
+        DocumentDatePicker.SelectedDate = document.DocumentDate.LocalDateTime.Date;
+        NotesBox.Text = document.Notes ?? "";
+        // A minimal customer item is built from the document fields alone. Its other values are
+        // placeholders and are not used for lookup.
+        _selectedCustomer = document.CustomerId is { } customerId
+            ? new CustomerListItem(customerId, "", document.CustomerName, null, null, 0m, true, DateTimeOffset.Now)
+            : null;
+        try
+        {
+            // The flag suppresses the customer search that a Text change would otherwise trigger.
+            // The finally block restores it even if setting the text throws.
+            _suspendCustomerRefresh = true;
+            // A walk-in sale with no stored name shows the localized walk-in label instead of an
+            // empty box.
+            CustomerBox.Text = document.CounterpartyKind == "walk_in_customer"
+                && string.IsNullOrWhiteSpace(document.CustomerName)
+                ? Text("Sales.WalkInCustomer")
+                : document.CustomerName;
+        }
+        finally
+        {
+            _suspendCustomerRefresh = false;
+        }
+
+        SelectPaymentStatus(document.PaymentStatus);
+        if (!string.IsNullOrWhiteSpace(document.PaymentMethod)) SelectPaymentMethod(document.PaymentMethod);
+        // The paid amount comes from the document as stored and is not recomputed from the lines.
+        SetPaidAmountText(document.PaidAmount);
+
+        // Show the VAT rate of the document's lines.
+        if (document.Lines.Count > 0)
+            TaxRateBox.Text = document.Lines.First().TaxRate.ToString("0.##", CultureInfo.CurrentCulture);
+
+        // Lines are unsubscribed before Clear so removed rows no longer raise recalculation or
+        // autosave. Clear also removes the search row, and it is not added back here, so the
+        // read-only grid shows only document lines.
+        foreach (var old in _lines.Where(x => !x.IsSearchRow).ToArray()) UnsubscribeLine(old);
+        _lines.Clear();
+        foreach (var lineDto in document.Lines)
+        {
+            var line = new SalesEditorLine
+            {
+                ProductId = lineDto.ProductId,
+                ProductSku = lineDto.ProductSku,
+                ProductName = lineDto.ProductName,
+                UnitCode = lineDto.UnitCode,
+                TrackInventory = lineDto.TrackInventory,
+                TrackByLot = lineDto.TrackByLot,
+                TrackingMode = string.IsNullOrWhiteSpace(lineDto.TrackingMode) ? "none" : lineDto.TrackingMode,
+                Quantity = lineDto.Quantity,
+                UnitPrice = lineDto.UnitPrice,
+                DiscountPercent = lineDto.DiscountPercent,
+                DiscountMode = string.IsNullOrWhiteSpace(lineDto.DiscountMode) ? "percent" : lineDto.DiscountMode,
+                DiscountValue = lineDto.DiscountValue > 0m ? lineDto.DiscountValue : lineDto.DiscountPercent,
+                TaxRate = lineDto.TaxRate,
+                LotId = lineDto.LotId,
+                LotCode = lineDto.LotCode
+            };
+            foreach (var serial in lineDto.SerialUnits)
+            {
+                line.SerialUnits.Add(new SalesEditorSerialUnit
+                {
+                    SerialUnitId = serial.SerialUnitId,
+                    Imei = serial.Imei,
+                    SerialNumber = serial.SerialNumber,
+                    ConditionCode = serial.ConditionCode,
+                    LotId = serial.LotId,
+                    PlannedSalePrice = serial.PlannedSalePrice,
+                    ActualSalePrice = serial.ActualSalePrice,
+                    Notes = serial.Notes
+                });
+            }
+            // The count is refreshed after all serial units are added, so it matches the
+            // collection.
+            line.RefreshSerialUnitCount();
+            SubscribeLine(line);
+            _lines.Add(line);
+        }
+
+        ApplyGlobalDiscount(document.GlobalDiscountMode, document.GlobalDiscountValue);
+        HideCustomerSearch();
+        HideProductSearch();
+        UpdateDocumentTypeUi();
+        // Locking runs after UpdateDocumentTypeUi, so the type UI cannot re-enable controls
+        // afterwards.
+        ApplyPostedDocumentReadOnlyState();
+        RecalculateDocument();
+        // The signature is taken after the final recalculation, so the freshly opened document
+        // compares equal to itself and is not reported as unsaved.
+        _cleanSignature = CurrentSignature();
+    }
+
+    /// <summary>Locks the whole editor for a posted invoice/delivery note.</summary>
+    private void ApplyPostedDocumentReadOnlyState()
+    {
+        DeliveryTypeRadio.IsEnabled = false;
+        InvoiceTypeRadio.IsEnabled = false;
+        CustomerBox.IsReadOnly = true;
+        NewCustomerButton.IsEnabled = false;
+        TaxRateBox.IsReadOnly = true;
+        DocumentDatePicker.IsEnabled = false;
+        NotesBox.IsReadOnly = true;
+        LinesGrid.IsReadOnly = true;
+        GlobalDiscountValueBox.IsReadOnly = true;
+        GlobalDiscountModeButton.IsEnabled = false;
+        LinesHintText.Visibility = Visibility.Collapsed;
+        RemoveLineMenuItem.IsEnabled = false;
+        PaymentStatusBox.IsEnabled = false;
+        PaymentMethodBox.IsEnabled = false;
+        PaidAmountBox.IsReadOnly = true;
+        // The post and reset buttons are both disabled and collapsed, so neither keyboard nor
+        // mouse can reach them.
+        PostButton.IsEnabled = false;
+        PostButton.Visibility = Visibility.Collapsed;
+        ResetCartButton.IsEnabled = false;
+        ResetCartButton.Visibility = Visibility.Collapsed;
+    }
+
+    private void ApplyReplacementDraft(SalesDocumentDetail document)
+    {
+        _isPostedDocumentView = false;
+        ClearConversion(refresh: false);
+        ApplyEditableState();
+        // Only an invoice maps to Invoice here. Any other type becomes a Delivery Note.
+        if (document.DocumentTypeCode == "sales_invoice")
+        {
+            InvoiceTypeRadio.IsChecked = true;
+        }
+        else
+        {
+            DeliveryTypeRadio.IsChecked = true;
+        }
+        // The replacement is dated today rather than with the source document's date.
+        DocumentDatePicker.SelectedDate = DateTime.Today;
+        NotesBox.Text = document.Notes ?? "";
+        _selectedCustomer = document.CustomerId is { } customerId
+            ? new GarviLio.Pro.Core.Customers.CustomerListItem(customerId, "", document.CustomerName, null, null, 0m, true, DateTimeOffset.Now)
+            : null;
+        try
+        {
+            _suspendCustomerRefresh = true;
+            CustomerBox.Text = document.CustomerName;
+        }
+        finally
+        {
+            _suspendCustomerRefresh = false;
+        }
+        SelectPaymentStatus(document.PaymentStatus);
+        if (!string.IsNullOrWhiteSpace(document.PaymentMethod))
+        {
+            SelectPaymentMethod(document.PaymentMethod);
+        }
+
+        SetPaidAmountText(document.PaidAmount);
+        if (document.Lines.Count > 0) TaxRateBox.Text = document.Lines.First().TaxRate.ToString("0.##", CultureInfo.CurrentCulture);
+        // Same unsubscribe-then-clear as the posted view, but the search row is recreated and
+        // added back after the document lines, so it stays the last row for entry.
+        foreach (var old in _lines.Where(x => !x.IsSearchRow).ToArray()) UnsubscribeLine(old);
+        _lines.Clear();
+        foreach (var lineDto in document.Lines)
+        {
+            var line = new SalesEditorLine
+            {
+                ProductId = lineDto.ProductId,
+                ProductSku = lineDto.ProductSku,
+                ProductName = lineDto.ProductName,
+                UnitCode = lineDto.UnitCode,
+                TrackInventory = lineDto.TrackInventory,
+                TrackByLot = lineDto.TrackByLot,
+                TrackingMode = string.IsNullOrWhiteSpace(lineDto.TrackingMode) ? "none" : lineDto.TrackingMode,
+                Quantity = lineDto.Quantity,
+                UnitPrice = lineDto.UnitPrice,
+                DiscountPercent = lineDto.DiscountPercent,
+                DiscountMode = string.IsNullOrWhiteSpace(lineDto.DiscountMode) ? "percent" : lineDto.DiscountMode,
+                DiscountValue = lineDto.DiscountValue > 0m ? lineDto.DiscountValue : lineDto.DiscountPercent,
+                TaxRate = lineDto.TaxRate,
+                LotId = lineDto.LotId,
+                LotCode = lineDto.LotCode
+            };
+            foreach (var serial in lineDto.SerialUnits)
+            {
+                line.SerialUnits.Add(new SalesEditorSerialUnit
+                {
+                    SerialUnitId = serial.SerialUnitId,
+                    Imei = serial.Imei,
+                    SerialNumber = serial.SerialNumber,
+                    ConditionCode = serial.ConditionCode,
+                    LotId = serial.LotId,
+                    PlannedSalePrice = serial.PlannedSalePrice,
+                    ActualSalePrice = serial.ActualSalePrice,
+                    Notes = serial.Notes
+                });
+            }
+            line.RefreshSerialUnitCount();
+            SubscribeLine(line);
+            _lines.Add(line);
+        }
+
+        ApplyGlobalDiscount(document.GlobalDiscountMode, document.GlobalDiscountValue);
+        // A new search line object is created because the old one was removed by Clear above.
+        _searchLine = CreateSearchLine();
+        _lines.Add(_searchLine);
+        HideCustomerSearch();
+        HideProductSearch();
+        UpdateDocumentTypeUi();
+        RecalculateDocument();
+        // Unlike the posted view, the clean signature is not taken from the loaded state here, so
+        // the loaded replacement is compared against this value rather than against itself.
+        _cleanSignature = "";
+    }
+
+    private void ApplyEditableState()
+    {
+        DeliveryTypeRadio.IsEnabled = true;
+        InvoiceTypeRadio.IsEnabled = true;
+        CustomerBox.IsReadOnly = false;
+        NewCustomerButton.IsEnabled = true;
+        TaxRateBox.IsReadOnly = false;
+        DocumentDatePicker.IsEnabled = true;
+        NotesBox.IsReadOnly = false;
+        LinesGrid.IsReadOnly = false;
+        GlobalDiscountValueBox.IsReadOnly = false;
+        GlobalDiscountModeButton.IsEnabled = true;
+        LinesHintText.Visibility = Visibility.Visible;
+        RemoveLineMenuItem.IsEnabled = true;
+        PaymentStatusBox.IsEnabled = true;
+        PaymentMethodBox.IsEnabled = true;
+        PaidAmountBox.IsReadOnly = false;
+        PostButton.IsEnabled = _canPostSales;
+        // Post visibility follows the sales.create or sales.edit permission. Reset cart mirrors
+        // it.
+        PostButton.Visibility = _canPostSales ? Visibility.Visible : Visibility.Collapsed;
+        ResetCartButton.Visibility = PostButton.Visibility;
+        UpdateResetCartState();
     }
 }
