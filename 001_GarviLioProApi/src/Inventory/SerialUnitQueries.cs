@@ -13,35 +13,35 @@ internal sealed class SerialUnitQueries(Db db)
 {
     internal async Task<IReadOnlyCollection<SerialUnitListItem>> SearchAvailableSerialsAsync(long productId, string? search, int limit = 100)
     {
-        await using var q_connection = _db.Open();
+        await using var connection = _db.Open();
         // Blank or whitespace search becomes null, which the SQL reads as no filter; otherwise the
         // trimmed text is wrapped for a contains match, e.g. " 3567 " gives "%3567%".
-        var q_pattern   = string.IsNullOrWhiteSpace(search) ? null : $"%{search.Trim()}%";
+        var pattern = string.IsNullOrWhiteSpace(search) ? null : $"%{search.Trim()}%";
         // The available list is capped at 200 rows and the general list at 500; zero or negative
         // limits become 1.
-        var q_limit     = Math.Clamp(limit, 1, 200);
+        var rowLimit = Math.Clamp(limit, 1, 200);
         // ReceivedAt can be null; NULLS LAST puts never-received units after dated ones, and Id
         // DESC breaks ties.
-        var q_results   = await q_connection.QueryAsync<SerialUnitListItem>($"{AvailableSerialListSql}\nORDER BY ReceivedAt DESC NULLS LAST, Id DESC LIMIT @Limit", new { ProductId = productId, Search = q_pattern, Limit = q_limit });
-        return q_results.AsList();
+        var results = await connection.QueryAsync<SerialUnitListItem>($"{AvailableSerialListSql}\nORDER BY ReceivedAt DESC NULLS LAST, Id DESC LIMIT @Limit", new { ProductId = productId, Search = pattern, Limit = rowLimit });
+        return results.AsList();
     }
 
     internal async Task<IReadOnlyCollection<SerialUnitListItem>> SearchSerialsAsync(string? search, string? status, int limit = 200, string? searchMode = null)
     {
-        await using var q_connection = _db.Open();
-        var q_pattern    = string.IsNullOrWhiteSpace(search) ? null : $"%{search.Trim()}%";
-        var q_status     = ValidateStatus(status);
-        var q_searchMode = NormalizeSearchMode(searchMode);
-        var q_limit      = Math.Clamp(limit, 1, 500);
-        var q_results    = await q_connection.QueryAsync<SerialUnitListItem>($"{SerialListSql}\nORDER BY UpdatedAt DESC, Id DESC LIMIT @Limit", new { Search = q_pattern, SearchMode = q_searchMode, Status = q_status, Limit = q_limit });
-        return q_results.AsList();
+        await using var connection = _db.Open();
+        var pattern = string.IsNullOrWhiteSpace(search) ? null : $"%{search.Trim()}%";
+        var validStatus = ValidateStatus(status);
+        var mode = NormalizeSearchMode(searchMode);
+        var rowLimit = Math.Clamp(limit, 1, 500);
+        var results = await connection.QueryAsync<SerialUnitListItem>($"{SerialListSql}\nORDER BY UpdatedAt DESC, Id DESC LIMIT @Limit", new { Search = pattern, SearchMode = mode, Status = validStatus, Limit = rowLimit });
+        return results.AsList();
     }
 
     internal async Task<SerialUnitListItem> GetSerialAsync(long id)
     {
-        await using var q_connection = _db.Open();
+        await using var connection = _db.Open();
         // A missing id surfaces as an exception code rather than a null result.
-        return await LoadSerialAsync(q_connection, null, id) ?? throw new InvalidOperationException("serial_unit_not_found");
+        return await LoadSerialAsync(connection, null, id) ?? throw new InvalidOperationException("serial_unit_not_found");
     }
 
     /// <summary>
@@ -50,8 +50,8 @@ internal sealed class SerialUnitQueries(Db db)
     /// </summary>
     static string NormalizeSearchMode(string? value)
     {
-        var q_mode = string.IsNullOrWhiteSpace(value) ? "all" : value.Trim().ToLowerInvariant();
-        return q_mode is "sku" or "name" or "barcode" or "imei" ? q_mode : "all";
+        var mode = string.IsNullOrWhiteSpace(value) ? "all" : value.Trim().ToLowerInvariant();
+        return mode is "sku" or "name" or "barcode" or "imei" ? mode : "all";
     }
     /// <summary>
     /// Takes an optional transaction so callers inside a write can read the unit on the same
@@ -59,7 +59,7 @@ internal sealed class SerialUnitQueries(Db db)
     /// </summary>
     static async Task<SerialUnitListItem?> LoadSerialAsync(System.Data.Common.DbConnection connection, System.Data.Common.DbTransaction? transaction, long id)
     {
-        const string q_sql = """
+        const string sql = """
             SELECT psu.id,
                    psu.product_id AS ProductId,
                    p.sku AS ProductSku,
@@ -96,7 +96,7 @@ internal sealed class SerialUnitQueries(Db db)
             LIMIT 1
             """;
 
-        return await connection.QuerySingleOrDefaultAsync<SerialUnitListItem>(q_sql, new { Id = id }, transaction);
+        return await connection.QuerySingleOrDefaultAsync<SerialUnitListItem>(sql, new { Id = id }, transaction);
     }
 
     /// <summary>
@@ -105,11 +105,11 @@ internal sealed class SerialUnitQueries(Db db)
     /// </summary>
     static string? ValidateStatus(string? status)
     {
-        var q_normalized = string.IsNullOrWhiteSpace(status) ? null : status.Trim().ToLowerInvariant();
+        var normalized = string.IsNullOrWhiteSpace(status) ? null : status.Trim().ToLowerInvariant();
 
-        return q_normalized is null or "available" or "reserved" or "sold" or "returned" or "returned_to_supplier" or "lost" or "blocked"
+        return normalized is null or "available" or "reserved" or "sold" or "returned" or "returned_to_supplier" or "lost" or "blocked"
             or "cancelled"
-            ? q_normalized
+            ? normalized
             : throw new InvalidOperationException("invalid_serial_status");
     }
 
@@ -204,11 +204,11 @@ internal sealed class SerialUnitQueries(Db db)
 
     internal async Task<ReadPage<SerialUnitListItem>> SearchSerialsPageAsync(string? search, string? status, GridReadQuery query, string? searchMode = null, CancellationToken cancellationToken = default)
     {
-        await using var q_connection = _db.Open();
-        var q_pattern    = string.IsNullOrWhiteSpace(search) ? null : $"%{search.Trim()}%";
-        var q_searchMode = NormalizeSearchMode(searchMode);
-        var q_status     = ValidateStatus(status);
-        var q_parameters = new { Search = q_pattern, SearchMode = q_searchMode, Status = q_status };var q_result=await GridPageSql.ReadAsync<SerialUnitListItem>(q_connection, SerialListSql, q_parameters, query, SerialDefinition, cancellationToken);return q_result;
+        await using var connection = _db.Open();
+        var pattern = string.IsNullOrWhiteSpace(search) ? null : $"%{search.Trim()}%";
+        var mode = NormalizeSearchMode(searchMode);
+        var validStatus = ValidateStatus(status);
+        return await GridPageSql.ReadAsync<SerialUnitListItem>(connection, SerialListSql, new { Search = pattern, SearchMode = mode, Status = validStatus }, query, SerialDefinition, cancellationToken);
     }
 
     internal async Task<ReadPage<SerialUnitListItem>> SearchAvailablePageAsync(
@@ -220,14 +220,13 @@ internal sealed class SerialUnitQueries(Db db)
     {
         // Duplicates are dropped and the ids sorted, so equal exclusion sets give the same
         // parameter; a null list becomes an empty array.
-        var q_excluded = excludedIds?.Distinct().Order().ToArray() ?? [];
+        var excluded = excludedIds?.Distinct().Order().ToArray() ?? [];
         // Ids must be positive, so a zero or negative id rejects the whole request.
-        if (q_excluded.Any(id => id <= 0)) throw new ArgumentException("grid_query_invalid");
-        await using var q_connection = _db.Open();
+        if (excluded.Any(id => id <= 0)) throw new ArgumentException("grid_query_invalid");
+        await using var connection = _db.Open();
         // Appends to the WHERE clause, so this relies on AvailableSerialListSql ending in its
         // WHERE block with no ORDER BY; an empty excluded array makes ANY false and excludes
         // nothing.
-        var q_result = await GridPageSql.ReadAsync<SerialUnitListItem>(q_connection, $"{AvailableSerialListSql}\nAND NOT (psu.id = ANY(@ExcludedIds))", new { ProductId = productId, ExcludedIds = q_excluded, Search = string.IsNullOrWhiteSpace(search) ? null : $"%{search.Trim()}%" }, query, AvailableDefinition, ct);
-        return q_result;
+        return await GridPageSql.ReadAsync<SerialUnitListItem>(connection, $"{AvailableSerialListSql}\nAND NOT (psu.id = ANY(@ExcludedIds))", new { ProductId = productId, ExcludedIds = excluded, Search = string.IsNullOrWhiteSpace(search) ? null : $"%{search.Trim()}%" }, query, AvailableDefinition, ct);
     }
 }

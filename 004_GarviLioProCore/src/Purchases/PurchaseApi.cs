@@ -141,8 +141,7 @@ public sealed class PurchasesApiClient
         using var response = await _http.GetAsync($"purchases/documents/{documentId}");
         if (response.IsSuccessStatusCode)
         {
-            var document = await response.Content.ReadFromJsonAsync<PurchaseDocumentDetail>();
-            return document;
+            return await response.Content.ReadFromJsonAsync<PurchaseDocumentDetail>();
         }
 
         var body = await response.Content.ReadAsStringAsync();
