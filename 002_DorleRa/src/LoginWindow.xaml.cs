@@ -118,7 +118,7 @@ public partial class LoginWindow
         {
             System.Diagnostics.Trace.TraceError(ex.ToString());
             ErrorText.Text = ex is AuthApiException ? Text("Auth.InvalidCredentials")
-                : ex is HttpRequestException or System.Threading.Tasks.TaskCanceledException ? Text("Login.ServiceUnavailable")
+                : ex is HttpRequestException or TaskCanceledException ? Text("Login.ServiceUnavailable")
                 : ex.Message;
             ErrorText.Visibility = System.Windows.Visibility.Visible;
         }
