@@ -76,25 +76,26 @@ public class BackupTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>, ID
         foreach (var renamed in new[] { true, false })
         {
             var id = Guid.NewGuid().ToString("N");
-            string live = "backup_live_" + id, candidate = "backup_candidate_" + id, previous = "garvilio_previous_" + id;
+            string live = "backup_live_" + id, candidate = "backup_candidate_" + id, previous = "garvilio_previous_" + id, clone = "garvilio_recovery_" + id;
             var connection = ApiHostFixture.Server + ";Database=" + live;
             await AdminAsync($"CREATE DATABASE {live}");
             await AdminAsync($"CREATE DATABASE {candidate}");
+            await AdminAsync($"CREATE DATABASE {clone}");
             var switching = new RestoreDatabaseSwitch(connection, _directory);
             await using (var admin = await switching.LockAsync()) await switching.PrepareAsync(admin, candidate, id);
-            // The process stopped after the first rename, or before it.
+            // The process stopped, its recovery clone made, after the first rename or before it.
             if (renamed) await AdminAsync($"ALTER DATABASE {live} RENAME TO {previous}");
             try
             {
                 await using (await ApiHostFixture.StartAsync(connection, settings: Settings)) { }
                 Assert.False(File.Exists(switching.JournalPath));
-                var left = await DatabasesAsync(live, candidate, previous);
+                var left = await DatabasesAsync(live, candidate, previous, clone);
                 Assert.Equal(renamed ? [live, previous] : [live], left);
             }
             finally
             {
                 NpgsqlConnection.ClearAllPools();
-                foreach (var name in new[] { live, candidate, previous }) await AdminAsync($"DROP DATABASE IF EXISTS {name} WITH (FORCE)");
+                foreach (var name in new[] { live, candidate, previous, clone }) await AdminAsync($"DROP DATABASE IF EXISTS {name} WITH (FORCE)");
             }
         }
     }

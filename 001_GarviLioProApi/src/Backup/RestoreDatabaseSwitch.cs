@@ -50,7 +50,8 @@ public sealed class RestoreDatabaseSwitch(string connectionString, string storag
 
     /// <summary>
     /// Resolves a journalled switch: once the live database was renamed the candidate is put in
-    /// its place, before that the candidate is dropped. Returns whether the switch is committed.
+    /// its place, before that the candidate is dropped. The operation's recovery clone, if one was
+    /// left, is dropped either way. Returns whether the switch is committed.
     /// </summary>
     public async Task<bool> RecoverAsync(NpgsqlConnection admin)
     {
@@ -65,6 +66,7 @@ public sealed class RestoreDatabaseSwitch(string connectionString, string storag
         }
         else if (!committed && names.Contains(journal.Candidate))
             await admin.ExecuteAsync("DROP DATABASE " + Quote(journal.Candidate) + " WITH (FORCE)");
+        await admin.ExecuteAsync("DROP DATABASE IF EXISTS " + Quote("garvilio_recovery_" + journal.Operation) + " WITH (FORCE)");
         File.Delete(JournalPath);
         return committed;
     }
