@@ -42,10 +42,10 @@ public class SalesTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>
         return new(token, customer!.Id, phone, cable, torch, Assert.Single(await inventory.SearchLotsAsync(torch.Sku)).LotId, serials);
     }
 
-    private static SalesOrderCreateRequest Invoice(Stock s, long serial, decimal cables = 4) => new(Guid.NewGuid().ToString(), "sales_invoice", s.CustomerId, "", DateTimeOffset.UtcNow, "pending", "", 0m, null,
+    private static SalesOrderCreateRequest Invoice(Stock s, long serial, decimal cables = 4, decimal? cartons = null) => new(Guid.NewGuid().ToString(), "sales_invoice", s.CustomerId, "", DateTimeOffset.UtcNow, "pending", "", 0m, null,
     [
         new(s.Phone.Id, 1, 500m, 0m, 19m, null, null, [new(serial, 500m, null)]),
-        new(s.Cable.Id, cables, 5m, 0m, 19m, null, null)
+        new(s.Cable.Id, cables, 5m, 0m, 19m, null, null, CartonsCount: cartons, UnitsPerCarton: cables / cartons)
     ]);
 
     private static async Task<string> Code(Func<Task> call) => ((IApiFailure)await Assert.ThrowsAnyAsync<Exception>(call)).Code;
@@ -92,10 +92,13 @@ public class SalesTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>
     {
         var s = await StockAsync();
         var sales = new SalesApiClient(api.BaseUrl, s.Token);
-        var first = await sales.PostAsync(Invoice(s, s.Serials[0]));
+        var first = await sales.PostAsync(Invoice(s, s.Serials[0], cartons: 2));
         var correction = await sales.CorrectDocumentAsync(first.DocumentId, new("prix"));
         Assert.Equal(first.OfficialNumber, correction.SourceOfficialNumber);
         Assert.Equal((0L, 2), (correction.ReplacementDraft.DocumentId, correction.ReplacementDraft.Lines.Count));
+        // The draft keeps the cables' carton split: 2 cartons of 2.
+        var cables = correction.ReplacementDraft.Lines.Single(x => x.ProductId == s.Cable.Id);
+        Assert.Equal((2m, 2m), (cables.CartonsCount ?? 0m, cables.UnitsPerCarton ?? 0m));
         // The replacement posts with the source named: the source is credited in full, so its
         // phone can be sold again on it.
         Assert.Equal("posted", (await sales.PostAsync(Invoice(s, s.Serials[0], 3) with { CorrectionSourceDocumentId = first.DocumentId })).Status);

@@ -2,7 +2,8 @@ namespace GarviLio.Pro.Core.Sales;
 
 /// <summary>
 /// One sales document line; DiscountMode defaults to "percent" and the discount amounts default to
-/// zero, so callers without discounts can omit the trailing four arguments.
+/// zero, so callers without discounts can omit the trailing four arguments. The carton fields are
+/// null on a line entered by quantity alone.
 /// </summary>
 public sealed record SalesDocumentDetailLine(
     long LineId,
@@ -23,7 +24,9 @@ public sealed record SalesDocumentDetailLine(
     string DiscountMode = "percent",
     decimal DiscountValue = 0m,
     decimal LineDiscountAmount = 0m,
-    decimal LineGlobalDiscountAmount = 0m);
+    decimal LineGlobalDiscountAmount = 0m,
+    decimal? CartonsCount = null,
+    decimal? UnitsPerCarton = null);
 
 /// <summary>
 /// A serial-numbered unit sold on a line, carrying both planned and actual sale price.
