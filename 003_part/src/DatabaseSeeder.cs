@@ -690,7 +690,9 @@ DO UPDATE SET last_value = EXCLUDED.last_value, updated_at = now();", transactio
         }
         catch (Exception ex)
         {
-            await transaction.RollbackAsync();
+            // A failed commit has already ended the transaction; rolling it back again throws, and
+            // that must not take the place of the real error.
+            try { await transaction.RollbackAsync(); } catch (InvalidOperationException) { }
             Console.WriteLine($"Échec de l'alimentation : {ex.Message}");
             throw;
         }
