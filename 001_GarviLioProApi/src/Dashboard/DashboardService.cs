@@ -36,7 +36,7 @@ public sealed record DashboardSummary(
     IReadOnlyCollection<DashboardChart> Charts,
     IReadOnlyCollection<DashboardRecentDocument> RecentDocuments,
     IReadOnlyCollection<DashboardInventoryAlert> InventoryAlerts,
-    DashboardCashSession CashSession,
+    DashboardCashSession? CashSession,
     DateTimeOffset ServerTime,
     IReadOnlyCollection<DashboardChartPoint>? CategoryBreakdown = null,
     IReadOnlyCollection<DashboardChartPoint>? TopProducts = null,
@@ -64,5 +64,5 @@ public sealed record DashboardChart(
 
 public sealed record DashboardChartPoint(
     string Label,
-    string LabelKey,
+    string? LabelKey,
     decimal Value);

@@ -51,7 +51,7 @@ public sealed record DashboardSummary(
 
 public sealed record DashboardMetric(string TitleKey, decimal Value, string ValueKind, string Permission, string IconKey, decimal? PreviousValue = null);
 public sealed record DashboardChart(string TitleKey, string ChartKind, string Permission, string IconKey, IReadOnlyCollection<DashboardChartPoint> Points);
-public sealed record DashboardChartPoint(string Label, string LabelKey, decimal Value);
+public sealed record DashboardChartPoint(string Label, string? LabelKey, decimal Value);
 
 /// <summary>
 /// Also materialised by the API through Dapper from its row query, so parameter order and types
