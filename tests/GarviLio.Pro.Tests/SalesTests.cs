@@ -98,7 +98,7 @@ public class SalesTests(ApiHostFixture api) : IClassFixture<ApiHostFixture>
         Assert.Equal((0L, 2), (correction.ReplacementDraft.DocumentId, correction.ReplacementDraft.Lines.Count));
         // The draft keeps the cables' carton split: 2 cartons of 2.
         var cables = correction.ReplacementDraft.Lines.Single(x => x.ProductId == s.Cable.Id);
-        Assert.Equal((2m, 2m), (cables.CartonsCount ?? 0m, cables.UnitsPerCarton ?? 0m));
+        Assert.Equal((2m, 2m), (cables.CartonsCount, cables.UnitsPerCarton));
         // The replacement posts with the source named: the source is credited in full, so its
         // phone can be sold again on it.
         Assert.Equal("posted", (await sales.PostAsync(Invoice(s, s.Serials[0], 3) with { CorrectionSourceDocumentId = first.DocumentId })).Status);
